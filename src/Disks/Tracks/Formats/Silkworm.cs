@@ -1,0 +1,67 @@
+namespace MediaAnalyzer.Disks.Tracks.Formats;
+
+/// <summary>Base Silkworm.</summary>
+static class Silkworm
+{
+	/// <summary>The handlers.</summary>
+	public static IEnumerable<TrackHandler> Handlers() =>
+	[
+		new()
+		{
+			Id = "silkworm",
+			BytesPerSector = 0x1600,
+			NrSectors = 1,
+			WriteRaw = WriteRaw,
+			Syncs = [ 0x4489 ],
+		},
+	];
+
+	/// <summary>Writes a raw track.</summary>
+	/// <param name="d">The disk.</param>
+	/// <param name="tracknr">The track number.</param>
+	/// <param name="s">The track stream.</param>
+	static byte[]? WriteRaw(FormatDisk d, int tracknr, TrackStream s)
+	{
+		TrackInfo track = d.Track(tracknr);
+		byte[] raw8 = new byte[8];
+		byte[] raw4 = new byte[4];
+		byte[] data = new byte[track.Len];
+
+		while (s.NextBit() is not -1) {
+			if (s.Word is 0x44894489) {
+				// Track data sync and data
+				track.DataBitOff = s.IndexOffsetBc - 31;
+
+				// Start with 0x55555555, skip ahead if not
+				if (s.NextBits(32) is -1) {
+					return null;
+				}
+				if (s.Word is not 0x55555555) {
+					continue;
+				}
+
+				uint sum = 0;
+				for (int i = 0; i < track.Len / 4; i++) {
+					// Data
+					if (s.NextBytes(raw8) is -1) {
+						return null;
+					}
+					Mfm.DecodeBytes(MfmLayout.EvenOdd, 4, raw8, data.AsSpan(4 * i));
+					sum += Mfm.Be32(data, 4 * i);
+				}
+
+				// Checksum
+				if (s.NextBytes(raw8) is -1) {
+					return null;
+				}
+				Mfm.DecodeBytes(MfmLayout.EvenOdd, 4, raw8, raw4);
+				if (sum == Mfm.Be32(raw4, 0)) {
+					// Success
+					track.SetAllSectorsValid();
+					return data;
+				}
+			}
+		}
+		return null;
+	}
+}

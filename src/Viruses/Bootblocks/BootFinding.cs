@@ -1,0 +1,3 @@
+namespace MediaAnalyzer.Viruses.Bootblocks;
+
+public sealed record BootFinding(BootBehaviourKind Kind, string Text);
