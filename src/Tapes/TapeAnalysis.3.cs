@@ -8,15 +8,11 @@ namespace MediaAnalyzer.Tapes;
 
 public sealed partial class TapeAnalysis
 {
-   public required TapeImage Tape { get; init; }
-   public required Waves Waves { get; init; }
-
    /// <summary>Every block found, in the order it was read.</summary>
    public required IReadOnlyList<TapeBlock> Blocks { get; init; }
 
    /// <summary>The files on the tape, reassembled from their blocks.</summary>
    public required IReadOnlyList<TapeFile> Files { get; init; }
-   public required IReadOnlyList<string> Notes { get; init; }
 
    public required byte[] Kinds { get; init; }
 

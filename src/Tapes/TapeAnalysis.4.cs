@@ -6,12 +6,7 @@ namespace MediaAnalyzer.Tapes;
 
 public sealed partial class TapeAnalysis
 {
-    public const double SilenceMicro = 6720;     // 6.72 ms
     public DateTime AnalysedAt { get; } = DateTime.Now;
-
-    public required TapeImage Tape { get; init; }
-    public required Waves Waves { get; init; }
-    public required IReadOnlyList<string> Notes { get; init; }
 
     // A Turbo Tape file: an optional header, then a data block.
     private static TapeFile MakeTurbo(TapeBlock? header, TapeBlock? data)

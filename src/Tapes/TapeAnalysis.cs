@@ -20,8 +20,6 @@ public sealed partial class TapeAnalysis
     public const byte Long = 3;
     public const byte Fault = 4;
 
-    private double[] prefix;
-
     public required TapeImage Tape { get; init; }
 
     /// <summary>
@@ -30,8 +28,6 @@ public sealed partial class TapeAnalysis
     /// it - is the same question a listing asks of a block decoded from it.
     /// </summary>
     public required Waves Waves { get; init; }
-    public required IReadOnlyList<TapeBlock> Blocks { get; init; }
-    public required IReadOnlyList<TapeFile> Files { get; init; }
     public required IReadOnlyList<TapeGap> Gaps { get; init; }
 
     /// <summary>
@@ -40,5 +36,5 @@ public sealed partial class TapeAnalysis
     /// </summary>
     public required IReadOnlyList<string> Notes { get; init; }
 
-    public C64Roms Roms { get; init; }
+    public C64Roms? Roms { get; init; }
 }

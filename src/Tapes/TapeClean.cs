@@ -523,4 +523,4 @@ public static class TapeClean
 }
 
 /// <summary>What TapeClean did, and the file it came to, already read back, waves and all.</summary>
-public sealed record TapeCleanResult(byte[] File, IReadOnlyList<string> Lines, bool Verified, int FilesNow);
+public sealed record TapeCleanResult(byte[] File, IReadOnlyList<string> Lines, bool Verified, int WholeAfter);

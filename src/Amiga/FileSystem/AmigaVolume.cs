@@ -1,3 +1,5 @@
+using MediaAnalyzer.Volumes;
+
 namespace MediaAnalyzer.Amiga.FileSystem;
 
 /// <summary>

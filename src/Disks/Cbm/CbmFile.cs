@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using MediaAnalyzer.Volumes;
 
 namespace MediaAnalyzer.Disks.Cbm;
 

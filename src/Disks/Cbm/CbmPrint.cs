@@ -119,7 +119,7 @@ public abstract class CbmScreen
     protected readonly byte[] colours;
     protected readonly bool[] mine;
 
-    public abstract (int, int) Cursor { get; }
+    public abstract (int Row, int Column) Cursor { get; }
 
     public abstract void Print(byte b);
 

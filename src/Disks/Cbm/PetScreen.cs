@@ -30,7 +30,7 @@ public sealed class PetScreen : CbmScreen
     }
 
     /// <inheritdoc/>
-    public override (int Row, int Col) Cursor => (line + (column / 40), column % 40);
+    public override (int Row, int Column) Cursor => (line + (column / 40), column % 40);
 
     /// <inheritdoc/>
     public override void Print(byte b)

@@ -64,7 +64,7 @@ public sealed class TedScreen : CbmScreen
         column = 0;
     }
 
-    public override (int Row, int Col) Cursor => (row, column);
+    public override (int Row, int Column) Cursor => (row, column);
 
     /// <inheritdoc/>
     public override void Print(byte b)

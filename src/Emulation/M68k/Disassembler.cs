@@ -2,9 +2,6 @@ using System.Buffers.Binary;
 
 namespace MediaAnalyzer.Emulation.M68k;
 
-/// <summary>How a line of code transfers control.</summary>
-public enum Flow { Next, Branch, Call, Jump, End }
-
 /// <summary>
 /// One disassembled instruction or data word. <see cref="Flow"/>, <see cref="Target"/> and
 /// <see cref="References"/> describe what the instruction does to control.

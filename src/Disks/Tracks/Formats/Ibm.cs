@@ -7,7 +7,7 @@
  * overlapping layouts and joins the sector data. The stream's CRC register carries the result of
  * each field check: it reads 0 when the CRC is valid.
  */
-using static MediaAnalyzer.Disks.FormatDisk;
+using static MediaAnalyzer.Disks.Tracks.FormatDisk;
 
 namespace MediaAnalyzer.Disks.Tracks.Formats;
 
