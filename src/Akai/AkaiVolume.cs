@@ -76,6 +76,9 @@ public sealed class AkaiVolume : DiskVolume
     public override int UsedBlocks => HasFileSystem ? TotalBlocks - FreeCount - BadCount : 0;
     public override int FreeBlocks => HasFileSystem ? FreeCount : 0;
 
+    /// <summary>Whether the disk is an Akai one: a partition of an Akai hard disk, or a floppy with an Akai FAT.</summary>
+    public static bool IsAkai(DiskImage disk) => disk.Akai != AkaiPartition.None || FloppyHeader(disk) != null;
+
     public static AkaiVolume Analyse(DiskImage disk)
     {
         var volume = new AkaiVolume(disk);
@@ -302,7 +305,7 @@ public sealed class AkaiVolume : DiskVolume
                 Parent = parent,
                 Size = size,
                 Protection = (uint)status,
-                TypeText = AkaiText.TypeName(status, s900 && status == 0x53 && end != 0),
+                TypeText = AkaiText.TypeName((byte)status, s900 && status == 0x53 && end != 0),
                 AkaiStart = start,
                 HeaderChecksumOk = true,
             };

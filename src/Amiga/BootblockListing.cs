@@ -54,7 +54,7 @@ public static partial class BootblockListing
             if (Enumerable.Range(offset, instruction.Length).Any(i => i >= Size || owner[i] >= 0) || Changed(offset, instruction.Length)) continue;
             instructions[offset] = instruction;
             for (int i = offset; i < offset + instruction.Length; i++) owner[i] = offset;
-            if (instruction.Flow is Flow.Fallthrough or Flow.Call or Flow.Branch) work.Push(offset + instruction.Length);
+            if (instruction.Flow is Flow.Next or Flow.Call or Flow.Branch) work.Push(offset + instruction.Length);
             if (instruction.Target is { } target && instruction.Flow is Flow.Branch or Flow.Jump or Flow.Call && target < Size)
             {
                 labels.Add((int)target);

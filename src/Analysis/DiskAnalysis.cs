@@ -71,10 +71,10 @@ public sealed class DiskAnalysis
 
     public static DiskAnalysis Run(
         DiskImage disk,
-        VirusChecker viruses,
-        DatLibrary dats,
-        IProgress<(string stage, double percent)>? progress,
-        CancellationToken cancel)
+        VirusChecker? viruses = null,
+        DatLibrary? dats = null,
+        IProgress<(string stage, double percent)>? progress = null,
+        CancellationToken cancel = default)
     {
         progress?.Report(("Reading the filesystem", 5));
         var analysis = new DiskAnalysis(disk, ReadVolume(disk));
@@ -153,7 +153,7 @@ public sealed class DiskAnalysis
         }
     }
 
-    private void CheckViruses(VirusChecker viruses, IProgress<(string, double)>? progress, CancellationToken cancel)
+    private void CheckViruses(VirusChecker? viruses, IProgress<(string, double)>? progress, CancellationToken cancel)
     {
         // A Commodore volume is checked against the C64 viruses MediaAnalyzer knows,
         // in its files and in the sectors no file owns.
@@ -301,7 +301,7 @@ public sealed class DiskAnalysis
             : new SourceVerdict("C64 viruses", virus.Name, true, "", inside);
     }
 
-    public static List<SourceVerdict> BootblockVerdicts(VirusChecker viruses, byte[] boot)
+    public static List<SourceVerdict> BootblockVerdicts(VirusChecker? viruses, byte[] boot)
     {
         var list = new List<SourceVerdict>();
         var xvs = viruses?.Xvs;

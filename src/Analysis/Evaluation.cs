@@ -45,8 +45,8 @@ public sealed class Evaluation
             var (track, head, _) = g.Position(s.Block);
             return !named.Contains((track, head));
         }).ToList();
-        var unsound = unexpected.Where(s => s.State is SectorState.BadDataChecksum or SectorState.NotFound
-            or SectorState.Deleted).ToList();
+        var unsound = unexpected.Where(s => s.State is SectorState.DataChecksum or SectorState.Missing
+            or SectorState.DataMissing).ToList();
         var badTracks = unsound.Select(s => g.TrackOf(s.Block)).Distinct().Count();
 
         // Read results that hold no sector at all count as a failed read.
@@ -137,7 +137,7 @@ public sealed class Evaluation
 
         if (hasVolume)
         {
-            var damaged = volume.AllEntries.Where(e => e.Type == DiskEntryType.File && e.Problems.Count > 0).ToList();
+            var damaged = volume.AllEntries.Where(e => e.Type == EntryType.File && e.Problems.Count > 0).ToList();
             checks.Add(damaged.Count > 0
                 ? new Check("Files", CheckResult.Fail,
                     $"{damaged.Count} damaged: {string.Join(", ", damaged.Take(3).Select(e => e.Path))}",
@@ -200,7 +200,7 @@ public sealed class Evaluation
         if (fatOnly != null)
         {
             var newest = fatOnly.AllEntries
-                .Where(e => e.Type == DiskEntryType.File && e.Date != null)
+                .Where(e => e.Type == EntryType.File && e.Date != null)
                 .MaxBy(e => e.Date);
             change.Add(new Check("Dates", CheckResult.Unknown,
                 newest != null ? $"newest {newest.Date:yyyy-MM-dd HH:mm} ({newest.Path})" +
@@ -246,7 +246,7 @@ public sealed class Evaluation
             // SFS keeps dates per file only: the newest of them is the best
             // available answer.
             var newest = sfs.AllEntries
-                .Where(e => e.Type == DiskEntryType.File && e.Date != null)
+                .Where(e => e.Type == EntryType.File && e.Date != null)
                 .MaxBy(e => e.Date);
             change.Add(new Check("Dates", CheckResult.Unknown,
                 newest != null ? $"newest {newest.Date:yyyy-MM-dd HH:mm} ({newest.Path})" +
@@ -337,7 +337,7 @@ public sealed class Evaluation
         var g = disk.Geometry;
         var checks = new List<Check>();
 
-        var bad = disk.Sectors.Where(s => s.State is not (SectorState.Ok or SectorState.Recovered or
+        var bad = disk.Sectors.Where(s => s.State is not (SectorState.Good or SectorState.Unchecked or
             SectorState.Unstable)).ToList();
         var badTracks = bad.Select(s => g.TrackOf(s.Block)).Distinct().Count();
 
@@ -456,7 +456,7 @@ public sealed class Evaluation
             if (volume.IsGeos)
             {
                 var newest = volume.AllEntries
-                    .Where(e => e.Type == DiskEntryType.File && e.Date != null)
+                    .Where(e => e.Type == EntryType.File && e.Date != null)
                     .MaxBy(e => e.Date);
                 change.Add(new Check("Dates", CheckResult.Unknown,
                     newest != null ? $"newest {newest.Date:yyyy-MM-dd HH:mm} (\"{newest.Shown}\")" +

@@ -22,7 +22,7 @@ public sealed record FileVerdict(
 /// One source's answer for one file; Inside names the entry of an archive that held it,
 /// and is appended to the name when shown.
 /// </summary>
-public sealed record SourceVerdict(string Source, string Name, bool IsVirus, string Detail, string? Inside = null)
+public sealed record SourceVerdict(string Source, string Name, bool IsVirus, string Detail = "", string? Inside = null)
 {
     public string Shown => Inside is null ? Name : $"{Name}, {Inside}";
 }

@@ -42,7 +42,7 @@ public static class Report
 		? 0
 		: Enumerable.Range(0, d.Geometry.Sectors(c, h)).Count(s
 			=> d.Sectors[d.Geometry.Block(c, h, s)].State is SectorState.Missing
-				or >= SectorState.CrcError and <= SectorState.Timeout);
+				or SectorState.NoSync or SectorState.DataMissing);
 
 	public static string NotReadText(int n) => n == 0 ? ""
 		: $"{n} sector{(n == 1 ? "" : "s")} not read, counted as zeros";
@@ -329,7 +329,7 @@ public static class Report
 		{
 			for (int h = 0; h < 2; h++)
 			{
-				if (a.Marks[c, h].State is TrackState.ReadError or TrackState.Timeout or TrackState.MissingAddressMark or TrackState.Protected)
+				if (a.Marks[c, h].State is TrackState.Error or TrackState.BlockChecksum or TrackState.Unstable)
 				{
 					marks.Add((TrackName(d, c, h), $"{a.Marks[c, h].Symbol} {a.Marks[c, h].Meaning}"));
 				}

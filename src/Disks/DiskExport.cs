@@ -91,8 +91,8 @@ public static class DiskExport {
         var differ = new List<int>();
         for (int i = 0; i < source.Sectors.Count; i++) {
             SectorRead read = source.Sectors[i];
-            if (read.State is not (SectorState.Read or SectorState.Recovered)) { failed++; continue; }
-            if (i < written.Sectors.Count && written.Sectors[i].State is SectorState.Read or SectorState.Recovered
+            if (read.State is not (SectorState.Good or SectorState.Unchecked or SectorState.Unstable)) { failed++; continue; }
+            if (i < written.Sectors.Count && written.Sectors[i].State is SectorState.Good or SectorState.Unchecked or SectorState.Unstable
                 && written.Sectors[i].Data.AsSpan().SequenceEqual(read.Data)) same++;
             else if (blank?.Contains(i) == true) {
                 blanked++;
@@ -140,7 +140,7 @@ public static class DiskExport {
         for (int b = 0; b < blocks; b++) {
             SectorState state = source.Sectors[b].State;
             if (state is SectorState.Missing or SectorState.NotInImage) notFound.Add(b.ToString());
-            else if (state is not (SectorState.Read or SectorState.Recovered)) mixed.Add(b.ToString());
+            else if (state is not (SectorState.Good or SectorState.Unchecked or SectorState.Unstable)) mixed.Add(b.ToString());
         }
         if (mixed.Count > 0) lines.Add($"Written as read, though they did not read properly: "
             + $"{mixed.Count:N0} sectors, blocks {Some(mixed, 16)}");

@@ -44,8 +44,8 @@ public sealed class DiskImage
     // What kind of Commodore drive the file came from; None for anything else.
     public CommodoreDrive Commodore { get; init; }
 
-    // An Akai disk's partition; null on other disks.
-    public AkaiPartition? Akai { get; init; }
+    // An Akai disk's partition; None on other disks.
+    public AkaiPartition Akai { get; init; }
 
     // The disk's ID, null where there's none, and whether it sits in the BAM.
     public byte[]? DiskId { get; init; }

@@ -68,7 +68,7 @@ public static class DiskReaders
             HardDisk disk = HardDisk.IsAkai(DriveBytes.FromMemory(head))
                 ? HardDisk.Read(path, DriveBytes.FromFile(stream)) // a sampler volume is read from the file itself
                 : HardDisk.Read(path, DriveBytes.FromMemory(head));
-            IReadOnlyList<Partition>? found = disk.Layout != DriveLayout.Mbr
+            IReadOnlyList<Partition>? found = disk.Layout != DriveLayout.HardFile
                 ? disk.Partitions
                 : HardDisk.FoundPartitions(path);
             return found is { Count: > 0 }

@@ -56,7 +56,7 @@ public sealed partial class HardDisk
 
 	/// <summary>Reads a hard disk image's layout: an RDB, PART blocks without one, an Akai disk,
 	/// partitions found by their bootblocks, or else a hard file of one partition.</summary>
-	public static HardDisk Read(string path, DriveBytes drive, DriveScan scan)
+	public static HardDisk Read(string path, DriveBytes drive, DriveScan? scan = null)
 	{
 		List<string> notes = new();
 		List<KeyValuePair<string, string>> facts = new();

@@ -30,5 +30,5 @@ public sealed record Partition(
     /// </summary>
     public string? FoundNote { get; init; }
 
-    public AkaiPartition? Akai { get; init; }
+    public AkaiPartition Akai { get; init; }
 }

@@ -31,6 +31,29 @@ public static class SectorImage
     }
 
     /// <summary>
+    /// Whether an .img file is a floppy: a floppy's size, and a PC or Atari boot sector first. Any
+    /// other .img is read as a hard disk.
+    /// </summary>
+    public static bool IsFloppyImg(string path)
+    {
+        try
+        {
+            using var file = File.OpenRead(path);
+            var first = new byte[SectorSize];
+            if (file.Length < SectorSize || file.ReadAtLeast(first, SectorSize, false) < SectorSize)
+            {
+                return false;
+            }
+            var bpb = FatBootSector.Read(first);
+            return bpb is not null && Geometry(file.Length, bpb) is not null;
+        }
+        catch (IOException)
+        {
+            return false;
+        }
+    }
+
+    /// <summary>
     /// The geometry that fits the file's length: the boot sector's own, where it fits,
     /// else the first standard one of that size. Null when none fits.
     /// </summary>
@@ -78,7 +101,7 @@ public static class SectorImage
         {
             sectors[i] = new SectorRead(i, SectorState.Unchecked, data.AsSpan(i * SectorSize, SectorSize).ToArray(), null, null);
         }
-        return new DiskImage(path, st ? "Atari ST image" : "PC disk image", geometry, sectors, fileSize, fileSums, notes: notes);
+        return new DiskImage(path, st ? "Atari ST image" : "PC disk image", geometry, sectors, fileSize, fileSums, false, 1, notes);
     }
 }
 

@@ -165,7 +165,7 @@ public static class SendToEmulator
     }
 
     private static bool Ntsc(VideoStandard video) =>
-        video is VideoStandard.Ntsc or VideoStandard.PalM;
+        video is VideoStandard.Ntsc or VideoStandard.OldNtsc;
 
     /// <summary>The machine and video options VICE is started with, before the rest.</summary>
     private static List<string> Machine(

@@ -90,7 +90,7 @@ public sealed class FatVolume : DiskVolume
             Blocks[s].Kind = s < boot.FirstFatSector ? BlockKind.Boot
                 : s < boot.FirstRootSector ? BlockKind.Fat
                 : s < boot.FirstDataSector ? BlockKind.Root
-                : s < boot.TotalSectors ? BlockKind.Unused : BlockKind.Outside;
+                : s < boot.TotalSectors ? BlockKind.Free : BlockKind.OutsideFileSystem;
 
         ReadFats();
         int[] fat = Fats[0];
@@ -378,7 +378,7 @@ public sealed class FatVolume : DiskVolume
             {
                 var b = Blocks[s];
                 b.Claims.Add(entry);
-                if (b.Claims.Count == 1) { b.Owner = entry; b.Kind = entry.IsDirectory ? BlockKind.Directory : BlockKind.File; b.Sequence = ++n; }
+                if (b.Claims.Count == 1) { b.Owner = entry; b.Kind = entry.IsDirectory ? BlockKind.Directory : BlockKind.Data; b.Sequence = ++n; }
                 entry.DataBlocks.Add(s);
             }
         if (entry.IsDirectory)

@@ -360,7 +360,7 @@ public static class Basicode
                 TrailerEnd = trailerEnd,
                 LeaderWaves = dataWave - leaderWave,
                 Bytes = r.ChecksumAt >= 0 ? bytes.Take(r.ChecksumAt).ToArray() : bytes.ToArray(),
-                BadBytes = r.Bad,
+                BadBytes = new(r.Bad),
                 Checksum = tape,
                 ChecksumBad = checksumBad,
                 ChecksumRead = r.ChecksumRead,

@@ -74,7 +74,7 @@ public static class Bleepload
             return none;
         }
         // Only the Pal50 and Pal60 standards are refused; other standards go on to be played.
-        if (tape.Video is VideoStandard.Pal50 or VideoStandard.Pal60)
+        if (tape.Video is VideoStandard.OldNtsc or VideoStandard.PalN)
         {
             none.Notes.Add($"Bleepload is in the file at {Cyberload.Clock(waves, boots[0].Start)}; it is not played: the header names a {tape.VideoName} C64, whose video chip's timing is not modelled here");
             return none;

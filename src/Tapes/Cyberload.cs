@@ -96,7 +96,7 @@ public static partial class Cyberload
         {
             res.Notes.Add($"Cyberload's boot is in the file at {Clock(waves, boots[0].Header)}; reading it needs the C64's KERNAL and BASIC ROMs, added in Settings, C64 ROMs");
         }
-        else if (boots.Count > 0 && tape.Video is VideoStandard.Secam or VideoStandard.SecamL)
+        else if (boots.Count > 0 && tape.Video is VideoStandard.OldNtsc or VideoStandard.PalN)
         {
             res.Notes.Add($"Cyberload's boot is in the file at {Clock(waves, boots[0].Header)}; it is not played: the header names a {tape.VideoName} C64, whose video chip's timing is not modelled here");
         }

@@ -232,7 +232,7 @@ public static class Enigma
         int startValue, double c64Clock, CancellationToken token)
     {
         // Read to the start of the pilot
-        var r = WaveBits.Of(waves, leader, limit) ?? WaveBits.With(waves, leader, limit, lead.Short, lead.Long);
+        var r = WaveBits.Of(waves, leader, limit, 0) ?? WaveBits.With(waves, leader, limit, 0, lead.Short, lead.Long);
         var micro = waves.Micro;
         var seen = 0;
         while (true)

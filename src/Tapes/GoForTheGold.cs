@@ -171,7 +171,7 @@ public static class GoForTheGold
         var record = new TapeFile
         {
             Loader = Loader,
-            Type = named ? TapeFileType.CodeOrRelative : TapeFileType.Unknown,
+            Type = named ? TapeFileType.NonRelocatable : TapeFileType.NoHeader,
             Header = [],
             Data = [[name0]],
             NameBytes = name.Concat(Enumerable.Repeat((byte)' ', MaxName)).Take(MaxName).ToArray(),

@@ -7,7 +7,7 @@ namespace MediaAnalyzer.Tapes
     /// </summary>
     public static class Hawkeye
     {
-        public static readonly TapeLoader Loader = new(Name: "Hawkeye", Computer: "C64");
+        public static readonly TapeLoader Loader = new(Name: "Hawkeye", Machines: "C64");
 
         private const int MinLeadIn = 5;
         private const int Margin = 24;
@@ -241,8 +241,8 @@ namespace MediaAnalyzer.Tapes
                 (timer - (long)Math.Max(0.0, cycles) % (timer + 1) & 0x200) == 0 ? 1 : 0 : null;
 
             return reading.Block(r, leader, dataWave, r.At, bytes.ToArray(), defaults,
-                brokenHeader: false, boundByPeriods: false, fileType: 0, start: form.Start, good: good, weights: weights, margin: Margin,
-                addressNote: $"started from ${timer:X4}");
+                false, false, 0, form.Start, good, weights, Margin,
+                $"started from ${timer:X4}");
         }
 
         private static TapeFile Make(TapeBlock b, Form form, int id)

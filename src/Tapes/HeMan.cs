@@ -219,7 +219,7 @@ public static class HeMan
             }
 
             var block = reading.Block(bits, i, gap, bits.At, [.. bytes], trouble,
-                goodChecksum: false, header: false, expect: 0, address, !nameBad,
+                false, false, 0, address, !nameBad,
                 Compare, Margin, $"CIA 1's timer A from ${v.Timer:X4}");
 
             if (trouble.Count > 0 && !nameBad) block = block with { ChecksumBad = true };   // A block passed by is no longer whole

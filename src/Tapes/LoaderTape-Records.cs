@@ -31,7 +31,7 @@ public sealed record TapeBlock
 	public required int TrailerEnd { get; init; }
 	public required int LeaderWaves { get; init; }
 	public required byte[] Bytes { get; init; }
-	public required IReadOnlySet<int> BadBytes { get; init; }
+	public required HashSet<int> BadBytes { get; init; }
 	public required byte Checksum { get; init; }
 	public required bool ChecksumBad { get; init; }
 	public required bool ChecksumRead { get; init; }

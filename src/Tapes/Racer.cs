@@ -24,7 +24,7 @@ public static class Racer
       Result result = new([], [], []);
       List<TapeFile> expand = [.. files.Where(IsBoot).OrderBy(f => f.FirstWave)];
 
-      if (expand.Count == 0 || roms == null || tape.Video is VideoStandard.Ntsc or VideoStandard.RngBug)
+      if (expand.Count == 0 || roms == null || tape.Video is VideoStandard.Ntsc or VideoStandard.OldNtsc or VideoStandard.PalN)
          return result;
 
       LoaderReading reading = new(waves, c64Clock, taken, Loader);
@@ -277,8 +277,8 @@ public static class Racer
          else
             (What, Worked) = ($"block {Streaming} of {v.Blocks}", Streaming == v.Blocks);
 
-         TapeBlock Block = reading.Block(Bits, At, Reading, Bits.At, [.. Bytes], Notes, Streaming: false, Allowed: false, Sum: 0, First: From, Good: Complete,
-            Compares: Compares, Margin: Margin, Find: $"CIA 2's timer A from ${Timer:X4}", Stop: Bits.At);
+         TapeBlock Block = reading.Block(Bits, At, Reading, Bits.At, [.. Bytes], Notes, false, false, 0, From, Complete,
+            Compares, Margin, $"CIA 2's timer A from ${Timer:X4}", Bits.At);
 
          result.Blocks.Add(Block);
          result.Files.Add(Make(waves, Block, boot, v, Streaming, What));

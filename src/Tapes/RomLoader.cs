@@ -247,6 +247,8 @@ public static class RomLoader
         if (noMarkers) faults.Add("No end marker: short waves follow the last byte");
         else if (!ranToEnd) faults.Add("No end marker");
 
+        var kept = new List<ByteLoss>();
+        kept.AddRange(losses.Where(l => l.At >= countdown && l.At + l.Count <= bytes.Count - 1).Select(l => l with { At = l.At - countdown }));
         var block = new TapeBlock
         {
             Loader = p,
@@ -267,12 +269,10 @@ public static class RomLoader
             Faults = faults,
             FaultWaves = faultWaves,
             Means = [.. Enumerable.Range(0, 3).Select(t => counts[t] > 0 ? sums[t] / counts[t] : 0.0)],
+            Losses = [.. kept],
+            ReadAs = marks.Slice(leaderStart, trailerEnd),
+            Joined = dataJoined,
         };
-        var kept = new List<ByteLoss>();
-        kept.AddRange(losses.Where(l => l.At >= countdown && l.At + l.Count <= bytes.Count - 1).Select(l => l with { At = l.At - countdown }));
-        block.Losses = [.. kept];
-        block.ReadAs = marks.Slice(leaderStart, trailerEnd);
-        block.Joined = dataJoined;
         return block;
     }
 }

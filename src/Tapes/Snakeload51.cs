@@ -213,9 +213,9 @@ public static class Snakeload51
         var bit = OneShotBit(boot.Timer, boot.Eor);
         TapeBlock block = reading.Block(
             bits, first, data, bits.At, body.ToArray(), faults,
-            checkPresent: check >= 0, checkMismatch: check >= 0 && (byte)check != sum, expected: (byte)Math.Max(check, 0),
-            start: start, complete: full && check >= 0, bitFor: bit,
-            mark: Margin, detail: $"started from ${boot.Timer:X4}", pastPartFor: int.MaxValue);
+            check >= 0, check >= 0 && (byte)check != sum, (byte)Math.Max(check, 0),
+            start, full && check >= 0, bit,
+            Margin, $"started from ${boot.Timer:X4}", int.MaxValue);
         return (block, id, block.TrailerEnd);
     }
 

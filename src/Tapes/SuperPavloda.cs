@@ -47,7 +47,7 @@ public static class SuperPavloda
             return r;
         }
 
-        if (tape.Video is VideoStandard.Ntsc or VideoStandard.NtscOld)
+        if (tape.Video is VideoStandard.Ntsc or VideoStandard.OldNtsc)
         {
             r.Notes.Add($"Super Pavloda's boot is in the file at {Cyberload.Clock(waves, boots[0].FirstWave)}; " +
                 $"it is not played: the header names a {tape.VideoName} C64, whose video chip's timing is not modelled here");

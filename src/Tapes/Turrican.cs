@@ -200,8 +200,8 @@ public static class Turrican
 			if (!whole)
 				notes.Add($"The header ends after {kept.Count:N0} of its {code.Length:N0} bytes");
 
-			block = reading.Block(bits, k, signed, bits.At, kept.ToArray(), notes, withDetails: false, withheld: !whole,
-			                      trailer: 0, expect: -1, whole, notSilence, Margin, stopped, storedEnd: signed + 8 * code.Stored) with
+			block = reading.Block(bits, k, signed, bits.At, kept.ToArray(), notes, false, !whole,
+			                      0, -1, whole, notSilence, Margin, stopped, signed + 8 * code.Stored) with
 			{
 				Id = id,
 			};
@@ -237,9 +237,9 @@ public static class Turrican
 			else if (all != sum)
 				notes.Add($"The check byte is ${all:X2}; the bytes' exclusive or is ${sum:X2}");
 
-			block = reading.Block(bits, k, signed, bits.At, read.ToArray(), notes, withDetails: all >= 0,
-			                      withheld: all >= 0 && all != sum, trailer: (byte)Math.Max(all, 0), expect: start,
-			                      whole: full && all >= 0, notSilence, Margin, stopped, storedEnd: int.MaxValue) with
+			block = reading.Block(bits, k, signed, bits.At, read.ToArray(), notes, all >= 0,
+			                      all >= 0 && all != sum, (byte)Math.Max(all, 0), start,
+			                      full && all >= 0, notSilence, Margin, stopped, int.MaxValue) with
 			{
 				Id = 0,
 			};

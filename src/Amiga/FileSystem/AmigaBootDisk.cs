@@ -26,7 +26,7 @@ public static class AmigaBootDisk
         var empty = Empty(name, DateTime.Now);
         var volume = AmigaVolume.Analyse(DiskReaders.OpenBytes("boot.adf", empty));
         var startup = $"\"{name.Replace("*", "**").Replace("\"", "*\"")}\"\n";
-        var image = AmigaDosWriter.AddFiles(DiskReaders.OpenBytes("boot.adf", empty), volume, volume.Root, new()
+        var image = AmigaDosWriter.AddFiles(DiskReaders.OpenBytes("boot.adf", empty), volume, volume.Root, new List<Volumes.AddItem>()
         {
             new() { Name = name, Date = date, Data = program },
             new() { Name = "S", Date = DateTime.Now, Children = new()

@@ -157,7 +157,7 @@ public sealed class SfsVolume : DiskVolume
         Enumerable.Range(0, Blocks.Length).Where(b =>
         {
             bool free = Blocks[b].BitmapFree ?? false;
-            return free && Blocks[b].Kind is not (BlockKind.Orphan or BlockKind.Unused or BlockKind.Free or BlockKind.OutsideFileSystem);
+            return free && Blocks[b].Kind is not (BlockKind.Orphan or BlockKind.Free or BlockKind.OutsideFileSystem);
         });
 
     public string? RoleOf(int sector)
@@ -819,9 +819,9 @@ public sealed class SfsVolume : DiskVolume
             HeaderBlock = (int)(RootObjectContainer * sectorsPerBlock),
             HeaderOffset = ContainerHeader,
             Protection = U32(block, 32) ^ 0x0F, // The low four protection bits are stored inverted
-            Date = Date(U32(block, 44))
+            Date = Date(U32(block, 44)),
+            HeaderChecksumOk = ChecksumOk(block),
         };
-        Root.HeaderChecksumOk = ChecksumOk(block);
 
         // The root directory is node 1, and the object container is its head
         Claim(RootObjectContainer, BlockKind.Root, Root, null);
@@ -1007,7 +1007,7 @@ public sealed class SfsVolume : DiskVolume
 
         EntryType kind = (type & OtypeLink) != 0 ? EntryType.SoftLink
             : (type & OtypeDir) != 0 ? (type & OtypeHardLink) != 0 ? EntryType.HardLinkDirectory : EntryType.Directory
-            : (type & OtypeHardLink) != 0 ? EntryType.HardLink : EntryType.File;
+            : (type & OtypeHardLink) != 0 ? EntryType.HardLinkFile : EntryType.File;
 
         var e = new DiskEntry
         {

@@ -12,6 +12,8 @@ namespace MediaAnalyzer.Amiga.Sandbox
     public sealed class AmigaMachine : IBus
     {
         // trackdisk.device requests (IOExtTD) and their commands.
+        /// <summary>The end of chip memory: exec's MaxLocMem.</summary>
+        private const uint ChipEnd = 0x200000;
         private const uint IoActual = 32;
         private const uint IoLength = 36;
         private const uint IoData = 40;
@@ -639,7 +641,7 @@ namespace MediaAnalyzer.Amiga.Sandbox
             return found != 0 ? found : FindName(ExecBase + ExecDeviceList, name);
         }
 
-        public IEnumerable<(string name, uint node, uint version)> Modules()
+        public IEnumerable<(string Name, uint Base, uint Back)> Modules()
         {
             foreach (uint list in new[] { ExecLibList, ExecDeviceList })
             {
@@ -658,10 +660,10 @@ namespace MediaAnalyzer.Amiga.Sandbox
         }
 
         // The block of allocated memory holding an address, if it is in any.
-        public (uint address, uint size)? BlockOf(uint address) => heap.BlockOf(address);
+        public (uint Address, uint Length)? BlockOf(uint address) => heap.BlockOf(address);
 
         // Every block of allocated memory.
-        public IEnumerable<(uint address, uint size)> UsedBlocks => heap.UsedBlocks;
+        public IEnumerable<(uint Address, uint Length)> UsedBlocks => heap.UsedBlocks;
 
         // Whether a jump to this address would run a piece of host code rather
         // than read machine code.
@@ -1089,9 +1091,10 @@ namespace MediaAnalyzer.Amiga.Sandbox
             return address;
         }
 
-        public uint Allocate(uint size, bool clear = true)
+        /// <summary>Allocates a block, below the end of chip memory (MaxLocMem) when <paramref name="chip"/> is set.</summary>
+        public uint Allocate(uint size, bool clear = true, bool chip = false)
         {
-            uint address = heap.Allocate(size);
+            uint address = heap.Allocate(size, chip ? ChipEnd : uint.MaxValue);
 
             if (address == 0)
             {

@@ -40,7 +40,7 @@ public static class Cbm1541
     public static DiskGeometry Geometry(int tracks) => DiskGeometry.Zoned(
         tracks,
         1,
-        new ArrayIndex<int>(Enumerable.Range(1, tracks).Select(SectorsOn).ToList()),
+        Enumerable.Range(1, tracks).Select(SectorsOn).ToList(),
         256);
 
     /// <summary>A half-track in the terms of the drive's own report — whole tracks and the halves between them.</summary>

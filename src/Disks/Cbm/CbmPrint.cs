@@ -83,7 +83,7 @@ public static class CbmPrint
 
     /// <summary>The header line of a CBM disk directory: the whole line in reverse, the same after
     /// "0 ", and the name, id and type parts.</summary>
-    public static (string, string, string, string, string) Header(
+    public static (string Line, string Heading, string Name, string Id, string DosType) Header(
         ReadOnlySpan<byte> name16, ReadOnlySpan<byte> idAndType, bool c1581)
     {
         byte[] ram = idAndType.Length >= 5
@@ -190,7 +190,7 @@ public abstract class CbmScreen
         Leaving?.Invoke(this);
     }
 
-    protected void Put(int at, byte code, byte c, bool written)
+    protected void Put(int at, byte code, byte c, bool written = true)
     {
         screen[at] = code;
         colours[at] = c;

@@ -110,7 +110,7 @@ public static class CbmTracks
         var track = halfTrack / 2 + 1;
         var foreign = halfTrack % 2 != 0
             ? []
-            : hits.Where(h => TrackRead.IsSector(h) && h.Track != track).Select(h => h.Track).Distinct().Order().ToList();
+            : hits.Where(h => TrackRead.IsSector(h) && h.Track != track).Select(h => (int)h.Track).Distinct().Order().ToList();
         if (foreign.Count > 0)
             problems.Add($"sector headers give track {string.Join(", ", foreign)}, where this is track {track}");
         return new TrackRead
@@ -220,7 +220,7 @@ public static class CbmTracks
             if (theirs.Count > 0)
             {
                 var copies = theirs.GroupBy(h => Convert.ToHexString(h.Data)).OrderByDescending(g => g.Count()).ToList();
-                return new SectorRead(block, copies.Count == 1 ? SectorState.Ok : SectorState.Conflict, copies[0].First().Data, versions, notes)
+                return new SectorRead(block, copies.Count == 1 ? SectorState.Good : SectorState.Unstable, copies[0].First().Data, versions, notes)
                 { GoodReads = theirs.Count, HeaderId = copies[0].First().Label };
             }
             if (good.Count > 0)

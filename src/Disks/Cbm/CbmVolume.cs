@@ -119,7 +119,7 @@ public sealed class CbmVolume : DiskVolume
     private CbmVolume(DiskImage disk) : base(disk)
     {
         g = disk.Geometry;
-        Drive = disk.Commodore == CommodoreDrive.Unknown ? CommodoreDrive.C1541 : disk.Commodore;
+        Drive = disk.Commodore == CommodoreDrive.None ? CommodoreDrive.C1541 : disk.Commodore;
         DirectoryTrack = CbmDrives.DirectoryTrack(Drive);
         Tracks = g.Cylinders;
         Roles = new CbmRole[Blocks.Length];
@@ -141,10 +141,10 @@ public sealed class CbmVolume : DiskVolume
     public bool Holds(int t, int s) => t >= 1 && t <= Tracks && s >= 0 && s < CbmDrives.SectorsOn(Drive, t);
     /// <summary>The image's block for a (track, sector) pair.</summary>
     public int Block(int t, int s) => g.Block(t - 1, 0, s);
-    public (int Track, int Sector) TrackSector(int block) { var p = g.Position(block); return (p.Cyl + 1, p.Sec); }
+    public (int Track, int Sector) TrackSector(int block) { var p = g.Position(block); return (p.cylinder + 1, p.sector); }
     public string Ts(int block) { var (t, s) = TrackSector(block); return $"{t}/{s}"; }
     /// <summary>Does the image hold this sector's data?</summary>
-    public bool Readable(int block) => block < disk.Sectors.Count && disk.Sectors[block].State is SectorState.Ok or SectorState.MissingAddressMark or SectorState.Unstable;
+    public bool Readable(int block) => block < disk.Sectors.Count && disk.Sectors[block].State is SectorState.Good or SectorState.Unchecked or SectorState.Unstable;
     /// <summary>What the read error in front of the user's eyes says it is, even where the image holds the data.</summary>
     private string Unreadable(int block) => disk.Sectors[block].DosError is { } e
         ? $"DOS error {e}, {Cbm1541.ErrorText(e)}"

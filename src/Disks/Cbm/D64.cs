@@ -44,7 +44,7 @@ public static class D64
         extra.Add(new("Disk ID", $"{Cbm1541.IdText(diskId)} in the BAM"));
 
         return new DiskImage(path, FormatName, geometry, sectors,
-            file.Length, fileSums, false, 1, notes, extraInfo: extra)
+            file.Length, fileSums, false, 1, notes, facts: extra)
         {
             Commodore = CommodoreDrive.C1541, DiskId = diskId, DiskIdInBam = true,
         };
@@ -78,7 +78,7 @@ internal static class CbmSectorImage
             bad++;
             int? listed = Cbm1541.DosErrorOf(code);
             if (listed is null) unlisted++;
-            sectors[block] = new SectorRead(block, listed is { } l ? Cbm1541.StateOf(l) : SectorState.BadUnreadable,
+            sectors[block] = new SectorRead(block, listed is { } l ? Cbm1541.StateOf(l) : SectorState.RecordedError,
                 data) { DosError = listed, ErrorByte = code };
         }
         if (unlisted > 0) notes.Add(
@@ -130,7 +130,7 @@ public static class D71
         extra.Add(new("Disk ID", $"{Cbm1541.IdText(diskId)} in the BAM"));
 
         return new DiskImage(path, FormatName, geometry, sectors,
-            file.Length, fileSums, false, 1, notes, extraInfo: extra)
+            file.Length, fileSums, false, 1, notes, facts: extra)
         {
             Commodore = CommodoreDrive.C1571, DiskId = diskId, DiskIdInBam = true,
         };
@@ -167,7 +167,7 @@ public static class D81
         };
 
         return new DiskImage(path, FormatName, geometry, sectors,
-            file.Length, fileSums, false, 1, notes, extraInfo: extra)
+            file.Length, fileSums, false, 1, notes, facts: extra)
         {
             Commodore = CommodoreDrive.C1581, DiskId = diskId, DiskIdInBam = true,
         };

@@ -41,7 +41,7 @@ public sealed class KernalScreen : CbmScreen
             machine == ScreenMachine.Vic20 ? 23 : 25,
             machine == ScreenMachine.Vic20 ? (byte)0x06 : (byte)0x0e)
     {
-        if (machine is not (ScreenMachine.Commodore64 or ScreenMachine.Vic20))
+        if (machine is not (ScreenMachine.C64 or ScreenMachine.Vic20))
             throw new ArgumentOutOfRangeException(nameof(machine));
         colourCodes = machine == ScreenMachine.Vic20 ? C64Colours[..8] : C64Colours;
         maxEnd = machine == ScreenMachine.Vic20 ? 87 : 79;
@@ -185,7 +185,7 @@ public sealed class KernalScreen : CbmScreen
         y = lineStart + 1;
         while (y <= Rows && !links[y]) { end += Columns; y++; }
         lineEnd = end;
-        if (Machine == ScreenMachine.Commodore64) colourRow = lineStart;
+        if (Machine == ScreenMachine.C64) colourRow = lineStart;
     }
 
     private void Return()

@@ -89,7 +89,7 @@ public static class Nib
                 ? $"one turn {t:N0} bytes: the bytes past the end read on from one turn back"
                 : "no repeat found, so no turn: read as it is");
             tracks[n] = FromBits(System.IO.Path.GetFileName(path) + ", track " + Cbm1541.HalfTrackName(n),
-                SHA256.HashData(data), n, Gcr.Cells(data), density & 3, detail, null, turn.HasValue, bits: turn * 8);
+                SHA256.HashData(data), n, Gcr.Cells(data), density & 3, detail, null, turn.HasValue, turn: turn * 8);
         }
         progress?.Report(("Read", 95));
         return Build(path, format, tracks, fileSize, fileSums, notes, facts, "no data in the image for");

@@ -21,7 +21,7 @@ public sealed class PetScreen : CbmScreen
 
     /// <summary>A cleared screen with the cursor at the start of the given row.</summary>
     public PetScreen(int startRow = 0)
-        : base(ScreenMachine.Pet, 40, 25, background: 0)
+        : base(ScreenMachine.Pet, 40, 25, startColour: 0)
     {
         Clear();
         line = startRow;
@@ -111,12 +111,12 @@ public sealed class PetScreen : CbmScreen
             case 0x10:
                 for (var at = column; at <= lineEnd; at++)
                 {
-                    Put(At(at), 0x20, 0, attributes: false);
+                    Put(At(at), 0x20, 0, written: false);
                 }
 
                 break;
             case 0x0E:
-                SetCase(shifted: true);
+                SetCase(lower: true);
                 break;
             case 0x09:
                 Tab();
@@ -186,12 +186,12 @@ public sealed class PetScreen : CbmScreen
             case 0x16:
                 for (var at = 0; at < column; at++)
                 {
-                    Put(At(at), 0x20, 0, attributes: false);
+                    Put(At(at), 0x20, 0, written: false);
                 }
 
                 break;
             case 0x0E:
-                SetCase(shifted: false);
+                SetCase(lower: false);
                 break;
             case 0x09:
                 tabStops[column] = !tabStops[column];
@@ -335,7 +335,7 @@ public sealed class PetScreen : CbmScreen
     {
         for (var c = 0; c < Width; c++)
         {
-            Put((r * Width) + c, 0x20, 0, attributes: false);
+            Put((r * Width) + c, 0x20, 0, written: false);
         }
     }
 

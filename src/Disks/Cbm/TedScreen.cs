@@ -155,7 +155,7 @@ public sealed class TedScreen : CbmScreen
                 NextRow();
                 return;
             case 14:
-                SetCase(shifted: true);
+                SetCase(lower: true);
                 return;
         }
 
@@ -219,7 +219,7 @@ public sealed class TedScreen : CbmScreen
                 flash = 0;
                 return;
             case 14:
-                SetCase(shifted: false);
+                SetCase(lower: false);
                 return;
         }
 
@@ -485,7 +485,7 @@ public sealed class TedScreen : CbmScreen
         links[x] = false;
         for (var c = left; c <= right; c++)
         {
-            Put(At(x, c), 0x20, attribute, attributes: false);
+            Put(At(x, c), 0x20, attribute, written: false);
         }
     }
 
@@ -700,7 +700,7 @@ public sealed class TedScreen : CbmScreen
         {
             for (var c = from; c <= right; c++)
             {
-                Put(At(row, c), 0x20, attribute, attributes: false);
+                Put(At(row, c), 0x20, attribute, written: false);
             }
 
             row++;

@@ -212,13 +212,13 @@ public static class CbmFlux
             };
             var offsets = Flux.ScpDisk.Offsets(source.bytes);
             var two_sided = Flux.ScpDisk.TwoSided(source.bytes, offsets);
-            side_0 = offsets.Where(o => !two_sided || o.Number % 2 == 0)
-                .Select(o => new Entry(Flux.ScpDisk.CbmNumber(o.Number, two_sided), $"track {o.Number}",
-                    () => (Flux.ScpDisk.Capture(source.bytes, o.Number, o.At), Array.Empty<byte>()))).ToList();
+            side_0 = offsets.Where(o => !two_sided || o.entry % 2 == 0)
+                .Select(o => new Entry(Flux.ScpDisk.CbmNumber(o.entry, two_sided), $"track {o.entry}",
+                    () => (Flux.ScpDisk.Capture(source.bytes, o.entry, o.offset), Array.Empty<byte>()))).ToList();
             side_1 = two_sided
-                ? offsets.Where(o => o.Number % 2 == 1)
-                    .Select(o => new Entry(Flux.ScpDisk.CbmNumber(o.Number, two_sided), $"track {o.Number}",
-                        () => (Flux.ScpDisk.Capture(source.bytes, o.Number, o.At), Array.Empty<byte>()))).ToList()
+                ? offsets.Where(o => o.entry % 2 == 1)
+                    .Select(o => new Entry(Flux.ScpDisk.CbmNumber(o.entry, two_sided), $"track {o.entry}",
+                        () => (Flux.ScpDisk.Capture(source.bytes, o.entry, o.offset), Array.Empty<byte>()))).ToList()
                 : new List<Entry>();
             unit = "tracks";
         }
@@ -230,7 +230,7 @@ public static class CbmFlux
                 ?? throw new DiskFormatException("side 1 holds no 1541 sectors, read either way");
             notHeld = $"Not held: {side_0.Count} {unit} of side 0, side A";
             return side_1.Select(e => (Host: flip.HalfTrack(e.Number), e)).Where(x => x.Host < 84)
-                .Select(x => (x.Host, x.e.Source, () => Reversed(x.e.Read().Item1))).ToList();
+                .Select(x => (x.Host, x.e.Source, (Func<Flux.FluxCapture>)(() => Reversed(x.e.Read().Item1)))).ToList();
         }
         if (side_1.Count > 0)
             notHeld = disk.FlipSideStart is null
@@ -239,7 +239,7 @@ public static class CbmFlux
         var sides = side_0;
         var half = HalfSteps(sides, new());
         return sides.Select(e => (Host: half ? e.Number : e.Number * 2, e))
-            .Where(x => x.Host < 84).Select(x => (x.Host, x.e.Source, () => x.e.Read().Item1)).ToList();
+            .Where(x => x.Host < 84).Select(x => (x.Host, x.e.Source, (Func<Flux.FluxCapture>)(() => x.e.Read().Item1))).ToList();
     }
 
     /// <summary>

@@ -103,7 +103,7 @@ public static class CtRawDisk
                     read[index] = FluxDisk.TrackFromBits($"{Path.GetFileName(path)}, track {cylinder}.{head}",
                         System.Security.Cryptography.SHA256.HashData(extra), index,
                         BitStream.FromCells(cells, cells.Length), bounds, null, cell, null, problemsIn,
-                        sectorsExpected: sectorsExpected, format: format);
+                        null, 0, sectorsExpected, format);
                     continue;
                 }
             }
@@ -116,7 +116,7 @@ public static class CtRawDisk
         };
         progress?.Report(("Read", 95));
         return FluxDisk.Build(path, FormatName, read, sectorsExpected, file.Length, fileSums, problems, results,
-            noTrack: "no track in the image for", format: format);
+            missingTrack: "no track in the image for", formats: format);
     }
 
     /// <summary>One DATA record's data is two lengths and then two PACKs: the density map and the track

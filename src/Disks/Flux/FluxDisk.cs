@@ -90,8 +90,7 @@ public static class FluxDisk
 			geometry = new DiskGeometry(cylinders, heads, spt) { SectorSize = size, BlockSizes = ownSize ? null : sizes };
 		else
 		{
-			geometry = DiskGeometry.Zoned(cylinders, heads, [.. p.Select(s => s.Count)], size);
-			geometry.BlockSizes = ownSize ? null : sizes;
+			geometry = DiskGeometry.Zoned(cylinders, heads, [.. p.Select(s => s.Count)], size) with { BlockSizes = ownSize ? null : sizes };
 		}
 
 		var sectors = new SectorRead[geometry.Blocks];
@@ -185,18 +184,18 @@ public static class FluxDisk
 		}
 		if (revolutions.Count == 0)
 			problems.Add(times.Count == 0 ? "no index pulse was recorded" : "only one index pulse was recorded");
-		var foreign = all.Where(h => TrackRead.IsSector(h) && h.Track != track).Select(h => h.Track).Distinct().Order().ToList();
+		var foreign = all.Where(h => TrackRead.IsSector(h) && h.Track != track).Select(h => (int)h.Track).Distinct().Order().ToList();
 		if (foreign.Count > 0)
 			problems.Add($"sector headers give track {string.Join<int>(", ", foreign)}, where this is track {track}");
 		var read = new TrackRead
 		{
 			Cylinder = track / 2, Head = track % 2, Source = source, Sha256 = sha256, Revolutions = revolutions, Hits = all,
 			CellMicroseconds = bits.AverageCell / sampleClock * 1e6, HardwareStatus = hardwareStatus, PositionErrors = positionErrors, ForeignTrackNumbers = foreign, Problems = problems,
+			// Under IBM no Amiga sector count is given; the search is told instead whether every IBM sector of this track read good.
+			Formats = Formats(bits, times, indexFlux == null, sampleClock, spt, track, formats,
+				ibm ? 0 : all.Where(h => TrackRead.IsSector(h) && h.DataOk && h.Track == track && h.Sector < spt).Select(h => h.Sector).Distinct().Count(),
+				ibm, ibm && all.Any(h => h.Ibm && TrackRead.IsSector(h) && h.Track == track) && all.Where(h => h.Ibm && TrackRead.IsSector(h) && h.Track == track).All(h => h.DataOk)),
 		};
-		// Under IBM no Amiga sector count is given; the search is told instead whether every IBM sector of this track read good.
-		read.Formats = Formats(bits, times, indexFlux == null, sampleClock, spt, track, formats,
-			ibm ? 0 : all.Where(h => TrackRead.IsSector(h) && h.DataOk && h.Track == track && h.Sector < spt).Select(h => h.Sector).Distinct().Count(),
-			ibm, ibm && all.Any(h => h.Ibm && TrackRead.IsSector(h) && h.Track == track) && all.Where(h => h.Ibm && TrackRead.IsSector(h) && h.Track == track).All(h => h.DataOk));
 		CellTap.Value?.Invoke(read, bits, times, indexFlux == null);
 		return read;
 	}

@@ -49,7 +49,7 @@ public static class FluxWriter
         string? raw = null;
         // a Commodore half track keeps its number in an SCP and is every second track of a KryoFlux dump
         var sources = disk.IsCommodore
-            ? Cbm.CbmFlux.Sources(disk, sourcePath, out raw).Select(s => (format == ExportFormat.Scp ? s.track : s.track * 2, s.capture)).ToList()
+            ? Cbm.CbmFlux.Sources(disk, sourcePath, out raw).Select(s => (format == ExportFormat.Scp ? s.HalfTrack : s.HalfTrack * 2, s.Read)).ToList()
             : Sources(disk, sourcePath);
         var tally = new Tally();
         if (disk.IsCommodore)
@@ -111,7 +111,7 @@ public static class FluxWriter
 
         var data = DiskReaders.ReadSource(sourcePath);
         return ScpDisk.Offsets(data)
-            .Select(o => (o.holeTrack, (Func<FluxCapture>)(() => ScpDisk.Capture(data, o.holeTrack, o.offset))))
+            .Select(o => (o.entry, (Func<FluxCapture>)(() => ScpDisk.Capture(data, o.entry, o.offset))))
             .ToList();
     }
 

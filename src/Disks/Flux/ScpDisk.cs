@@ -34,7 +34,7 @@ public static class ScpDisk
             var side = sibling.Count > 0 ? CbmFlux.FindFlipSide(sibling) : null;
             if (sibling.Count > 0) problems.Add(CbmFlux.SideOneNote(sibling.Count, "tracks", side));
             return CbmFlux.Read(path, FormatName, CbmEntries(path, file, read, revolutions, sampleClock, twoSided), file.Length,
-                fileSums, problems, facts, "no track in the image for", progress, cancel, firstTrack: side?.FirstTrack);
+                fileSums, problems, facts, "no track in the image for", progress, cancel, flipSideStart: side?.FirstTrack);
         }
 
         var search = new FormatSearch();

@@ -18,7 +18,7 @@ public static class TrackFlux
     private static Dictionary<int, Func<FluxCapture>> Sources(DiskImage disk)
     {
         if (disk.IsCommodore)
-            return CbmFlux.Sources(disk, disk.Path, out _).GroupBy(s => s.Head).ToDictionary(g => g.Key, g => g.First().Track);
+            return CbmFlux.Sources(disk, disk.Path, out _).GroupBy(s => s.HalfTrack).ToDictionary(g => g.Key, g => g.First().Read);
         if (disk.Format == "KryoFlux stream")
         {
             var index = DiskReaders.KryoFluxFolder(disk.Path) ?? throw new DiskFormatException("the dump's folder is no longer there");

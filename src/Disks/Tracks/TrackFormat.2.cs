@@ -28,7 +28,7 @@ public readonly record struct TrackMark(
         UInt128 value = sync, mask = (UInt128)ushort.MaxValue;
         foreach (ushort? m in words) {
             var bytes = new byte[4];
-            Mfm.EncodeBytes(MfmLayout.Clock, 2, [(byte)((m >> 8) ?? 0), (byte)(m ?? 0)], bytes);
+            Mfm.EncodeBytes(MfmLayout.Mfm, 2, [(byte)((m >> 8) ?? 0), (byte)(m ?? 0)], bytes);
             value = (value << 32) | (m is null ? 0 : Mfm.Be32(bytes) & 0x55555555u);
             mask = (mask << 32) | (uint)(m is null ? 0 : 0x55555555);
         }

@@ -235,8 +235,8 @@ public static class TrackFormats
                 LengthMismatch = lengthMismatch,
                 OnAmigaDos = track.OnAmigaDos,
                 Unchecked = track.Unchecked,
+                SectorValid = [.. Enumerable.Range(0, track.NrSectors).Select(track.IsValidSector)],
             };
-        format.SectorValid = new([.. Enumerable.Range(0, track.NrSectors).Select(track.IsValidSector)]);
         return (format, track);
     }
 

@@ -7,12 +7,12 @@ public readonly record struct XvsBootblockResult(XvsBootType Type, string Name, 
 
 public readonly record struct XvsSectorResult(XvsSectorType Type, string Name)
 {
-    public bool IsVirus => Type != XvsSectorType.None;
+    public bool IsVirus => Type is XvsSectorType.Destroyed or XvsSectorType.Infected;
 }
 
 public readonly record struct XvsFileResult(XvsFileType Type, string Name, bool BufferModified)
 {
-    public bool IsVirus => Type is XvsFileType.ViralExecutable or XvsFileType.Appended or XvsFileType.PreAppended;
+    public bool IsVirus => Type is XvsFileType.DataVirus or XvsFileType.FileVirus or XvsFileType.LinkVirus;
 }
 
 public readonly record struct SignatureCheck(SignatureStatus Status, string Detail, DateTime? Signed = null);

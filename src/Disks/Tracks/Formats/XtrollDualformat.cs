@@ -31,7 +31,7 @@ internal static class XtrollDualformat
             if (Sectors(s, tracknr, amiga, dd) &&
                 amiga.AsSpan(0, 4).SequenceEqual("DOS\0"u8) &&
                 Mfm.Be32(amiga, 8) == 880 &&
-                RncDualformat.BootblockChecksum(amiga) == 0 &&
+                Amiga.FileSystem.AmigaVolume.BootChecksum(amiga) == Mfm.Be32(amiga, 4) &&
                 AllOf(amiga.AsSpan(StdSec * 2, StdSec * 8), 0))
             {
                 amiga.AsSpan(0, StdSec * 2).CopyTo(dd);
