@@ -1,7 +1,6 @@
 namespace MediaAnalyzer.Tapes;
 
 using MediaAnalyzer.Emulation.C64;
-using MediaAnalyzer.Emulation.Mos6502.Cpu;
 
 /// <summary>
 /// Visiload, a C64 tape loader.  The tape is played on an emulated C64

@@ -105,7 +105,7 @@ public sealed class C64Machine : IBus6502
 
     // The processor port's lines 0-2 as the banking sees them; a line set as input floats high.
     private int Banks => (portData | ~portDirection) & 7;
-    public bool InRom(ushort a) => (a is >= 0xA000 and < 0xC000 && (Banks & 3) == 3) || (a >= 0xE000 && (Banks & 2) != 0);
+    public bool InRom(int a) => (a is >= 0xA000 and < 0xC000 && (Banks & 3) == 3) || (a >= 0xE000 && (Banks & 2) != 0);
     private bool MotorOn => (((portData | ~portDirection) & 0x20) == 0) && (portDirection & 0x20) != 0;
     private long AccessTime => Time + Cpu.AccessCycle;
 

@@ -17,7 +17,7 @@ public static class C64Packers
         hex.Split(' ', StringSplitOptions.RemoveEmptyEntries)
            .Select(h => h == "??" ? (byte?)null : Convert.ToByte(h, 16)).ToArray();
 
-    public static readonly IReadOnlyList<C64Packer> Known = new[]
+    public static readonly IReadOnlyList<C64Packer> Known = new C64Packer[]
     {
         // mdg and Trilogic v3.1; "??" matches any byte.
         new("mdgpacker",
