@@ -1,12 +1,12 @@
 namespace MediaAnalyzer.Dialogs;
 
-/// <summary>Which button the user closed a <see cref="ChoiceDialog"/> with.</summary>
+/// <summary>Which button the user closed a <see cref="MessageDialog"/> with.</summary>
 public enum Answer
 {
-    /// <summary>The dialog's <c>ConfirmCaption</c>.</summary>
+    /// <summary>The button named by <c>confirm</c>.</summary>
     Confirm,
 
-    /// <summary>The secondary <c>AlternativeCaption</c> - only reachable where one was given.</summary>
+    /// <summary>The button named by <c>alternative</c>, only reachable where one was given.</summary>
     Alternative,
 
     Cancel,

@@ -8,7 +8,7 @@ public partial class CleanAllDialog : Window
 {
     // The last choices made, kept for the next time the dialog is shown.
     private static string lastFolder = "";   // where you last chose to put the cleaned tapes
-    private static bool anyway = false;      // rewrite a tape even if it is already cleaned?
+    private static bool anyway = false;      // clean a tape even if some of its files were not read whole?
     private static bool html = true;         // also write the cleaned tapes as HTML?
     private static bool csv = false;         // also write the cleaned tapes as CSV?
 

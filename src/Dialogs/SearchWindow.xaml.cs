@@ -20,7 +20,7 @@ namespace MediaAnalyzer.Dialogs
         // A search over everything beneath the place the window is searching, for a pattern of names
         // and of bytes.
 
-        public delegate int Run(NamePattern names, byte[] needle, Action<SearchHit> found, Action<string> at,
+        public delegate int Run(NamePattern names, byte[]? needle, Action<SearchHit> found, Action<string> at,
                                 CancellationToken cancel);
 
         private readonly ObservableCollection<SearchHit> hits = new ObservableCollection<SearchHit>();
@@ -72,8 +72,7 @@ namespace MediaAnalyzer.Dialogs
 
             var root = HeadingText.Text;
             var names = new NamePattern(NameBox.Text);
-            var needle = string.IsNullOrEmpty(ContainingBox.Text) ? Array.Empty<byte>()
-                                                                  : System.Text.Encoding.UTF8.GetBytes(ContainingBox.Text);
+            var needle = FileSearch.Needle(ContainingBox.Text);
 
             Func<int, string> done;
 

@@ -69,7 +69,7 @@ public partial class SectorEditorWindow : Window
 
         var c64 = analysis.Disk.IsCommodore;
         Title = c64
-            ? $"Sector editor · {analysis.Disk.Name} · Track {(analysis.Disk.Geometry.Position(block).Cylinder + 1)} · Sector {analysis.Disk.Geometry.Position(block).Sector}"
+            ? $"Sector editor · {analysis.Disk.Name} · Track {(analysis.Disk.Geometry.Position(block).cylinder + 1)} · Sector {analysis.Disk.Geometry.Position(block).sector}"
             : $"Sector editor · {analysis.Disk.Name} · block {block}";
 
         PositionText.Text = BlockDescriptions.Position(analysis, block);

@@ -156,7 +156,7 @@ namespace MediaAnalyzer.Dialogs
                     if (source.Signature is { } status && status != SignatureStatus.NoSignature
                         && MessageDialog.Ask(this, "Virus sources", "Its signature is not the author's",
                             source.Status + "\n\nAdd it anyway?", "Add", null, "Cancel", false)
-                            != MessageDialogResult.Primary)
+                            != Answer.Confirm)
                         continue;
 
                     VirusSources.Install(source);

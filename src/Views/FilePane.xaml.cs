@@ -279,7 +279,7 @@ public partial class FilePane : UserControl
                   c64 != null ? DiskLabel.BlocksFree(c64, DiskDirectory) : null);
 
         // C64 and Akai disks keep their own order; elsewhere folders come first, A–Z within each.
-        foreach (var entry in cbm || amiga ? DiskDirectory.Children
+        foreach (var entry in cbm || amiga ? (IEnumerable<DiskEntry>)DiskDirectory.Children
             : DiskDirectory.Children.OrderBy(e => e.IsDirectory ? 0 : 1)
                                     .ThenBy(e => e.Name, StringComparer.OrdinalIgnoreCase))
         {
@@ -337,12 +337,12 @@ public partial class FilePane : UserControl
     {
         var (header, id) = c64.ListingHeader(c64.Root);
         var label = header.Length == 0 ? "Disk"
-            : Petscii.ToPlain(Petscii.Unpadded(header), expandPrefixes: false);
+            : Petscii.ToPlain(Petscii.Unpadded(header), lower: false);
         var subs = new List<string>();
         for (var entry = directory; entry != null && entry != c64.Root; entry = entry.Parent)
             subs.Insert(0, c64.FileOf(entry) is { } f
-                ? Petscii.ToPlain(Petscii.Unpadded(f.NameBytes), expandPrefixes: false) : entry.Name);
-        var idText = id.Length == 0 ? "" : " · ID " + Petscii.ToPlain(id.AsSpan(0, 2), expandPrefixes: false);
+                ? Petscii.ToPlain(Petscii.Unpadded(f.NameBytes), lower: false) : entry.Name);
+        var idText = id.Length == 0 ? "" : " · ID " + Petscii.ToPlain(id.AsSpan(0, 2), lower: false);
         return $"{label}{(subs.Count == 0 ? "" : ":" + string.Join("/", subs))}{idText}";
     }
 

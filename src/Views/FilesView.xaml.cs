@@ -1083,7 +1083,7 @@ namespace MediaAnalyzer.Views
 
             var names = rows.Select(r => r.Name).ToList();
             var list = string.Join("\n", names.Take(12)) + (names.Count > 12 ? $"\n… and {names.Count - 12} more" : "");
-            if (MessageDialog.Ask(Owner, "Delete", $"Delete {names.Count:N0} item{(names.Count == 1 ? "" : "s")}?", list + "\n\nThey go to the Recycle Bin.", "Delete", null, "Cancel", true) != Answer.First)
+            if (MessageDialog.Ask(Owner, "Delete", $"Delete {names.Count:N0} item{(names.Count == 1 ? "" : "s")}?", list + "\n\nThey go to the Recycle Bin.", "Delete", null, "Cancel", true) != Answer.Confirm)
             {
                 return;
             }
