@@ -245,7 +245,7 @@ public partial class CompareWindow : Window
             if (!cancel.IsCancellationRequested)
                 CompareSummary.Text = name + ": " + p.Status;
         });
-        DiskAnalysis analysis = await Task.Run(() => DiskAnalysis.Run(DiskReaders.Open(path, progress, cancel), App.Viruses, App.Dats, progress, cancel), cancel);
+        DiskAnalysis analysis = await Task.Run(() => DiskAnalysis.Run(DiskReaders.Open(path, progress, cancel), progress: progress, cancel: cancel), cancel);
         read[path] = analysis;
         return new Side(path, analysis);
     }
