@@ -21,9 +21,9 @@ public sealed partial class HardDisk
 	public IReadOnlyList<string> Notes { get; }
 
 	readonly DriveBytes drive;
-	readonly Checksums fileSums;
+	readonly Checksums? fileSums;
 
-	HardDisk(string path, DriveBytes drive, Checksums sha, DriveLayout layout, List<Partition> partitions,
+	HardDisk(string path, DriveBytes drive, Checksums? sha, DriveLayout layout, List<Partition> partitions,
 		List<StoredFileSystem> fs, List<KeyValuePair<string, string>> facts, List<string> notes)
 	{
 		Path = path;
