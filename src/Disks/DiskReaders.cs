@@ -65,7 +65,9 @@ public static class DiskReaders
                 FileOptions.RandomAccess);
             byte[] head = new byte[(int)Math.Min(stream.Length, 256L * 1024)];
             stream.ReadExactly(head);
-            HardDisk disk = HardDisk.IsAkai(DriveBytes.FromMemory(head))
+            HardDisk disk = Path.GetExtension(path).Equals(".hdz", StringComparison.OrdinalIgnoreCase)
+                ? ReadHardDisk(path, null, default)   // a packed drive's start is known only once it is unpacked
+                : HardDisk.IsAkai(DriveBytes.FromMemory(head))
                 ? HardDisk.Read(path, DriveBytes.FromFile(stream)) // a sampler volume is read from the file itself
                 : HardDisk.Read(path, DriveBytes.FromMemory(head));
             IReadOnlyList<Partition>? found = disk.Layout != DriveLayout.HardFile
@@ -75,7 +77,7 @@ public static class DiskReaders
                 ? found.Select(p => path + ArchiveSeparator + p.Name).ToArray()
                 : [path];
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or DiskFormatException)
         {
             return [];
         }
