@@ -1,6 +1,5 @@
 using System.Buffers.Binary;
 using System.IO.Compression;
-using Microsoft.Win32.SafeHandles;
 
 namespace MediaAnalyzer.Disks;
 
@@ -13,10 +12,10 @@ public sealed class DriveBytes
 {
     private const int SectorSize = 512;
 
-    private readonly SafeFileHandle? file;
+    private readonly FileStream? file;
     private readonly byte[]? memory;
 
-    private DriveBytes(SafeFileHandle? file, byte[]? memory, long length, string howRead)
+    private DriveBytes(FileStream? file, byte[]? memory, long length, string howRead)
     {
         this.file = file;
         this.memory = memory;
@@ -38,7 +37,7 @@ public sealed class DriveBytes
 
     /// <summary>An open file, read where it is asked for; the stream stays its owner's.</summary>
     public static DriveBytes FromFile(FileStream stream) =>
-        new(stream.SafeFileHandle, null, stream.Length, "from the file, as each block is asked for");
+        new(stream, null, stream.Length, "from the file, as each block is asked for");
 
     /// <summary>
     /// Opens a hard drive file and reads it through once for its checksums and the blocks that
@@ -107,7 +106,7 @@ public sealed class DriveBytes
             memory.AsSpan((int)Math.Min(offset, memory.Length), got).CopyTo(into);
             return;
         }
-        for (int n; got > 0 && (n = RandomAccess.Read(file!, into[..got], offset)) > 0; got -= n)
+        for (int n; got > 0 && (n = RandomAccess.Read(file!.SafeFileHandle, into[..got], offset)) > 0; got -= n)
         {
             into = into[n..];
             offset += n;
