@@ -15,13 +15,13 @@ public static class FreezeFrame
     const int BufferEnd = Buffer + 192;
 
     // The reader's fixed code:
-    const string Interrupt = "48 98 48 AD 07 DC A0 ?? 8C 0F DC EE 20 D0 49 ?? 4A 4A 66 ?? 90";
+    internal const string Interrupt = "48 98 48 AD 07 DC A0 ?? 8C 0F DC EE 20 D0 49 ?? 4A 4A 66 ?? 90";
     const string StackInterrupt = "48 AD 07 DC A2 ?? 8E 0F DC EE 20 D0 49 ?? 4A 4A 66 ?? 90";
     const string Timer = "A9 ?? 8D 06 DC A9 ?? 8D 07 DC";
     const string FirstSync = "C9 ?? D0 ?? 85 ?? F0";
     const string SecondSync = "C9 ?? F0 ?? A9 00 85";
-    const string Store = "A0 00 91 ?? E6 ?? D0 02 E6 ?? 38 A5 ?? E5 ?? A5 ?? E5 ?? 90";
-    const string Call = "A9 ?? 85 ?? A9 ?? 85 ?? A9 ?? 85 ?? A9 ?? 85 ?? 20 ?? ??";
+    internal const string Store = "A0 00 91 ?? E6 ?? D0 02 E6 ?? 38 A5 ?? E5 ?? A5 ?? E5 ?? 90";
+    internal const string Call = "A9 ?? 85 ?? A9 ?? 85 ?? A9 ?? 85 ?? A9 ?? 85 ?? 20 ?? ??";
 
     // The second block's setup, and the copy at its entry.
     const string Setup = "A9 ?? 85 ?? A9 ?? 85 ?? EA A9 EA 8D ?? ?? A9 00 85 ?? 20 ?? ?? 20 ?? ??";
@@ -163,7 +163,7 @@ public static class FreezeFrame
     }
 
     // the timer, the value the interrupt EORs with and the two sync bytes, each the same wherever it is found
-    static FreezeMachine.Reader? Reader(byte[] m, int from, int to, string interrupt)
+    internal static FreezeMachine.Reader? Reader(byte[] m, int from, int to, string interrupt)
     {
         int eorAt = interrupt == Interrupt ? 15 : 13;
         var eors = All(m, from, to, interrupt).Select(i => m[i + eorAt]).Distinct().ToList();

@@ -20,6 +20,8 @@ internal sealed class LoaderReading
         .OrderBy(x => x.LeaderWave).ToList(); }
 
     public Waves Waves => waves;
+    /// <summary>The machine's clock, in cycles per microsecond.</summary>
+    public double Clock => clock;
     public int Count => w.Length;
     private readonly double[] w;
     private readonly List<(int L, int E)> spans;

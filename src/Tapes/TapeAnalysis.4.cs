@@ -226,11 +226,12 @@ public sealed partial class TapeAnalysis
         };
     }
 
-    // A block Basicode wrote. Its first byte says what it holds, and its last one whether a program ends there.
+    // A block Basicode wrote. Its first byte says what it holds, STH a numbered block of a data file and STX a
+    // program, and its last one whether a program ends there.
     private static TapeFile MakeBasicode(TapeBlock b)
     {
-        bool program = b.Bytes[0] == 0x81;
-        int first = program ? 2 : 1;
+        bool data = b.Bytes[0] == Basicode.Sth;
+        int first = data ? 2 : 1;
         int last  = b.EndMarker ? b.Bytes.Length - 1 : b.Bytes.Length;
 
         byte[] content = last > first ? b.Bytes[first..last] : [];
@@ -238,15 +239,15 @@ public sealed partial class TapeAnalysis
         var notes = new List<string>();
         if (b.Faults.Count > 0)
             notes.Add(string.Join("; ", b.Faults.Take(4)) + (b.Faults.Count > 4 ? $"; {b.Faults.Count - 4:N0} more" : ""));
-        int eth = program && b.Good ? Array.IndexOf(content, (byte)0x84) : -1;
+        int eth = data && b.Good ? Array.IndexOf(content, (byte)0x84) : -1;
         if (eth >= 0)
             notes.Add($"The file ends in this block, at ETH after {eth:N0} bytes");
 
         return new()
         {
             Loader = Basicode.Loader,
-            Type = program ? TapeFileType.BasicodeProgram : TapeFileType.BasicodeData,
-            Block = program && b.Bytes.Length > 1 ? b.Bytes[1] ^ 0x80 : -1,
+            Type = data ? TapeFileType.BasicodeData : TapeFileType.BasicodeProgram,
+            Block = data && b.Bytes.Length > 1 ? b.Bytes[1] ^ 0x80 : -1,
             Header = [],
             Data = [[b]],
             NameBytes = [],                           // the block has no name
