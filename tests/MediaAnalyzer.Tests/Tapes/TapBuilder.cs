@@ -56,15 +56,17 @@ internal sealed class TapBuilder
         return RomByte(check).Pulses(Long).Pulses(Short);
     }
 
-    /// <summary>A file as the ROM saves it: the 192-byte header with its type, addresses and name, then the
+    /// <summary>A file as the ROM saves it: the 192-byte header with its type, addresses and name, and
+    /// <paramref name="rest"/> after the name (a loader's code, where the boot file carries one there), then the
     /// data, each recorded twice, with the trailer and a pause after each.</summary>
-    public TapBuilder RomFile(string name, int start, byte[] data, byte type = 3)
+    public TapBuilder RomFile(string name, int start, byte[] data, byte type = 3, byte[]? rest = null)
     {
         var header = Enumerable.Repeat((byte)0x20, 192).ToArray();
         header[0] = type;
         BinaryPrimitives.WriteUInt16LittleEndian(header.AsSpan(1), (ushort)start);
         BinaryPrimitives.WriteUInt16LittleEndian(header.AsSpan(3), (ushort)(start + data.Length));
         Encoding.ASCII.GetBytes(name).CopyTo(header, 5);
+        rest?.CopyTo(header, 21);
         return RomBlock(header, false).RomBlock(header, true, 79).Pulses(Short, 78).Pulses(300_000)
             .RomBlock(data, false).RomBlock(data, true, 79).Pulses(Short, 78).Pulses(1_000_000);
     }

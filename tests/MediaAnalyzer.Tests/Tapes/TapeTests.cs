@@ -1,4 +1,5 @@
 using System.Text;
+using MediaAnalyzer.Disks;
 using MediaAnalyzer.Tapes;
 
 namespace MediaAnalyzer.Tests.Tapes;
@@ -21,6 +22,7 @@ public class TapeTests
             File.WriteAllBytes(other, new byte[64]);
             Assert.True(TapeReaders.IsTape(tap));
             Assert.False(TapeReaders.IsTape(other));
+            Assert.Throws<DiskFormatException>(() => TapeReaders.Read(tap, [.. "C64-TAPE-RAW"u8, 3, 0, 0, 0, 0, 0, 0, 0]));
 
             var a = TapeAnalysis.Run(TapeReaders.Open(tap));
             var file = Assert.Single(a.Files);
