@@ -11,7 +11,7 @@ public static class AppPaths
     /// <summary>The name of the folder under <c>%LOCALAPPDATA%</c>.</summary>
     public const string ProductName = "SOLVONIAMediaAnalyzer";
 
-    /// <summary>The folder holding the files: <c>%LOCALAPPDATA%\RCEUMediaAnalyzer</c>.</summary>
+    /// <summary>The folder holding the files: <c>%LOCALAPPDATA%\SOLVONIAMediaAnalyzer</c>.</summary>
     public static string Root { get; } =
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SOLVONIAMediaAnalyzer");
 
