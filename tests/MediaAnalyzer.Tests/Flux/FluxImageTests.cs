@@ -1,0 +1,98 @@
+using MediaAnalyzer.Disks;
+using MediaAnalyzer.Disks.Flux;
+
+namespace MediaAnalyzer.Tests.Flux;
+
+/// <summary>Flux images opened as the program opens them, exported and read back, on an Amiga disk of four tracks made here.</summary>
+public sealed class FluxImageTests : IDisposable
+{
+    readonly string dir = Directory.CreateTempSubdirectory("flux").FullName;
+
+    static readonly byte[] Adf = FluxMaker.Adf();
+    static readonly byte[][] Cells = FluxMaker.Tracks(Adf);
+    static readonly byte[] Protected = [.. Enumerable.Range(0, 0x1800).Select(i => (byte)(i * 13))];
+
+    /// <summary>AmigaDOS, a Sensible Software track, noise, AmigaDOS on a long revolution.</summary>
+    static byte[][] Tracks() => [Cells[0], FluxMaker.Sensible(1, Protected), FluxMaker.Noise(2), [.. Cells[3], .. FluxMaker.Clocked(5000)]];
+
+    /// <summary>The SCP: two revolutions a track, block 3 read differently in the second one.</summary>
+    string Scp()
+    {
+        var changed = (byte[])Adf.Clone();
+        changed[3 * 512 + 100] ^= 0xFF;
+        var tracks = Tracks();
+        return Temp("disk.scp", FluxMaker.Scp([[tracks[0], FluxMaker.Tracks(changed)[0]], .. tracks.Skip(1).Select(t => new[] { t, t })]));
+    }
+
+    string Temp(string name, byte[] bytes)
+    {
+        File.WriteAllBytes(Path.Combine(dir, name), bytes);
+        return Path.Combine(dir, name);
+    }
+
+    public void Dispose() => Directory.Delete(dir, true);
+
+    /// <summary>The disk's sectors (those of tracks 0 and 3), its layouts and the revolutions read.</summary>
+    static void AssertDisk(DiskImage disk, int revolutions)
+    {
+        var adf = disk.ToAdf();
+        Assert.Equal(Adf.AsSpan(0, 11 * 512), adf.AsSpan(0, 11 * 512));
+        Assert.Equal(Adf.AsSpan(33 * 512, 11 * 512), adf.AsSpan(33 * 512, 11 * 512));
+        Assert.All(disk.Tracks.Take(4), t => Assert.Equal(revolutions, t.Revolutions.Count));
+        Assert.Equal(Enumerable.Range(0, 11), disk.Tracks[0].Revolutions[0].Sectors.Order());
+        Assert.Empty(disk.Tracks[0].Formats);
+        var layout = disk.Tracks[1].Formats[0];
+        Assert.Equal(("sensible", true), (layout.Id, layout.Complete));
+        Assert.Equal(Protected, layout.Data);
+        Assert.Equal("unformatted", disk.Tracks[2].Formats.Single().Id);
+        var amigaDos = disk.Tracks[3].Formats.Single();
+        Assert.Equal(("amigados", "AmigaDOS, long track"), (amigaDos.Id, amigaDos.Name[..20]));
+        Assert.All(disk.Sectors.Skip(11).Take(22).Concat(disk.Sectors.Skip(44)), s => Assert.Equal(SectorState.Missing, s.State));
+    }
+
+    [Fact]
+    public void An_scp_reads_its_sectors_layouts_revolutions_and_the_flux_of_a_track()
+    {
+        var disk = DiskReaders.Open(Scp());
+
+        AssertDisk(disk, 2);
+        var unstable = disk.Sectors[3];
+        Assert.Equal((SectorState.Unstable, 2), (unstable.State, unstable.Reads.Count));
+        Assert.NotEqual(unstable.Reads[0], unstable.Reads[1]);
+
+        Assert.True(TrackFlux.Holds(disk));
+        var flux = TrackFlux.Read(disk, 1, 1)!;
+        Assert.Equal(3, flux.IndexTimes.Count);
+        Assert.Null(TrackFlux.Read(disk, 5, 0));
+    }
+
+    [Fact]
+    public void An_amiga_flux_disk_exports_as_kryoflux_scp_and_ipf_and_reads_back_the_same()
+    {
+        var scp = Scp();
+        var folder = Directory.CreateDirectory(Path.Combine(dir, "kryoflux")).FullName;
+        var kryoFlux = DiskExport.Export(scp, ExportFormat.KryoFlux);
+        Assert.True(kryoFlux.Verified, string.Join("\n", kryoFlux.Lines));
+        foreach (var file in kryoFlux.Files) File.WriteAllBytes(Path.Combine(folder, file.Name), file.Bytes);
+        var fromFolder = DiskReaders.Open(folder);
+        Assert.Equal("KryoFlux stream", fromFolder.Format);
+        AssertDisk(fromFolder, 2);
+        Assert.Equal(3, TrackFlux.Read(fromFolder, 1, 1)!.IndexTimes.Count);
+
+        var back = DiskExport.Export(folder, ExportFormat.Scp);
+        Assert.True(back.Verified, string.Join("\n", back.Lines));
+        AssertDisk(DiskReaders.Open(Temp("back.scp", back.File)), 2);
+
+        var ipf = DiskExport.Export(scp, ExportFormat.Ipf);
+        Assert.True(ipf.Verified, string.Join("\n", ipf.Lines));
+        AssertDisk(DiskReaders.Open(Temp("disk.ipf", ipf.File)), 1);
+    }
+
+    [Fact]
+    public void An_hfe_and_a_ct_raw_read_their_sectors_and_layouts()
+    {
+        var tracks = Tracks();
+        AssertDisk(DiskReaders.Open(Temp("disk.hfe", FluxMaker.Hfe(tracks))), 1);
+        AssertDisk(DiskReaders.Open(Temp("disk.raw", FluxMaker.CtRaw([.. tracks.Select(t => new[] { t, t })]))), 2);
+    }
+}
