@@ -89,6 +89,17 @@ public sealed class FluxImageTests : IDisposable
     }
 
     [Fact]
+    public void A_sector_read_badly_and_differently_each_revolution_goes_into_an_ipf_as_fuzzy_bits_of_its_own()
+    {
+        byte[] Weak(int cell) { var c = (byte[])Cells[0].Clone(); c[5 * 8704 + 512 + cell] ^= 1; return c; }
+        var ipf = DiskExport.Export(Temp("weak.scp", FluxMaker.Scp([[Weak(101), Weak(3001)]])), ExportFormat.Ipf);
+        Assert.True(ipf.Verified, string.Join("\n", ipf.Lines));
+        Assert.Contains("1 tracks have weak data written as fuzzy bits", ipf.Lines);
+        var back = DiskReaders.Open(Temp("weak.ipf", ipf.File)).Sectors.Take(11).Select(s => s.State).ToList();
+        Assert.Equal([.. Enumerable.Repeat(SectorState.Good, 5), SectorState.DataChecksum, .. Enumerable.Repeat(SectorState.Good, 5)], back);
+    }
+
+    [Fact]
     public void An_hfe_and_a_ct_raw_read_their_sectors_and_layouts()
     {
         var tracks = Tracks();
