@@ -242,7 +242,7 @@ public partial class MainWindow
         int badTracks = 0;
         for (int c = 0; c < Math.Min(a.Disk.Geometry.Cylinders, 83); c++)
             for (int h = 0; h < 2; h++)
-                if (a.Marks[c, h].State is TrackState.ErrorInData or TrackState.CantFind) badTracks++;
+                if (a.Marks[c, h].State is TrackState.Error) badTracks++;
         int blocks = a.Volume is AkaiVolume akai ? a.Disk.Sectors.Count / akai.SectorsPerBlock : a.Disk.Sectors.Count;
         StatusText.Text = $"Read {a.Disk.Name}: {blocks:N0} blocks"
             + (a.Volume.HasFileSystem ? $", {a.Volume.FileCount:N0} files" : a.Volume is CbmVolume or PfsVolume or SfsVolume or AkaiVolume ? ", " + a.Volume.FileSystemName : ", not a DOS disk")

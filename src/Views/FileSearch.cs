@@ -58,10 +58,10 @@ public static class FileSearch
             if (seen % 50 == 0) at(here);
             if (!names.Matches(e.Name)) continue;
             if (needle != null &&
-                !(e.Type == DiskEntryType.File && IndexOf(volume.ReadFile(e), needle) >= 0))
+                !(e.Type == EntryType.File && IndexOf(volume.ReadFile(e), needle) >= 0))
                 continue;
             found(new SearchHit(e.IsDirectory ? here + "/" : here,
-                e.Type == DiskEntryType.File ? e.Size.ToString("N0") : "",
+                e.Type == EntryType.File ? e.Size.ToString("N0") : "",
                 e.Date?.ToString("yyyy-MM-dd HH:mm") ?? "", e));
         }
         return seen;

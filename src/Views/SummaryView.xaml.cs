@@ -136,7 +136,7 @@ public partial class SummaryView : UserControl
             var judgement = Cbm1541.ErrorsText(d.Sectors);
             Row("Sector errors", judgement, judgement == "none" ? null : "ErrorBrush");
         }
-        else if (d.Akai != AkaiVolume.Layout.None && v is AkaiVolume ak)
+        else if (d.Akai != AkaiPartition.None && v is AkaiVolume ak)
         {
             Row("Geometry", $"{d.Sectors.Count / ak.SectorsPerBlock:N0} blocks of {ak.BlockBytes:N0} bytes");
         }

@@ -299,9 +299,9 @@ public partial class TrackPanel : UserControl
     private static TrackState StateOf(DiskAnalysis a, int block) => a.Disk.Sectors[block].State switch
     {
         SectorState.Unstable => TrackState.Unstable,
-        not (SectorState.Good or SectorState.Bad) => TrackState.Error,
-        _ when a.SectorViruses.ContainsKey(block) => TrackState.Infected,
-        _ when a.Volume.Blocks[block].ChecksumOk is { } ok && !ok => TrackState.FileSystem,
+        not (SectorState.Good or SectorState.Unchecked) => TrackState.Error,
+        _ when a.SectorViruses.ContainsKey(block) => TrackState.Virus,
+        _ when a.Volume.Blocks[block].ChecksumOk is { } ok && !ok => TrackState.BlockChecksum,
         _ => TrackState.Good
     };
 
