@@ -24,12 +24,12 @@ public partial class DiskView : UserControl
     public DiskView()
     {
         InitializeComponent();
-        Grid.TrackClicked += (cyl, head) => ShowTrack(cyl, head, null);
-        Grid.TrackHovered += (cyl, head) => { if (analysis is { } a) Pointer?.Invoke(TrackName(a, cyl, head) + " · " + (Marks(a) ?? a.Marks)[cyl, head].Meaning); };
+        Map.TrackClicked += (cyl, head) => ShowTrack(cyl, head, null);
+        Map.TrackHovered += (cyl, head) => { if (analysis is { } a) Pointer?.Invoke(TrackName(a, cyl, head) + " · " + (Marks(a) ?? a.Marks)[cyl, head].Meaning); };
         Summary.BlockChosen += ChooseBlock;
-        Track.PopOut += () =>
+        Panel.PopOut += () =>
         {
-            if (analysis is { } a) TrackWindow.Open(Window.GetWindow(this), a, Track.Track.Cylinder, Track.Track.Head);
+            if (analysis is { } a) TrackWindow.Open(Window.GetWindow(this), a, Panel.Track.Cylinder, Panel.Track.Head);
         };
         Show(null);
     }
@@ -47,15 +47,15 @@ public partial class DiskView : UserControl
         if (a is not null && Marks(a) is null) StatusPage.IsChecked = true;
         if (a is null)
         {
-            Grid.Show(null);
-            Grid.Mark([]);
+            Map.Show(null);
+            Map.Mark([]);
             Legend.Children.Clear();
-            Track.Show(null, 0, 0);
+            Panel.Show(null, 0, 0);
             TrackWindow.Follow(null, 0, 0);
             return;
         }
-        Grid.Drive = a.Disk.Commodore;
-        Grid.Mark(a.NamedTracks);
+        Map.Drive = a.Disk.Commodore;
+        Map.Mark(a.NamedTracks);
         ShowPage();
         ShowTrack(0, 0, null);
     }
@@ -72,8 +72,8 @@ public partial class DiskView : UserControl
 
     void ShowTrack(int cylinder, int head, int? sector)
     {
-        Grid.Select(cylinder, head);
-        Track.Show(analysis, cylinder, head, sector);
+        Map.Select(cylinder, head);
+        Panel.Show(analysis, cylinder, head, sector);
         TrackWindow.Follow(analysis, cylinder, head);
     }
 
@@ -97,7 +97,7 @@ public partial class DiskView : UserControl
     {
         Legend.Children.Clear();
         if (analysis is not { } a || Marks(a) is not { } marks) return;
-        Grid.Show(marks);
+        Map.Show(marks);
         var seen = new List<TrackMark>();
         var counts = new Dictionary<TrackMark, int>();
         for (int cyl = 0; cyl < marks.GetLength(0); cyl++)

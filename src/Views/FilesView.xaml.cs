@@ -1264,7 +1264,7 @@ namespace MediaAnalyzer.Views
                 }
             }, token));
             progress.ShowDialog();
-            if (progress.Error is { } failed)
+            if (progress.Error is { } failed && failed is not OperationCanceledException)
             {
                 MessageDialog.Show(window, "Check", "The files were not checked", failed.Message);
                 return;
