@@ -25,7 +25,7 @@ public sealed class HexView : DrawnControl
     IReadOnlySet<int>? highlight;
     int cursor, top, digits = 4;
     bool petscii;
-    double glyph, glyphSize;
+    double glyph, glyphSize, height;
 
     /// <summary>Raised with the byte the cursor went to.</summary>
     public event Action<int>? CursorMoved;
@@ -110,7 +110,7 @@ public sealed class HexView : DrawnControl
     }
 
     int Rows => (data.Length + PerRow - 1) / PerRow;
-    int Visible => Math.Max(1, (int)((RenderSize.Height - Pad) / line));
+    int Visible => Math.Max(1, (int)((height - Pad) / line));
     int MaxTop => Math.Max(0, Rows - Visible);
 
     double HexLeft => Pad + (digits + 2) * cell;
@@ -144,11 +144,11 @@ public sealed class HexView : DrawnControl
     {
         var w = SystemParameters.VerticalScrollBarWidth;
         bar.Arrange(new Rect(Math.Max(0, final.Width - w), 0, w, final.Height));
-        var visible = Math.Max(1, (int)((final.Height - Pad) / line));
-        bar.Maximum = Math.Max(0, Rows - visible);
-        bar.ViewportSize = bar.LargeChange = visible;
+        height = final.Height;
+        bar.Maximum = MaxTop;
+        bar.ViewportSize = bar.LargeChange = Visible;
         bar.SmallChange = 1;
-        if (top > bar.Maximum) TopRow = (int)bar.Maximum;
+        if (top > MaxTop) TopRow = MaxTop;
         return final;
     }
 
