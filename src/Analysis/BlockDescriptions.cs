@@ -373,6 +373,81 @@ public static partial class BlockDescriptions
                 er <= 1 ? (bool?)null : false));
     }
 
+    /// <summary>
+    /// A Commodore block's fields in its file system, by the role the volume gave it: the header's name, ID and
+    /// free count, a BAM's free counts, a directory sector's entries, a side sector's number, GEOS's info and
+    /// record blocks, and the link on to the next sector. Names are read in the lower-case set where
+    /// <paramref name="lower"/> says so.
+    /// </summary>
+    private static void CbmVolumeFields(CbmVolume v, ReadOnlySpan<byte> b, int block, List<Field> f, bool lower)
+    {
+        if (!v.HasFileSystem || !v.Readable(block))
+            return;
+
+        var info = v.Blocks[block];
+        var role = v.Roles[block];
+        if (block == v.HeaderBlock && v.Header is not null)
+        {
+            f.Add(new Field("Disk name", v.IsGeos ? v.Name : v.PlainName(lower)));
+            f.Add(new Field("Disk ID", v.ScreenIdText));
+            f.Add(new Field("DOS type", v.DosType));
+            f.Add(new Field("DOS version", $"{v.DosVersion:X2}"));
+            f.Add(new Field("Directory", $"{v.DirectoryLink.Track}/{v.DirectoryLink.Sector}"));
+            f.Add(new Field("Blocks free", v.BlocksFree.ToString("N0")));
+            if (v.GeosSignature is { } geos)
+                f.Add(new Field("GEOS", geos));
+        }
+        else if (role == CbmRole.Header && SubOf(v, block) is { } sub)
+        {
+            f.Add(new Field("Name", sub.PlainName(lower)));
+            f.Add(new Field("Disk ID", Cbm1541.ScreenIdText(sub.IdBytes)));
+            f.Add(new Field("Directory", $"{sub.DirectoryLink.Track}/{sub.DirectoryLink.Sector}"));
+            f.Add(new Field("Blocks free", sub.BlocksFree.ToString("N0")));
+        }
+
+        switch (role)
+        {
+            case CbmRole.Bam when block == v.HeaderBlock || v.Drive != CommodoreDrive.C1581:
+                var mismatches = v.CountMismatches.Where(m => v.Drive != CommodoreDrive.C1571 || (block == v.HeaderBlock) == (m.Track <= 35)).ToList();
+                f.Add(new Field("Free counts", mismatches.Count == 0 ? "agree with the bitmaps"
+                    : $"differ from the bitmaps on track{(mismatches.Count == 1 ? "" : "s")} {string.Join(", ", mismatches.Select(m => m.Track))}",
+                    mismatches.Count == 0));
+                break;
+            case CbmRole.Bam:
+                f.Add(new Field("Disk ID", Cbm1541.ScreenIdText(b.Slice(4, 2))));
+                break;
+            case CbmRole.Directory or CbmRole.GeosBorder:
+                for (int at = 0; at + 32 <= b.Length; at += 32)
+                {
+                    if (b[at + 2] == 0)
+                        continue;
+                    var name = Petscii.ToPlain(Petscii.Unpadded(b.Slice(at + 5, 16)), lower);
+                    f.Add(new Field($"Entry {at / 32 + 1}", $"{(b[at + 30] | b[at + 31] << 8):N0} \"{name}\" {CbmFile.TypeName(b[at + 2] & 15, v.Drive)}, at {b[at + 3]}/{b[at + 4]}"));
+                }
+                f.Add(new Field("Entries", EntryCountText(b)));
+                break;
+            case CbmRole.SideSector:
+                f.Add(new Field("Side sector", b[2].ToString()));
+                f.Add(new Field("Record length", b[3].ToString(), info.Owner is { } rel ? b[3] == v.FileOf(rel).RecordLength : null));
+                break;
+            case CbmRole.SuperSideSector:
+                f.Add(new Field("Groups", SideGroups(b).ToString()));
+                break;
+            case CbmRole.GeosInfo:
+                f.Add(new Field("Class", GeosText(b, 77, 20)));
+                f.Add(new Field("Author", GeosText(b, 97, 20)));
+                break;
+            case CbmRole.VlirIndex:
+                f.Add(new Field("Records", VlirCount(b).ToString()));
+                break;
+        }
+
+        // Sectors that are chained: the link on, or the bytes the last one uses.
+        if (role is CbmRole.Directory or CbmRole.Data or CbmRole.SideSector or CbmRole.GeosBorder
+            || info.Kind == BlockKind.Deleted)
+            f.Add(new Field("Link", LinkText(v, block), v.Link(block).Track == 0 || v.Holds(v.Link(block).Track, v.Link(block).Sector) ? null : false));
+    }
+
     private static string Checksum(uint stored, uint computed) => stored == computed
         ? $"{stored:X2}"
         : $"{stored:X2}, should be {computed:X2}";

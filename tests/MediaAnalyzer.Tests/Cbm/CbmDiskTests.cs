@@ -1,0 +1,173 @@
+using System.Text;
+using MediaAnalyzer.Disks;
+using MediaAnalyzer.Disks.Cbm;
+
+namespace MediaAnalyzer.Tests.Cbm;
+
+public class CbmDiskTests : IDisposable
+{
+    readonly string folder = Directory.CreateTempSubdirectory("cbm").FullName;
+
+    public void Dispose() => Directory.Delete(folder, true);
+
+    static readonly DiskGeometry Geometry = Cbm1541.Geometry(35);
+
+    static Span<byte> Sector(byte[] d64, int track, int sector) => d64.AsSpan(Geometry.Block(track - 1, 0, sector) * 256, 256);
+
+    /// <summary>
+    /// A 35-track D64 laid out in bytes: the BAM and header "TEST DISK", ID "AB", on 18/0, the directory on 18/1,
+    /// and each file a PRG on sectors 0, 1, 2 … of track 1 on, linked and marked used in the BAM.
+    /// </summary>
+    static byte[] D64(params (string Name, byte[] Data)[] files)
+    {
+        var d64 = new byte[Geometry.Blocks * 256];
+        var bam = Sector(d64, 18, 0);
+        bam.Fill(0xA0);
+        bam[..0x90].Clear();
+        bam[0xAB..].Clear();
+        (bam[0], bam[1], bam[2]) = (18, 1, 0x41);
+        for (int t = 1; t <= 35; t++)
+        {
+            int n = Cbm1541.SectorsOn(t);
+            bam[4 * t] = (byte)n;
+            for (int s = 0; s < n; s++) bam[4 * t + 1 + s / 8] |= (byte)(1 << s % 8);
+        }
+        static void Use(Span<byte> bam, int t, int s) { bam[4 * t]--; bam[4 * t + 1 + s / 8] &= (byte)~(1 << s % 8); }
+        "TEST DISK"u8.CopyTo(bam[0x90..]);
+        "AB"u8.CopyTo(bam[0xA2..]);
+        "2A"u8.CopyTo(bam[0xA5..]);
+        Use(bam, 18, 0);
+        Use(bam, 18, 1);
+        Sector(d64, 18, 1)[1] = 0xFF;
+        int track = 1, sector = 0;
+        for (int f = 0; f < files.Length; f++)
+        {
+            var (name, data) = files[f];
+            int blocks = Math.Max(1, (data.Length + 253) / 254);
+            var entry = Sector(d64, 18, 1).Slice(f * 32, 32);
+            entry[5..21].Fill(0xA0);
+            Encoding.ASCII.GetBytes(name).CopyTo(entry[5..]);
+            (entry[2], entry[3], entry[4], entry[30]) = (0x82, (byte)track, (byte)sector, (byte)blocks);
+            for (int b = 0; b < blocks; b++, sector++)
+            {
+                if (sector == Cbm1541.SectorsOn(track)) (track, sector) = (track + 1, 0);
+                var block = Sector(d64, track, sector);
+                var part = data.AsSpan(b * 254, Math.Min(254, data.Length - b * 254));
+                part.CopyTo(block[2..]);
+                bool last = b == blocks - 1;
+                (block[0], block[1]) = last ? ((byte)0, (byte)(part.Length + 1))
+                    : sector + 1 == Cbm1541.SectorsOn(track) ? ((byte)(track + 1), (byte)0) : ((byte)track, (byte)(sector + 1));
+                Use(bam, track, sector);
+            }
+        }
+        return d64;
+    }
+
+    static readonly byte[] Hello = [.. Enumerable.Range(0, 300).Select(i => (byte)i)];
+
+    string Save(string name, byte[] bytes)
+    {
+        string path = Path.Combine(folder, name);
+        File.WriteAllBytes(path, bytes);
+        return path;
+    }
+
+    [Fact]
+    public void A_D64s_files_are_listed_with_their_type_blocks_and_name()
+    {
+        var disk = DiskReaders.Open(Save("x.d64", D64(("HELLO", Hello), ("EMPTY", [1, 8]))));
+        var v = CbmVolume.Analyse(disk);
+
+        Assert.Equal(CommodoreDrive.C1541, disk.Commodore);
+        Assert.Equal("TEST DISK", v.Name);
+        Assert.Equal("\"AB\" (41 42)", Petscii.ScreenToUnicode(v.ScreenIdText));
+        Assert.Equal([("HELLO", "PRG", 2), ("EMPTY", "PRG", 1)],
+            v.Root.Children.Select(e => (e.Name, e.ProtectionText, v.FileOf(e).DirectoryBlocks)));
+        Assert.Equal(Hello, v.ReadFile(v.Root.Children[0]));
+        Assert.Equal(664 - 3, v.BlocksFree);
+        Assert.Empty(v.Problems.Select(p => p.Text));
+    }
+
+    [Fact]
+    public void A_D64s_error_byte_makes_its_sector_unreadable_and_is_exported_again()
+    {
+        var d64 = D64(("HELLO", Hello));
+        var errors = Enumerable.Repeat((byte)1, Geometry.Blocks).ToArray();
+        errors[Geometry.Block(0, 0, 1)] = 5;                         // 1/1: DOS error 23, data checksum wrong
+        string path = Save("e.d64", [.. d64, .. errors]);
+        var disk = DiskReaders.Open(path);
+        var v = CbmVolume.Analyse(disk);
+
+        var sector = disk.Sectors[Geometry.Block(0, 0, 1)];
+        Assert.Equal((SectorState.DataChecksum, 23), (sector.State, sector.DosError));
+        var hello = v.Root.Children[0];
+        Assert.Contains("1/1, its sector 2, does not read: DOS error 23, data checksum wrong", hello.Problems);
+        Assert.Equal(254, v.ReadFile(hello).Length);
+
+        // A rebuilt GCR track shows the error again; a D64 keeps it as its error byte.
+        foreach (var format in new[] { ExportFormat.G64, ExportFormat.D64 })
+        {
+            var result = DiskExport.Export(path, format);
+            Assert.True(result.Verified, string.Join("\n", result.Lines));
+            var back = DiskReaders.OpenBytes("back" + DiskExport.Extension(format), result.File);
+            Assert.Equal(23, back.Sectors[Geometry.Block(0, 0, 1)].DosError);
+        }
+    }
+
+    [Fact]
+    public void A_1541_disk_exports_as_G64_NIB_and_NBZ_and_each_reads_back_the_same()
+    {
+        string path = Save("x.d64", D64(("HELLO", Hello)));
+        var disk = DiskReaders.Open(path);
+        Assert.Equal([ExportFormat.D64, ExportFormat.G64, ExportFormat.Nib, ExportFormat.Nbz], DiskExport.Available(disk));
+
+        string from = path;
+        foreach (var format in new[] { ExportFormat.G64, ExportFormat.Nbz, ExportFormat.Nib, ExportFormat.G64 })
+        {
+            // Each export is made from the one before, so the GCR tracks of a G64 and a NIB are carried over too.
+            var result = DiskExport.Export(from, format);
+            Assert.True(result.Verified, string.Join("\n", result.Lines));
+            from = Save("x" + format + DiskExport.Extension(format), result.File);
+            var back = CbmVolume.Analyse(DiskReaders.Open(from));
+            Assert.Equal(Hello, back.ReadFile(back.Root.Children.Single()));
+            Assert.Equal("TEST DISK", back.Name);
+        }
+    }
+
+    [Fact]
+    public void A_BAM_whose_free_count_differs_from_its_bitmap_is_a_problem()
+    {
+        var d64 = D64(("HELLO", Hello));
+        Sector(d64, 18, 0)[4 * 5] = 3;                               // track 5: 3 free, where all 21 are
+        var v = CbmVolume.Analyse(DiskReaders.Open(Save("b.d64", d64)));
+
+        Assert.Equal([(5, 3, 21)], v.CountMismatches);
+        Assert.Contains(v.Problems, p => p.Text == "the BAM gives track 5 3 free sectors; its bitmap marks 21 free");
+    }
+
+    [Fact]
+    public void A_file_chain_that_loops_stops_where_it_loops()
+    {
+        var d64 = D64(("HELLO", Hello));
+        (Sector(d64, 1, 1)[0], Sector(d64, 1, 1)[1]) = (1, 0);       // 1/1 links back to 1/0
+        var v = CbmVolume.Analyse(DiskReaders.Open(Save("l.d64", d64)));
+
+        var hello = v.Root.Children[0];
+        Assert.Equal(["its chain loops back to 1/0"], hello.Problems);
+        Assert.Equal(2, hello.DataBlocks.Count);
+    }
+
+    [Fact]
+    public void A_1571_disk_is_read_but_not_exported()
+    {
+        var geometry = CbmDrives.Geometry(CommodoreDrive.C1571);
+        string path = Save("x.d71", new byte[geometry.Blocks * 256]);
+        var disk = DiskReaders.Open(path);
+
+        Assert.Equal((CommodoreDrive.C1571, 1366), (disk.Commodore, disk.Sectors.Count));
+        Assert.Equal(19, CbmDrives.SectorsOn(CommodoreDrive.C1571, 53));
+        Assert.Empty(DiskExport.Available(disk));
+        Assert.Equal("1571", CbmDrives.Machine(disk.Commodore)[10..]);
+        Assert.Throws<DiskFormatException>(() => DiskExport.Export(path, ExportFormat.G64));
+    }
+}
