@@ -1,4 +1,5 @@
 using System.Buffers.Binary;
+using MediaAnalyzer.Pictures;
 
 namespace MediaAnalyzer.Amiga.Formats;
 
@@ -18,6 +19,79 @@ public static class IffAnim {
     public static bool IsAnim(ReadOnlySpan<byte> data) =>
         data.Length >= 12 && BinaryPrimitives.ReadUInt32BigEndian(data) == IffPicture.Form
         && BinaryPrimitives.ReadUInt32BigEndian(data[8..]) == Anim;
+
+    /// <summary>
+    /// Decodes every frame: the first picture, then each frame's delta applied to a copy of the frame it counts
+    /// back to (two frames, for the double-buffered playback the format was made for, unless the header says
+    /// otherwise). A frame that cannot be decoded ends the animation there, and the description says so.
+    /// </summary>
+    public static PictureFile Decode(byte[] data) {
+        if (!IsAnim(data))
+            throw new FormatException("not an IFF ANIM");
+        IffPicture.Look? look = null;
+        var states = new List<byte[]>();
+        var times = new List<uint>();
+        var methods = new List<string>();
+        string? stopped = null;
+        var forms = IffPicture.Chunks(data, 12, IffPicture.FormEnd(data, 0), out bool cut);
+        foreach (var (id, at, length) in forms) {
+            if (id != IffPicture.Form || length < 4)
+                continue;
+            var chunks = IffPicture.Chunks(data, at + 4, at + length, out _);
+            var header = IffPicture.Find(chunks, Anhd) is (_, var headerAt, var headerLength) && headerLength >= 20
+                ? ReadHeader(data.AsSpan(headerAt, headerLength)) : null;
+            if (look == null) {
+                look = IffPicture.ReadLook(data, chunks) ?? throw new FormatException("the first picture has no BMHD chunk");
+                if (IffPicture.Find(chunks, IffPicture.Body) is not (_, var bodyAt, var bodyLength))
+                    throw new FormatException("the first picture has no BODY chunk");
+                var first = new byte[look.PlaneSize * look.Planes];
+                IffPicture.ReadBody(look, data.AsSpan(bodyAt, bodyLength), first);
+                states.Add(first);
+                times.Add(header?.RelTime ?? 0);
+                continue;
+            }
+            if (header == null)
+                continue;
+            try {
+                // Whole frames and XOR frames carry a BODY, the others a DLTA.
+                var (_, deltaAt, deltaLength) = IffPicture.Find(chunks, header.Operation is 0 or 1 ? IffPicture.Body : Dlta)
+                    ?? throw new FormatException("the frame holds no delta");
+                var delta = data.AsSpan(deltaAt, deltaLength);
+                var back = states[Math.Max(0, states.Count - (header.Interleave == 0 ? 2 : header.Interleave))];
+                var state = header.Operation == 0 ? new byte[back.Length] : (byte[])back.Clone();
+                if (header.Operation == 0)
+                    IffPicture.ReadBody(look, delta, state);
+                else if (header.Operation == 1)
+                    XorBody(look, header, delta, state);
+                else
+                    ApplyDelta(look, header, delta, state);
+                if (Method(header.Operation) is { } method && !methods.Contains(method))
+                    methods.Add(method);
+                states.Add(state);
+                times.Add(header.RelTime);
+            }
+            catch (FormatException e) {
+                stopped = $"stops at frame {states.Count + 1}: {e.Message}";
+                break;
+            }
+        }
+        if (look == null)
+            throw new FormatException("the ANIM holds no picture");
+
+        // A frame with no time of its own is shown as long as the first that has one.
+        uint usual = times.FirstOrDefault(t => t > 0, 1u);
+        var colours = look.Colours(look.Cmap);
+        var frames = states.Select((state, i) => new PictureFrame(TimeSpan.FromSeconds((times[i] > 0 ? times[i] : usual) * Jiffy),
+            () => IffPicture.Render(look, state, colours))).ToList();
+        var note = $"IFF ANIM, {look.Width}×{look.Height}, {look.Kind}, {frames.Count:N0} frames";
+        if (methods.Count > 0)
+            note += ", " + string.Join(", ", methods);
+        if (stopped != null)
+            note += ", " + stopped;
+        else if (cut)
+            note += ", cut short";
+        return new PictureFile(look.Width, look.Height, frames, note);
+    }
 
     /// <summary>A name for a compression method, or null for one that is not known.</summary>
     private static string? Method(int op) => op switch {

@@ -295,5 +295,7 @@ public sealed class HunkFile
 /// <summary>Raised when a hunk container is malformed; Offset is the byte offset of the bad block.</summary>
 public sealed partial class HunkFormatException : Exception
 {
+    public HunkFormatException(int offset, string message) : base(message) => Offset = offset;
+
     public int Offset { get; }
 }

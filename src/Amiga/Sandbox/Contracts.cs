@@ -12,8 +12,9 @@ public enum SandboxStop
 }
 
 /// <summary>
-/// Custom chip register bank: reads and writes of the $DFF000-$DFF1FF range (decoded by
-/// the caller from the full 24-bit address).
+/// The hardware registers: byte reads and writes of the CIAs ($BFD000-$BFEFFF) and of the custom
+/// chips ($DFF000-$DFFFFF), decoded by the caller from the full 24-bit address. A word arrives as
+/// two bytes, the high one first.
 /// </summary>
 public interface IChipset
 {
