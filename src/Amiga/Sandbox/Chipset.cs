@@ -67,7 +67,8 @@ public sealed class Chipset(Func<long> clock) : IChipset
         $"({string.Join(", ", u.Names.Take(4))}{(u.Names.Count > 4 ? ", …" : "")})");
 
     /// <summary>The register used last, by name and address.</summary>
-    public string? LastUsed => last == 0 ? null : $"{Describe(last).Name} (${last:X6})";
+    public string? LastUsed => last == 0 ? null
+        : $"{(last < Custom && CiaOf(last) is { } cia ? cia.Name + " " : "")}{Describe(last).Name} (${last:X6})";
 
     public byte Read8(uint address)
     {
@@ -361,7 +362,7 @@ public sealed class Chipset(Func<long> clock) : IChipset
             _ => "unused register"
         };
 
-        return ($"{cia.Name} {(CiaNames[register] == "" ? $"${address:X6}" : CiaNames[register])}", $"{cia.Name}'s {part}");
+        return (CiaNames[register] == "" ? $"${address:X6}" : CiaNames[register], $"{cia.Name}'s {part}");
     }
 
     private static string CustomArea(string name) => name switch
