@@ -23,7 +23,7 @@ public static class WindowsPicture
 
     /// <summary>Decodes the picture into BGRA frames.</summary>
     /// <exception cref="FormatException">The file is not one of the formats, or is damaged.</exception>
-    public static PictureFile? Decode(byte[] data)
+    public static PictureFile Decode(byte[] data)
     {
         string kind = Kind(data) ?? throw new FormatException("not a BMP, PNG, GIF or JPEG picture");
         try

@@ -1,11 +1,10 @@
 namespace MediaAnalyzer.Amiga.Sandbox;
 
 /// <summary>
-/// The custom chips and the two CIAs as a program sees them through their registers. What is written is
-/// kept; the beam counter, the CIAs' timers and their time-of-day clocks run from the clock given, counted
-/// as the sandbox's timer.device counts it, an instruction to the microsecond, so that loops waiting on them
-/// end. Nothing is drawn, played or moved: disk DMA and the blitter are done as soon as they start. Each use
-/// of a register is noted.
+/// The custom chips and the two CIAs as a program sees them through their registers. The beam counter, the
+/// CIAs' timers and their time-of-day clocks run from the clock given, counted as the sandbox's timer.device
+/// counts it, an instruction to the microsecond, so that loops waiting on them end. Nothing is drawn, played
+/// or moved: disk DMA and the blitter are done as soon as they start. Each use of a register is noted.
 /// </summary>
 public sealed class Chipset(Func<long> clock) : IChipset
 {
@@ -48,7 +47,6 @@ public sealed class Chipset(Func<long> clock) : IChipset
     private static readonly string[] CiaNames =
         ["PRA", "PRB", "DDRA", "DDRB", "TALO", "TAHI", "TBLO", "TBHI", "TODLOW", "TODMID", "TODHI", "", "SDR", "ICR", "CRA", "CRB"];
 
-    private readonly ushort[] registers = new ushort[256];
     private readonly byte[] high = new byte[256];
     private ushort dmacon, intena, intreq, adkcon, diskLength;
     private long blankedFrame;
@@ -146,8 +144,6 @@ public sealed class Chipset(Func<long> clock) : IChipset
 
     private void WriteCustom(uint index, ushort value)
     {
-        registers[index] = value;
-
         switch (index * 2)
         {
             case 0x024:
