@@ -61,4 +61,15 @@ public class CbmBasicTests
         Assert.False(CbmBasic.IsProgram(prg));
         Assert.False(CbmBasic.IsProgram([0x01, 0x08, 0x00, 0x00]));
     }
+
+    [Fact]
+    public void Colour_marks_give_the_C64_palette_the_TED_luminance_and_each_machines_background()
+    {
+        static int Rgb(ScreenMachine machine, int colour) => Petscii.ColourOf(Petscii.ColourMark(machine, colour)) is var (m, c) ? CbmColours.Rgb(m, c) : -1;
+        Assert.Equal(0x68372B, Rgb(ScreenMachine.C64, 2));                                 // red
+        Assert.Equal((0x262626, 0xEBEBEB), (Rgb(ScreenMachine.Ted, 0x01), Rgb(ScreenMachine.Ted, 0x71)));  // grey, darkest and brightest
+        Assert.Equal((0xB36263, 0xB36263, 0), (Rgb(ScreenMachine.Ted, 0x32), Rgb(ScreenMachine.Ted, 0xB2), Rgb(ScreenMachine.Ted, 0x70)));
+        Assert.Equal((0x352879, 0xFFFFFF, 0xEBEBEB, 0),
+            (CbmColours.Background(ScreenMachine.C64), CbmColours.Background(ScreenMachine.Vic20), CbmColours.Background(ScreenMachine.Ted), CbmColours.Background(ScreenMachine.Pet)));
+    }
 }

@@ -1,6 +1,7 @@
 using System.Text;
 using MediaAnalyzer.Disks;
 using MediaAnalyzer.Disks.Cbm;
+using MediaAnalyzer.Tests.Flux;
 
 namespace MediaAnalyzer.Tests.Cbm;
 
@@ -16,51 +17,76 @@ public class CbmDiskTests : IDisposable
 
     /// <summary>
     /// A 35-track D64 laid out in bytes: the BAM and header "TEST DISK", ID "AB", on 18/0, the directory on 18/1,
-    /// and each file a PRG on sectors 0, 1, 2 … of track 1 on, linked and marked used in the BAM.
+    /// and each file a PRG on sectors 0, 1, 2 … of track 1 on, linked and marked used in the BAM. A D81 has its
+    /// header on 40/0 with the name at 4, its BAM on 40/1 and 40/2, and its directory on 40/3.
     /// </summary>
-    static byte[] D64(params (string Name, byte[] Data)[] files)
+    static byte[] D64(params (string Name, byte[] Data)[] files) => Image(CommodoreDrive.C1541, files);
+
+    static byte[] Image(CommodoreDrive drive, params (string Name, byte[] Data)[] files)
     {
-        var d64 = new byte[Geometry.Blocks * 256];
-        var bam = Sector(d64, 18, 0);
-        bam.Fill(0xA0);
-        bam[..0x90].Clear();
-        bam[0xAB..].Clear();
-        (bam[0], bam[1], bam[2]) = (18, 1, 0x41);
-        for (int t = 1; t <= 35; t++)
+        bool d81 = drive == CommodoreDrive.C1581;
+        var geometry = CbmDrives.Geometry(drive);
+        int dir = CbmDrives.DirectoryTrack(drive), first = d81 ? 3 : 1, named = d81 ? 4 : 0x90;
+        var d64 = new byte[geometry.Blocks * 256];
+        Span<byte> At(int t, int s) => d64.AsSpan(geometry.Block(t - 1, 0, s) * 256, 256);
+        (int Sector, int At) Entry(int t) => d81 ? (t <= 40 ? 1 : 2, 0x10 + (t - 1) % 40 * 6) : (0, 4 * t);
+        var header = At(dir, 0);
+        header.Slice(named, 27).Fill(0xA0);
+        (header[0], header[1], header[2]) = ((byte)dir, (byte)first, (byte)(d81 ? 'D' : 'A'));
+        "TEST DISK"u8.CopyTo(header[named..]);
+        "AB"u8.CopyTo(header[(named + 18)..]);
+        (d81 ? "3D"u8 : "2A"u8).CopyTo(header[(named + 21)..]);
+        for (int s = 1; d81 && s <= 2; s++)
+            new byte[] { (byte)(s == 1 ? 40 : 0), (byte)(s == 1 ? 2 : 0xFF), 0x44, 0xBB, 0x41, 0x42 }.CopyTo(At(dir, s));
+        for (int t = 1; t <= geometry.Cylinders; t++)
         {
-            int n = Cbm1541.SectorsOn(t);
-            bam[4 * t] = (byte)n;
-            for (int s = 0; s < n; s++) bam[4 * t + 1 + s / 8] |= (byte)(1 << s % 8);
+            var (b, at) = Entry(t);
+            int n = At(dir, b)[at] = (byte)CbmDrives.SectorsOn(drive, t);
+            for (int s = 0; s < n; s++) At(dir, b)[at + 1 + s / 8] |= (byte)(1 << s % 8);
         }
-        static void Use(Span<byte> bam, int t, int s) { bam[4 * t]--; bam[4 * t + 1 + s / 8] &= (byte)~(1 << s % 8); }
-        "TEST DISK"u8.CopyTo(bam[0x90..]);
-        "AB"u8.CopyTo(bam[0xA2..]);
-        "2A"u8.CopyTo(bam[0xA5..]);
-        Use(bam, 18, 0);
-        Use(bam, 18, 1);
-        Sector(d64, 18, 1)[1] = 0xFF;
+        void Use(int t, int s) { var (b, at) = Entry(t); At(dir, b)[at]--; At(dir, b)[at + 1 + s / 8] &= (byte)~(1 << s % 8); }
+        for (int s = 0; s <= first; s++) Use(dir, s);
+        At(dir, first)[1] = 0xFF;
         int track = 1, sector = 0;
         for (int f = 0; f < files.Length; f++)
         {
             var (name, data) = files[f];
             int blocks = Math.Max(1, (data.Length + 253) / 254);
-            var entry = Sector(d64, 18, 1).Slice(f * 32, 32);
+            var entry = At(dir, first).Slice(f * 32, 32);
             entry[5..21].Fill(0xA0);
             Encoding.ASCII.GetBytes(name).CopyTo(entry[5..]);
             (entry[2], entry[3], entry[4], entry[30]) = (0x82, (byte)track, (byte)sector, (byte)blocks);
             for (int b = 0; b < blocks; b++, sector++)
             {
-                if (sector == Cbm1541.SectorsOn(track)) (track, sector) = (track + 1, 0);
-                var block = Sector(d64, track, sector);
+                if (sector == CbmDrives.SectorsOn(drive, track)) (track, sector) = (track + 1, 0);
+                var block = At(track, sector);
                 var part = data.AsSpan(b * 254, Math.Min(254, data.Length - b * 254));
                 part.CopyTo(block[2..]);
                 bool last = b == blocks - 1;
                 (block[0], block[1]) = last ? ((byte)0, (byte)(part.Length + 1))
-                    : sector + 1 == Cbm1541.SectorsOn(track) ? ((byte)(track + 1), (byte)0) : ((byte)track, (byte)(sector + 1));
-                Use(bam, track, sector);
+                    : sector + 1 == CbmDrives.SectorsOn(drive, track) ? ((byte)(track + 1), (byte)0) : ((byte)track, (byte)(sector + 1));
+                Use(track, sector);
             }
         }
         return d64;
+    }
+
+    /// <summary>A D64's track as CBM DOS formats it, in GCR cells one revolution long at its zone's rate: for each
+    /// sector a sync, its header, a gap, a sync and its data block, then a gap.</summary>
+    static byte[] GcrCells(byte[] d64, int track)
+    {
+        var bytes = new List<byte>();
+        byte[] sync = [0xFF, 0xFF, 0xFF, 0xFF, 0xFF];
+        for (int s = 0; s < Cbm1541.SectorsOn(track); s++)
+        {
+            byte[] data = [.. Sector(d64, track, s)];
+            byte sum = 0;
+            foreach (var d in data) sum ^= d;
+            bytes.AddRange([.. sync, .. Gcr.Encode([8, (byte)(s ^ track ^ 'B' ^ 'A'), (byte)s, (byte)track, (byte)'B', (byte)'A', 15, 15]),
+                .. Enumerable.Repeat((byte)0x55, 9), .. sync, .. Gcr.Encode([7, .. data, sum, 0, 0]), .. Enumerable.Repeat((byte)0x55, 8)]);
+        }
+        bytes.AddRange(Enumerable.Repeat((byte)0x55, Cbm1541.TrackBytes(Cbm1541.ZoneOf(track)) - bytes.Count));
+        return Gcr.Cells([.. bytes]);
     }
 
     static readonly byte[] Hello = [.. Enumerable.Range(0, 300).Select(i => (byte)i)];
@@ -169,5 +195,47 @@ public class CbmDiskTests : IDisposable
         Assert.Empty(DiskExport.Available(disk));
         Assert.Equal("1571", CbmDrives.Machine(disk.Commodore)[10..]);
         Assert.Throws<DiskFormatException>(() => DiskExport.Export(path, ExportFormat.G64));
+    }
+
+    [Fact]
+    public void A_1541_disk_is_read_from_an_SCP_and_its_flip_side_read_backwards_as_side_B()
+    {
+        byte[] a = D64(("HELLO", Hello)), b = D64(("LONG", [.. Enumerable.Range(0, 6000).Select(i => (byte)(i * 7))]));
+        // Side 0 holds tracks 1, 2 and 18 of one disk; side 1, its head a track further in, tracks 2, 3 and 18 of another, backwards.
+        var entries = new byte[][]?[36];
+        foreach (int t in new[] { 1, 2, 18 }) entries[2 * (t - 1)] = [GcrCells(a, t)];
+        foreach (int t in new[] { 2, 3, 18 }) entries[2 * (t - 2) + 1] = [[.. GcrCells(b, t).Reverse()]];
+        string path = Save("x.scp", FluxMaker.Scp(entries));
+
+        var sideA = DiskReaders.Open(path);
+        Assert.Equal((CommodoreDrive.C1541, 2), (sideA.Commodore, sideA.FlipSideStart));
+        var v = CbmVolume.Analyse(sideA);
+        Assert.Equal(Hello, v.ReadFile(v.Root.Children.Single()));
+        var sideB = DiskReaders.Open(path + DiskReaders.SideB);
+        Assert.Equal(SectorState.Missing, sideB.Sectors[0].State);
+        foreach (var (disk, d64, tracks) in new[] { (sideA, a, new[] { 1, 2, 18 }), (sideB, b, [2, 3, 18]) })
+            foreach (int t in tracks)
+                for (int s = 0; s < Cbm1541.SectorsOn(t); s++)
+                {
+                    var read = disk.Sectors[Geometry.Block(t - 1, 0, s)];
+                    Assert.Equal(SectorState.Good, read.State);
+                    Assert.Equal(Sector(d64, t, s).ToArray(), read.Data);
+                }
+    }
+
+    [Fact]
+    public void A_D81s_directory_on_track_40_is_listed_with_its_header_and_two_BAM_sectors()
+    {
+        var disk = DiskReaders.OpenBytes("x.d81", Image(CommodoreDrive.C1581, ("HELLO", Hello)));
+        var v = CbmVolume.Analyse(disk);
+        int Block(int sector) => disk.Geometry.Block(39, 0, sector);
+
+        Assert.Equal((CommodoreDrive.C1581, "TEST DISK", "3D"), (disk.Commodore, v.Name, v.DosType));
+        Assert.Equal([Block(1), Block(2)], v.BamBlocks);
+        Assert.Equal([Block(3)], v.DirectoryChain);
+        Assert.Equal([("HELLO", 2)], v.Root.Children.Select(e => (e.Name, v.FileOf(e).DirectoryBlocks)));
+        Assert.Equal(Hello, v.ReadFile(v.Root.Children[0]));
+        Assert.Equal(79 * 40 - 2, v.BlocksFree);
+        Assert.Empty(v.Problems.Select(p => p.Text));
     }
 }

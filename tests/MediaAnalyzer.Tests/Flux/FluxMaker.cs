@@ -57,16 +57,17 @@ internal static class FluxMaker
         for (int i = 0; i < packed.Length * 8; i++) cells[at + i] = (byte)(packed[i / 8] >> 7 - i % 8 & 1);
     }
 
-    /// <summary>An SCP of an Amiga disk at 25 ns: each track its revolutions' cells, 2 µs each.</summary>
-    public static byte[] Scp(IReadOnlyList<byte[][]> tracks)
+    /// <summary>An SCP of an Amiga disk at 25 ns: each track its revolutions' cells, 2 µs each; a null track is left out.</summary>
+    public static byte[] Scp(IReadOnlyList<byte[][]?> tracks)
     {
         using var o = new MemoryStream();
         o.Write(new byte[16 + 168 * 4]);
-        int revolutions = tracks[0].Length;
+        int revolutions = tracks[0]!.Length;
         var offsets = new List<uint>();
         for (int t = 0; t < tracks.Count; t++)
         {
-            offsets.Add((uint)o.Position);
+            offsets.Add(tracks[t] is null ? 0 : (uint)o.Position);
+            if (tracks[t] is not { } track) continue;
             var header = new byte[4 + 12 * revolutions];
             "TRK"u8.CopyTo(header);
             header[3] = (byte)t;
@@ -75,14 +76,14 @@ internal static class FluxMaker
             for (int r = 0; r < revolutions; r++)
             {
                 int start = words.Count;
-                foreach (var cell in tracks[t][r])
+                foreach (var cell in track[r])
                 {
                     gap += 80;
                     if (cell == 0) continue;
                     words.AddRange([(byte)(gap >> 8), (byte)gap]);
                     gap = 0;
                 }
-                BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(4 + 12 * r), (uint)tracks[t][r].Length * 80);
+                BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(4 + 12 * r), (uint)track[r].Length * 80);
                 BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(8 + 12 * r), (uint)(words.Count - start) / 2);
                 BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(12 + 12 * r), (uint)(header.Length + start));
             }
