@@ -57,7 +57,7 @@ internal static class FluxMaker
         for (int i = 0; i < packed.Length * 8; i++) cells[at + i] = (byte)(packed[i / 8] >> 7 - i % 8 & 1);
     }
 
-    /// <summary>An SCP of an Amiga disk at 25 ns: each track its revolutions' cells, 2 µs each; a null track is left out.</summary>
+    /// <summary>An SCP at 25 ns: each track its revolutions' cells, 2 µs each; a null track is left out.</summary>
     public static byte[] Scp(IReadOnlyList<byte[][]?> tracks)
     {
         using var o = new MemoryStream();
