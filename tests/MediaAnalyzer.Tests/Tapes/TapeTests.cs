@@ -11,6 +11,9 @@ public class TapeTests
     /// <summary>A pause, then TEST saved by the ROM to $C000.</summary>
     static TapBuilder Saved() => new TapBuilder().Pulses(1_000_000).RomFile("TEST", 0xC000, Program);
 
+    /// <summary>A byte with its bits turned round, for loaders that read the high bit first.</summary>
+    static byte High(int b) => (byte)Enumerable.Range(0, 8).Sum(i => (b >> i & 1) << 7 - i);
+
     [Fact]
     public void A_tap_file_is_told_from_others_and_its_program_found_with_its_bytes()
     {
@@ -156,6 +159,67 @@ public class TapeTests
 
         var file = Assert.Single(TapBuilder.Analyse(builder.Tap()).Files, f => f.Loader == FreezeMachine.Loader);
         Assert.Equal(("BOOT 1", 0xC000, true), (file.PlainName.TrimEnd(), file.Start, file.ContentGood));
+        Assert.Equal(bytes, file.Content);
+    }
+
+    [Fact]
+    public void An_anirog_boot_is_run_on_the_6502_and_the_block_its_loader_reads_comes_out_with_its_bytes()
+    {
+        // The loader the boot leaves at $0346 (the finder's own copy of it), stored exclusive or $5A.
+        byte[] loader = [.. Convert.FromHexString(
+            "A90885A320560326BDC6A3D0F7A5BD60A9102C0DDCF0FBAD0DDD8E07DD48A9198D0FDDEE20D0684A4A60A00084C0A90B8D11D0CAD0FD" +
+            "88D0FA78A9078D06DDA20120560326BDA5BDC902D0F5A009204603C902F0F9C4BDD0E820460388D0F6C900F0C7A9668D4D0320460385C1" +
+            "20460385C2204603852D204603852E20460391C1E6C1D002E6C2A5C1C52DA5C2E52ED0EB20460348204603488CA002A5B78D20D060")
+            .Select(b => (byte)(b ^ 0x5A))];
+        // $0300-$036F, its vector at $0302 on $033C: JMP $0304, which undoes the exclusive or and writes the border.
+        var boot = new byte[112];
+        byte[] code = [0x8B, 0xE3, 0x3C, 0x03, 0xA2, 0xA2, 0xBD, 0x45, 0x03, 0x49, 0x5A, 0x9D, 0x45, 0x03, 0xCA, 0xD0, 0xF5, 0x8D, 0x20, 0xD0];
+        code.CopyTo(boot, 0);
+        boot[60] = 0x4C; boot[61] = 0x04; boot[62] = 0x03;
+        loader.AsSpan(0, 42).CopyTo(boot.AsSpan(70));
+        // The header, read to $033C, holds the rest of the loader from its byte 52; the file overwrites the bytes before.
+        byte[] rest = [.. new byte[31], .. loader[42..]];
+
+        // The block: twenty $02 and the countdown, high bit first, a byte that is not 0, then the start, the end, the
+        // bytes and where the loader goes on, low bit first; a 0 is shorter than the loader's 263 cycles, a 1 longer.
+        byte[] bytes = [.. Enumerable.Range(0, 64).Select(i => (byte)(i * 37 + 5))];
+        byte[] block = [.. Enumerable.Repeat(High(2), 20), .. Enumerable.Range(0, 10).Select(i => High(9 - i == 0 ? 0xFF : 9 - i)),
+            0x00, 0xC0, 0x40, 0xC0, .. bytes, 0x07, 0xFF];
+        var builder = new TapBuilder().Pulses(1_000_000).RomFile("ANIROG", 0x0300, boot, 3, rest)
+            .LowFirst(176, 352, block).Pulses(1_000_000);
+
+        var a = TapeAnalysis.Run(TapeReaders.Read("anirog.tap", builder.Tap()), CancellationToken.None, null);
+        var file = Assert.Single(a.Files, f => f.Loader == AnirogC64.Loader);
+        Assert.Equal((0xC000, 0xC040, true), (file.Start, file.End, file.ContentGood));
+        Assert.Equal(bytes, file.Content);
+    }
+
+    [Fact]
+    public void An_enigma_boot_is_played_on_the_6502_and_the_block_it_asks_its_loader_for_comes_out_with_its_bytes()
+    {
+        // $0300 on, its vector at $0302 on $0304: the call for $C000-$C03F, and the loader, which keeps the end and
+        // waits for the flag at $02; then the pieces of the loader the finder knows it by: the timer ($03FF), the bit
+        // routine, the pilot and sync tests and the store through $FB.
+        byte[] boot =
+        [
+            0x8B, 0xE3, 0x04, 0x03,
+            0xA9, 0x00, 0x85, 0xFB, 0xA9, 0xC0, 0x85, 0xFC, 0xA9, 0x40, 0xA0, 0xC0, 0x20, 0x16, 0x03, 0x4C, 0x13, 0x03,
+            0x85, 0xFD, 0x84, 0xFE, 0xA9, 0x00, 0x85, 0x02, 0xA5, 0x02, 0xF0, 0xFC, 0x60,
+            0xA9, 0xFF, 0x8D, 0x04, 0xDC, 0xA9, 0x03, 0x8D, 0x05, 0xDC,
+            0xAD, 0x05, 0xDC, 0xA0, 0x19, 0x8C, 0x0E, 0xDC, 0x49, 0x02, 0x4A, 0x4A,
+            0xC9, 0x40, 0xF0, 0x00, 0xC9, 0x5A, 0xF0, 0x00,
+            0xA0, 0x04, 0x84, 0x01, 0xA0, 0x00, 0x91, 0xFB, 0xA0, 0x05, 0x84, 0x01, 0xE6, 0xFB, 0xD0, 0x02, 0xE6, 0xFC,
+            0xA5, 0xFC, 0xC5, 0xFE, 0xD0, 0x00, 0xA5, 0xFB, 0xC5, 0xFD, 0xD0, 0x00, 0xA9, 0x01, 0x85, 0x02,
+        ];
+        // Twenty $40 of pilot, the $5A sync and the bytes, high bit first; a 0 is a wave the timer's high byte is
+        // still 2 after, a 1 one it is 1 after.
+        byte[] bytes = [.. Enumerable.Range(0, 64).Select(i => (byte)(i * 37 + 5))];
+        var builder = new TapBuilder().Pulses(1_000_000).RomFile("ENIGMA", 0x0300, boot)
+            .LowFirst(296, 600, [.. Enumerable.Repeat(High(0x40), 20), High(0x5A), .. bytes.Select(b => High(b))]).Pulses(1_000_000);
+
+        var a = TapeAnalysis.Run(TapeReaders.Read("enigma.tap", builder.Tap()), CancellationToken.None, null);
+        var file = Assert.Single(a.Files, f => f.Loader == Enigma.Loader);
+        Assert.Equal((0xC000, 0xC040, true), (file.Start, file.End, file.ContentGood));
         Assert.Equal(bytes, file.Content);
     }
 }
