@@ -52,21 +52,7 @@ public static class FreezeMachine
                     $"Freeze Machine tape, {where}: the reader at ${boot.Entry:X4}, timer ${boot.Reader.Timer:X4}, the"
                     + $" high byte exclusive-ored with ${boot.Reader.Eor:X2}, a run of 0s, sync ${boot.Reader.Sync1:X2}"
                     + $" ${boot.Reader.Sync2:X2}, bytes to ${start:X4} up to ${end:X4}, no check byte{ran}");
-                result.Files.Add(new TapeFile
-                {
-                    Loader = Loader,
-                    Type = TapeFileType.NonRelocatable,
-                    Header = [],
-                    Data = [[block]],
-                    NameBytes = LoaderReading.Name($"{name} {i + 1}"),
-                    Start = start,
-                    End = start + block.Bytes.Length,
-                    Content = block.Good ? block.Bytes : null,
-                    ContentGood = block.Good,
-                    Notes = notes,
-                    FirstWave = block.LeaderWave,
-                    EndWave = block.TrailerEnd,
-                });
+                result.Files.Add(LoaderBlocks.File(Loader, block, LoaderReading.Name($"{name} {i + 1}"), notes));
             }
         }
         return result;

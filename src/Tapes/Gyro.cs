@@ -21,13 +21,6 @@ public static class Gyro
     /// <summary>The timer's value, the lead-in and sync bytes, and the loader's entry that the boot names.</summary>
     private sealed record Values(int Timer, int Lead, int Sync1, int Sync2, int At);
 
-    private const int Buffer = 0x033C, BufferEnd = 0x03FC, Vector = 0x0302;
-    private const int MinLeadIn = 8;
-    private const int Margin = 31;
-
-    /// <summary>Cycles past the timer's value from which a wave reads as a 1.</summary>
-    private const int After = 12;
-
     // The load of timer B's latch; the bit routine, which waits for the edge, takes the underflow into the
     // carry, restarts the timer and rolls the bit in from the top; the lead-in read until it stops, then the
     // two sync bytes.
@@ -38,132 +31,23 @@ public static class Gyro
     public static Result Find(Waves waves, IReadOnlyList<TapeFile> files, double c64Clock,
         IReadOnlyList<TapeBlock> taken, CancellationToken token = default)
     {
-        var result = new Result([], []);
-        var boots = files.Where(f => f.Loader == RomProfile.Cbm)
-            .Select(f => (File: f, Values: ValuesOf(f))).Where(x => x.Values is not null)
-            .OrderBy(x => x.File.FirstWave).ToList();
-        if (boots.Count == 0)
-            return result;
-
-        var reading = new LoaderReading(waves, c64Clock, taken, Loader);
-        for (var k = 0; k < boots.Count; k++)
-        {
-            var to = Math.Min(reading.Count, k + 1 < boots.Count ? boots[k + 1].File.FirstWave : waves.Count);
-            Read(reading, waves, boots[k].File, boots[k].Values!, to, result, token);
-        }
-        return result;
+        var found = LoaderBlocks.Read(waves, files, RomProfile.Cbm, c64Clock, taken, Loader, ValuesOf, Format, token);
+        return new Result([.. found.Select(x => x.Block)], [.. found.Select(x => Make(waves, x))]);
     }
 
-    private static Values? ValuesOf(TapeFile f)
-    {
-        if (!f.ContentGood || f.Start != Vector || f.Content is not [var low, var high]
-            || f.HeaderBytes is not { Length: 192 } header)
-            return null;
-        var entry = low | high << 8;
-        if (entry is < Buffer or >= BufferEnd)
-            return null;
+    private static Values? ValuesOf(TapeFile f) =>
+        LoaderBlocks.InHeader(f) is (var m, var entry) && LoaderBlocks.CodeOf(m, Timer, Bits, Sync, 13) is { } c
+            ? new Values(c.Timer, c.Lead, c.Sync, m[c.SyncAt + 22], entry) : null;
 
-        var m = header[(entry - Buffer)..];
-        var timer = Cyberload.Find(m, 0, m.Length, Timer);
-        var bits = Cyberload.Find(m, 0, m.Length, Bits);
-        var sync = Cyberload.Find(m, 0, m.Length, Sync);
+    // The name, then the start and the length, low byte first; the check byte is the bytes' sum.
+    private static LoaderBlocks.Format Format(Values v) => new(LoaderBlocks.RunsOut(v.Timer),
+        $"CIA 2's timer B from ${v.Timer:X4}", v.Lead, [v.Sync1, v.Sync2], LowFirst: true, 20,
+        h => (LoaderBlocks.Word(h, 16), LoaderBlocks.Word(h, 18)), Sum: true);
 
-        // The timer restarted one-shot from its latch, and the same lead-in byte compared both times.
-        if (timer < 0 || bits < 0 || sync < 0 || (m[bits + 13] & 0x19) != 0x19 || m[sync + 4] != m[sync + 11])
-            return null;
-        return new Values(m[timer + 1] | m[timer + 6] << 8, m[sync + 4], m[sync + 15], m[sync + 22], entry);
-    }
-
-    private static int Reverse(int b)
-    {
-        var r = 0;
-        for (var i = 0; i < 8; i++)
-            r |= (b >> i & 1) << (7 - i);
-        return r;
-    }
-
-    private static void Read(LoaderReading reading, Waves waves, TapeFile boot, Values v, int to,
-        Result result, CancellationToken token)
-    {
-        var timer = v.Timer;
-        int Bit(double cycles) => cycles >= timer + After ? 1 : 0;
-
-        var at = boot.EndWave;
-        while (at + 64 < to)
-        {
-            if ((at & 0xFFFF) == 0)
-                token.ThrowIfCancellationRequested();
-            if (reading.Skip(ref at))
-                continue;
-            if (reading.LeadIn(at, Reverse(v.Lead), MinLeadIn) is not { } lead) { at++; continue; }
-
-            var bits = new LoaderReading.Bits(WaveBits.With(waves, at, reading.Limit(at), 0, lead.zero, lead.one));
-            int b, leads = 0;
-            while ((b = bits.LowFirst()) == v.Lead)
-                leads++;
-            if (leads < MinLeadIn || b != v.Sync1 || bits.LowFirst() != v.Sync2) { at = Math.Max(at + 1, bits.At); continue; }
-            var dataWave = bits.At;
-            bits.Forget();
-
-            // The name, then the start and the length, low byte first.
-            var head = new int[20];
-            for (var i = 0; i < head.Length && (head[i] = bits.LowFirst()) >= 0; i++) { }
-            if (head.Any(x => x < 0)) { at = Math.Max(at + 1, bits.At); continue; }
-            var start = head[16] | head[17] << 8;
-            var length = head[18] | head[19] << 8;
-
-            var body = new List<byte>(length);
-            var sum = 0;
-            for (var i = 0; i < length; i++)
-            {
-                if ((i & 0xFFF) == 0)
-                    token.ThrowIfCancellationRequested();
-                if ((b = bits.LowFirst()) < 0)
-                    break;
-                body.Add((byte)b);
-                sum = sum + b & 0xFF;
-            }
-
-            var whole = body.Count == length;
-            var stored = whole ? bits.LowFirst() : -1;
-            var faults = new List<string>();
-            if (!whole)
-                faults.Add($"The block ends after {body.Count:N0} of its {length:N0} bytes");
-            else if (stored < 0)
-                faults.Add("The block ends before its check byte");
-            else if (stored != sum)
-                faults.Add($"The check byte is ${stored:X2}; the bytes' sum is ${sum:X2}");
-
-            var block = reading.Block(bits, at, dataWave, bits.At, [.. body], faults, stored >= 0,
-                stored >= 0 && stored != sum, (byte)Math.Max(stored, 0), start, whole && stored >= 0,
-                Bit, Margin, $"CIA 2's timer B from ${timer:X4}");
-            result.Blocks.Add(block);
-            result.Files.Add(Make(waves, block, boot, v, [.. head.Take(16).Select(x => (byte)x)]));
-            at = Math.Max(block.TrailerEnd, at + 1);
-        }
-    }
-
-    private static TapeFile Make(Waves waves, TapeBlock b, TapeFile boot, Values v, byte[] name)
-    {
-        var notes = LoaderReading.Notes(b, LoaderReading.Range(b.Start, b.Bytes.Length),
-            $"Gyro, in the tape header of the boot file at {Cyberload.Clock(waves, boot.FirstWave)}, entered at ${v.At:X4}: " +
-            $"CIA 2's timer B from ${v.Timer:X4}, a lead-in of ${v.Lead:X2}, sync ${v.Sync1:X2} ${v.Sync2:X2}, low bit first; " +
-            "the name, the start and the length, low byte first; the check byte is the bytes' sum");
-
-        return new TapeFile
-        {
-            Loader = Loader,
-            Type = TapeFileType.NonRelocatable,
-            Header = [],
-            Data = [[b]],
-            NameBytes = name,
-            Start = b.Start,
-            End = b.Start + b.Bytes.Length,
-            Content = b.Good ? b.Bytes : null,
-            ContentGood = b.Good,
-            Notes = notes,
-            FirstWave = b.LeaderWave,
-            EndWave = b.TrailerEnd,
-        };
-    }
+    // Named by the name the block carries.
+    private static TapeFile Make(Waves waves, LoaderBlocks.Found<Values> x) => LoaderBlocks.File(Loader, x.Block,
+        [.. x.Head.Take(16).Select(b => (byte)b)],
+        $"Gyro, in the tape header of the boot file at {Cyberload.Clock(waves, x.Boot.FirstWave)}, entered at ${x.Values.At:X4}: " +
+        $"CIA 2's timer B from ${x.Values.Timer:X4}, a lead-in of ${x.Values.Lead:X2}, sync ${x.Values.Sync1:X2} ${x.Values.Sync2:X2}, low bit first; " +
+        "the name, the start and the length, low byte first; the check byte is the bytes' sum");
 }
