@@ -6,9 +6,10 @@ namespace MediaAnalyzer.Tests.Tapes;
 
 /// <summary>
 /// Builds tape images from pulse lengths for the tests. Waves are added in machine cycles of a PAL C64
-/// (<see cref="Clock"/>): one by one with <see cref="Pulses"/>, as bytes the way the ROM's tape routines
-/// write them with <see cref="RomFile"/> and <see cref="RomBlock"/>, as a turbo loader's bits with
-/// <see cref="LowFirst"/>, or as BASICODE with <see cref="Basicode"/>. <see cref="Tap"/> and <see cref="Dmp"/>
+/// (<see cref="Clock"/>), or of a C16 where the builder is made for one: one by one with <see cref="Pulses"/>, as
+/// bytes the way the ROM's tape routines write them with <see cref="RomFile"/> and <see cref="RomBlock"/>, as a
+/// turbo loader's bits with <see cref="LowFirst"/> and <see cref="HighFirst"/>, or as BASICODE with
+/// <see cref="Basicode"/>. <see cref="Tap"/> and <see cref="Dmp"/>
 /// write what was added as a file that <see cref="TapeReaders.Read"/> reads, and <see cref="Analyse"/> reads and
 /// analyses it in one step, as the program does with a file it opens.
 /// </summary>
@@ -17,8 +18,19 @@ internal sealed class TapBuilder
     /// <summary>A PAL C64's clock, in Hz.</summary>
     public const double Clock = 985_248;
 
-    /// <summary>The ROM's short, medium and long waves, in cycles.</summary>
+    /// <summary>The C64 ROM's short, medium and long waves, in cycles.</summary>
     public const int Short = 384, Medium = 528, Long = 688;
+
+    private readonly bool ted;
+    private readonly int shortWave = Short, mediumWave = Medium, longWave = Long;
+
+    /// <summary>A builder for a C64's tape, or with <paramref name="ted"/> for a C16's: the TED ROM's waves are 336,
+    /// 672 and 1,344 cycles, its blocks end with a medium wave, and the TAP names the C16.</summary>
+    public TapBuilder(bool ted = false)
+    {
+        this.ted = ted;
+        if (ted) (shortWave, mediumWave, longWave) = (336, 672, 1344);
+    }
 
     /// <summary>Every wave added, in cycles.</summary>
     public readonly List<int> Waves = [];
@@ -34,13 +46,13 @@ internal sealed class TapBuilder
     /// the odd parity bit.</summary>
     public TapBuilder RomByte(byte b)
     {
-        Pulses(Long).Pulses(Medium);
+        Pulses(longWave).Pulses(mediumWave);
         int ones = 0;
         for (int i = 0; i < 9; i++)
         {
             int bit = i < 8 ? b >> i & 1 : ~ones & 1;
             ones += bit;
-            Pulses(bit == 0 ? Short : Medium).Pulses(bit == 0 ? Medium : Short);
+            Pulses(bit == 0 ? shortWave : mediumWave).Pulses(bit == 0 ? mediumWave : shortWave);
         }
         return this;
     }
@@ -49,11 +61,11 @@ internal sealed class TapBuilder
     /// the bytes, their exclusive or and the end marker.</summary>
     public TapBuilder RomBlock(byte[] bytes, bool repeat, int leader = 200)
     {
-        Pulses(Short, leader);
+        Pulses(shortWave, leader);
         for (int i = 9; i >= 1; i--) RomByte((byte)(repeat ? i : i | 0x80));
         byte check = 0;
         foreach (byte b in bytes) { RomByte(b); check ^= b; }
-        return RomByte(check).Pulses(Long).Pulses(Short);
+        return RomByte(check).Pulses(ted ? mediumWave : longWave).Pulses(shortWave);
     }
 
     /// <summary>A file as the ROM saves it: the 192-byte header with its type, addresses and name, and
@@ -67,8 +79,8 @@ internal sealed class TapBuilder
         BinaryPrimitives.WriteUInt16LittleEndian(header.AsSpan(3), (ushort)(start + data.Length));
         Encoding.ASCII.GetBytes(name).CopyTo(header, 5);
         rest?.CopyTo(header, 21);
-        return RomBlock(header, false).RomBlock(header, true, 79).Pulses(Short, 78).Pulses(300_000)
-            .RomBlock(data, false).RomBlock(data, true, 79).Pulses(Short, 78).Pulses(1_000_000);
+        return RomBlock(header, false).RomBlock(header, true, 79).Pulses(shortWave, 78).Pulses(300_000)
+            .RomBlock(data, false).RomBlock(data, true, 79).Pulses(shortWave, 78).Pulses(1_000_000);
     }
 
     /// <summary>Bytes as a turbo loader reads them, low bit first, a 0 a wave of <paramref name="zero"/>
@@ -77,6 +89,14 @@ internal sealed class TapBuilder
     {
         foreach (byte b in bytes)
             for (int i = 0; i < 8; i++) Pulses((b >> i & 1) == 0 ? zero : one);
+        return this;
+    }
+
+    /// <summary>Bytes as a turbo loader reads them high bit first, the waves as in <see cref="LowFirst"/>.</summary>
+    public TapBuilder HighFirst(int zero, int one, params byte[] bytes)
+    {
+        foreach (byte b in bytes)
+            for (int i = 7; i >= 0; i--) Pulses((b >> i & 1) == 0 ? zero : one);
         return this;
     }
 
@@ -112,6 +132,7 @@ internal sealed class TapBuilder
         var file = new byte[20 + data.Count];
         Encoding.ASCII.GetBytes(version == 2 ? "C16-TAPE-RAW" : "C64-TAPE-RAW").CopyTo(file, 0);
         file[12] = (byte)version;
+        file[13] = (byte)(ted ? 2 : 0);
         BinaryPrimitives.WriteUInt32LittleEndian(file.AsSpan(16), (uint)data.Count);
         data.CopyTo(file, 20);
         return file;

@@ -1,5 +1,4 @@
 using MediaAnalyzer.Tapes;
-using static MediaAnalyzer.Tests.Tapes.Loaders.LoaderTapes;
 
 namespace MediaAnalyzer.Tests.Tapes.Loaders;
 
@@ -12,6 +11,26 @@ public class LoaderTests
 {
     /// <summary>The lead-in compared until it stops, then the sync byte.</summary>
     private static string Sync(int lead, int sync) => $"20 00 C1 C9 {lead:X2} D0 F9 20 00 C1 C9 {lead:X2} F0 F9 C9 {sync:X2} D0 EE ";
+
+    private static byte[] Code(string hex) => Convert.FromHexString(hex.Replace(" ", ""));
+
+    /// <summary>Some bytes to load.</summary>
+    private static byte[] Data(int length, int seed) => [.. Enumerable.Range(0, length).Select(i => (byte)(i * seed + (i >> 3)))];
+
+    private static byte Xor(byte[] bytes) => bytes.Aggregate((byte)0, (a, b) => (byte)(a ^ b));
+
+    private static byte Sum(byte[] bytes) => bytes.Aggregate((byte)0, (a, b) => (byte)(a + b));
+
+    /// <summary>A pause, then the boot as the ROM saves it, with <paramref name="header"/> after the name in its header.</summary>
+    private static TapBuilder Boot(string name, int start, byte[] body, byte[]? header = null, bool ted = false) =>
+        new TapBuilder(ted).Pulses(1_000_000).RomFile(name, start, body, rest: header);
+
+    /// <summary>A turbo block: 24 lead-in bytes, the sync bytes and the bytes, low or high bit first, then sixteen 0s and a pause.</summary>
+    private static TapBuilder Turbo(TapBuilder tape, bool lowFirst, byte lead, byte[] syncs, byte[] bytes, int zero = 216, int one = 352)
+    {
+        byte[] all = [.. Enumerable.Repeat(lead, 24), .. syncs, .. bytes];
+        return (lowFirst ? tape.LowFirst(zero, one, all) : tape.HighFirst(zero, one, all)).Pulses(zero, 16).Pulses(40_000);
+    }
 
     /// <summary>
     /// The files the ROM's routines did not read: their loader, where each starts and its bytes, or "bad" where it
@@ -28,10 +47,9 @@ public class LoaderTests
     {
         var boot = Code("78 A9 10 8D 04 DD A9 01 8D 05 DD A9 10 2C 0D DC F0 FB AD 0D DD 4A A9 19 8D 0E DD 26 A9 60 " + Sync(0x20, 0xA5));
         byte[] one = Data(300, 7), two = Data(40, 13);
-        var read = new LoaderTapes().Rom("DRAGONS", 0xC000, boot)
-            .Turbo(false, 0x20, [0xA5], [0x00, 0x40, 0x2C, 0x41], one, [Xor(one)])
-            .Turbo(false, 0x20, [0xA5], [0x00, 0x08, 0x28, 0x08], two, [Xor(two)]).Run();
-        Assert.Equal([File(DragonsOfFlame.Loader, 0x4000, one), File(DragonsOfFlame.Loader, 0x0800, two)], Files(read));
+        var tape = Turbo(Boot("DRAGONS", 0xC000, boot), false, 0x20, [0xA5], [0x00, 0x40, 0x2C, 0x41, .. one, Xor(one)]);
+        Turbo(tape, false, 0x20, [0xA5], [0x00, 0x08, 0x28, 0x08, .. two, Xor(two)]);
+        Assert.Equal([File(DragonsOfFlame.Loader, 0x4000, one), File(DragonsOfFlame.Loader, 0x0800, two)], Files(TapBuilder.Analyse(tape.Tap())));
     }
 
     [Fact]
@@ -40,8 +58,8 @@ public class LoaderTests
         var loader = Code("78 A9 10 8D 06 DD A9 01 8D 07 DD A9 10 2C 0D DC F0 FB AD 0D DD 4A 4A A9 19 8D 0F DD 66 A9 60 "
             + Sync(0xE0, 0x1C) + "20 00 C1 C9 B7 D0 E7");
         var data = Data(200, 5);
-        var read = new LoaderTapes().Rom("GYRO", 0x0302, [0x51, 0x03], loader)
-            .Turbo(true, 0xE0, [0x1C, 0xB7], Code("47 59 52 4F 20 4D 41 50 20 20 20 20 20 20 20 20 00 20 C8 00"), data, [Sum(data)]).Run();
+        var read = TapBuilder.Analyse(Turbo(Boot("GYRO", 0x0302, [0x51, 0x03], loader), true, 0xE0, [0x1C, 0xB7],
+            [.. "GYRO MAP        "u8, 0x00, 0x20, 0xC8, 0x00, .. data, Sum(data)]).Tap());
         Assert.Equal([File(Gyro.Loader, 0x2000, data)], Files(read));
         Assert.Equal("GYRO MAP", read.Files.Single(f => f.Loader == Gyro.Loader).PlainName.TrimEnd());
     }
@@ -51,8 +69,8 @@ public class LoaderTests
     {
         var boot = Code("78 A9 FF 8D 06 DC A9 04 8D 07 DC A9 10 2C 0D DC F0 FB A9 03 CD 07 DC A9 19 8D 0F DC 26 A9 60 " + Sync(0x71, 0x8E));
         var data = Data(120, 3);
-        var read = new LoaderTapes().Rom("BIKER", 0xC000, boot)
-            .Turbo(false, 0x71, [0x8E], [0x07, 0x00, 0x30, 0x78, 0x30], data, [Xor(data)]).Run();
+        var read = TapBuilder.Analyse(Turbo(Boot("BIKER", 0xC000, boot), false, 0x71, [0x8E],
+            [0x07, 0x00, 0x30, 0x78, 0x30, .. data, Xor(data)]).Tap());
         Assert.Equal([File(ProBiker.Loader, 0x3000, data)], Files(read));
         Assert.Equal("BIKER 7", read.Files.Single(f => f.Loader == ProBiker.Loader).PlainName.TrimEnd());
     }
@@ -62,9 +80,8 @@ public class LoaderTests
     {
         var loader = Code("78 A9 10 8D 04 DD A9 01 8D 05 DD A9 10 2C 0D DC F0 FB AD 0D DD 4A A9 19 8D 0E DD 66 A9 60 " + Sync(0xC7, 0x3D));
         var data = Data(150, 11);
-        var read = new LoaderTapes().Rom("MICRO", 0x0302, [0x51, 0x03], loader)
-            .Turbo(true, 0xC7, [0x3D], [0x01, 0x08, 0x96, 0x00], data, [Xor(data)]).Run();
-        Assert.Equal([File(Microload.Loader, 0x0801, data)], Files(read));
+        var tape = Turbo(Boot("MICRO", 0x0302, [0x51, 0x03], loader), true, 0xC7, [0x3D], [0x01, 0x08, 0x96, 0x00, .. data, Xor(data)]);
+        Assert.Equal([File(Microload.Loader, 0x0801, data)], Files(TapBuilder.Analyse(tape.Tap())));
     }
 
     [Fact]
@@ -72,9 +89,8 @@ public class LoaderTests
     {
         var boot = Code("78 A9 10 8D 06 DD A9 01 8D 07 DD A9 10 2C 0D DC F0 FB AD 0D DD 4A 4A A9 19 8D 0F DD 26 A9 60 " + Sync(0xF0, 0x69));
         var data = Data(256, 3);
-        var read = new LoaderTapes().Rom("AUDIO", 0xC000, boot)
-            .Turbo(false, 0xF0, [0x69], [0x00, 0x60, 0x01], data, [Sum(data)]).Run();
-        Assert.Equal([File(Audiogenic.Loader, 0x6000, data)], Files(read));
+        var tape = Turbo(Boot("AUDIO", 0xC000, boot), false, 0xF0, [0x69], [0x00, 0x60, 0x01, .. data, Sum(data)]);
+        Assert.Equal([File(Audiogenic.Loader, 0x6000, data)], Files(TapBuilder.Analyse(tape.Tap())));
     }
 
     [Fact]
@@ -82,9 +98,11 @@ public class LoaderTests
     {
         var loader = Code("78 A9 FF 8D 04 DC A9 04 8D 05 DC A9 10 2C 0D DC F0 FB A9 03 CD 05 DC A9 19 8D 0E DC 66 A9 60 " + Sync(0x0C, 0xD3));
         byte[] one = Data(100, 17), two = Data(100, 19);
-        var read = new LoaderTapes().Rom("IK", 0x0302, [0x51, 0x03], loader)
-            .Turbo(true, 0x0C, [0xD3], [0x00, 0x90, 0x64, 0x90, 0x00, 0x90], one, [Xor(one)])
-            .Turbo(true, 0x0C, [0xD3], [0x00, 0xA0, 0x64, 0xA0, 0x00, 0x90], two, [Xor(two)]).Spoil().Run();
+        var tape = Turbo(Boot("IK", 0x0302, [0x51, 0x03], loader), true, 0x0C, [0xD3], [0x00, 0x90, 0x64, 0x90, 0x00, 0x90, .. one, Xor(one)]);
+        // A 0 in the second block's bytes, after the lead-in, the sync and twelve bytes, turned into a 1.
+        int spoilt = tape.Waves.Count + (24 + 1 + 12) * 8;
+        Turbo(tape, true, 0x0C, [0xD3], [0x00, 0xA0, 0x64, 0xA0, 0x00, 0x90, .. two, Xor(two)]).Waves[spoilt] = 352;
+        var read = TapBuilder.Analyse(tape.Tap());
         Assert.Equal([File(Ik.Loader, 0x9000, one), $"{Ik.Loader.Name} A000 bad"], Files(read));
         var bad = read.Files.Last(f => f.Loader == Ik.Loader);
         Assert.Equal("bad", bad.Recordings);
@@ -97,8 +115,7 @@ public class LoaderTests
         // The TED tape's turbo 0 is 240 ticks and its 1 is 400; the boot's limit is $0140.
         var boot = Code("78 A9 10 24 01 D0 FC 24 01 F0 FC 18 2C 09 FF F0 01 38 8D 09 FF A9 40 8D 02 FF A9 01 8D 03 FF 26 A9 60 " + Sync(0x3C, 0xC5));
         var data = Data(180, 23);
-        var read = new LoaderTapes(ted: true).Rom("MOLECULE", 0x1001, boot)
-            .Turbo(false, 0x3C, [0xC5], [0x00, 0x30, 0xB4, 0x30], data, [Xor(data)]).Run();
-        Assert.Equal([File(Molecule.Loader, 0x3000, data)], Files(read));
+        var tape = Turbo(Boot("MOLECULE", 0x1001, boot, ted: true), false, 0x3C, [0xC5], [0x00, 0x30, 0xB4, 0x30, .. data, Xor(data)], 240, 400);
+        Assert.Equal([File(Molecule.Loader, 0x3000, data)], Files(TapBuilder.Analyse(tape.Tap())));
     }
 }
