@@ -60,16 +60,22 @@ public static class DiskReaders
     {
         try
         {
-            using FileStream stream = new(
-                path, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Write | FileShare.Delete, 1,
-                FileOptions.RandomAccess);
-            byte[] head = new byte[(int)Math.Min(stream.Length, 256L * 1024)];
-            stream.ReadExactly(head);
-            HardDisk disk = Path.GetExtension(path).Equals(".hdz", StringComparison.OrdinalIgnoreCase)
-                ? ReadHardDisk(path, null, default)   // a packed drive's start is known only once it is unpacked
-                : HardDisk.IsAkai(DriveBytes.FromMemory(head))
-                ? HardDisk.Read(path, DriveBytes.FromFile(stream)) // a sampler volume is read from the file itself
-                : HardDisk.Read(path, DriveBytes.FromMemory(head));
+            HardDisk disk;
+            if (Path.GetExtension(path).Equals(".hdz", StringComparison.OrdinalIgnoreCase))
+            {
+                disk = ReadHardDisk(path, null, default);   // a packed drive's start is known only once it is unpacked
+            }
+            else
+            {
+                using FileStream stream = new(
+                    path, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Write | FileShare.Delete, 1,
+                    FileOptions.RandomAccess);
+                byte[] head = new byte[(int)Math.Min(stream.Length, 256L * 1024)];
+                stream.ReadExactly(head);
+                disk = HardDisk.IsAkai(DriveBytes.FromMemory(head))
+                    ? HardDisk.Read(path, DriveBytes.FromFile(stream)) // a sampler volume is read from the file itself
+                    : HardDisk.Read(path, DriveBytes.FromMemory(head));
+            }
             IReadOnlyList<Partition>? found = disk.Layout != DriveLayout.HardFile
                 ? disk.Partitions
                 : HardDisk.FoundPartitions(path);
@@ -351,7 +357,7 @@ public static class DiskReaders
         return FromBytes(name, name, file, Checksums.Of(file), [], progress, cancel);
     }
 
-    private static byte[] Gunzip(byte[] file)
+    internal static byte[] Gunzip(byte[] file)
     {
         try
         {

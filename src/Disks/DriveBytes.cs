@@ -1,5 +1,4 @@
 using System.Buffers.Binary;
-using System.IO.Compression;
 
 namespace MediaAnalyzer.Disks;
 
@@ -61,19 +60,7 @@ public sealed class DriveBytes
             packed = new byte[stream.Length];
             stream.ReadExactly(packed);
         }
-        byte[] bytes;
-        try
-        {
-            using MemoryStream source = new(packed);
-            using GZipStream gzip = new(source, CompressionMode.Decompress);
-            using MemoryStream output = new();
-            gzip.CopyTo(output);
-            bytes = output.ToArray();
-        }
-        catch (InvalidDataException ex)
-        {
-            throw new DiskFormatException("not a gzip file: " + ex.Message);
-        }
+        byte[] bytes = DiskReaders.Gunzip(packed);
         DriveBytes unpacked = new(null, bytes, bytes.Length, "unpacked from the .hdz into memory");
         return (unpacked, DriveScan.Of(unpacked, packed, progress, cancel));
     }
