@@ -138,7 +138,13 @@ public static class CbmBasic
             {
                 if (b == '"') quoted = !quoted;
                 else if (!quoted && b == Sys)
-                    return Petscii.ScreenToUnicode(Listed(number, body, dialect, machine)).Replace("\n", "");
+                {
+                    // A wrapped row fills the screen's width: the spaces its text drops at the end are put back.
+                    var rows = Listed(number, body, dialect, machine).Split('\n');
+                    var columns = CbmPrint.Screen(machine, 0).Columns;
+                    return Petscii.ScreenToUnicode(string.Concat(rows[..^1].Select(r =>
+                        r.PadRight(columns + r.Count(Petscii.IsMark)))) + rows[^1]);
+                }
             }
         }
         return null;

@@ -56,7 +56,8 @@ public static class CbmTracks
     {
         var n = cells.Length;
         // The decode runs on past the end into the start of the last turn again, at most 3480 cells,
-        // so a sector that wraps round the end is found; hits that begin past the end are dropped.
+        // so a sector that wraps round the end is found; a hit that begins past the end is dropped where
+        // the first pass found it one turn back, and kept where its sync is split over the end and start.
         var turn0 = Math.Clamp(turn ?? n, 1, n);
         var tail = wrap ? Math.Min(turn0, 3480) : 0;
         var cells2 = new byte[n + tail];
@@ -65,7 +66,8 @@ public static class CbmTracks
         var wrapped = BitStream.FromCells(cells2, cells2.Length);
         long[] times = [0, n];
         var hits = GcrSectors.FindSectors(wrapped, times, out _);
-        hits.RemoveAll(h => h.Bit >= n);
+        var firstPass = hits.Where(h => h.Bit < n).Select(h => h.Bit).ToHashSet();
+        hits.RemoveAll(h => h.Bit >= n && firstPass.Contains(h.Bit - turn0));
         var syncs = CountSyncs(cells);
         return Track(source, sha256, halfTrack, wrapped, hits, syncs, times, null,
                      1 / Cbm1541.CellSeconds(zone), null,

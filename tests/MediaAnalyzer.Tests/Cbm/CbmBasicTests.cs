@@ -34,6 +34,14 @@ public class CbmBasicTests
     }
 
     [Fact]
+    public void A_SYS_line_wrapped_over_screen_rows_keeps_the_space_at_the_wrap()
+    {
+        // On a VIC-20's 22 columns the space after LINE is the last cell of the first row.
+        var prg = Program((10, [0x99, .. B(" \"A LONG LINE FOR THE VIC\":"), 0x9E, .. B(" 4110")]));
+        Assert.Equal("10 PRINT \"A LONG LINE FOR THE VIC\":SYS 4110", CbmBasic.SysLine(prg, BasicDialect.V2, ScreenMachine.Vic20));
+    }
+
+    [Fact]
     public void Each_machine_has_its_dialect_and_its_own_words()
     {
         Assert.Equal(BasicDialect.V2, CbmBasic.DialectOf(ScreenMachine.Vic20));

@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using System.Text;
 using MediaAnalyzer.Disks;
 using MediaAnalyzer.Disks.Cbm;
@@ -148,7 +149,7 @@ public class CbmDiskTests : IDisposable
         Assert.Equal([ExportFormat.D64, ExportFormat.G64, ExportFormat.Nib, ExportFormat.Nbz], DiskExport.Available(disk));
 
         string from = path;
-        foreach (var format in new[] { ExportFormat.G64, ExportFormat.Nbz, ExportFormat.Nib, ExportFormat.G64 })
+        foreach (var format in new[] { ExportFormat.Nib, ExportFormat.G64, ExportFormat.Nbz, ExportFormat.G64 })
         {
             // Each export is made from the one before, so the GCR tracks of a G64 and a NIB are carried over too.
             var result = DiskExport.Export(from, format);
@@ -158,6 +159,23 @@ public class CbmDiskTests : IDisposable
             Assert.Equal(Hello, back.ReadFile(back.Root.Children.Single()));
             Assert.Equal("TEST DISK", back.Name);
         }
+    }
+
+    [Fact]
+    public void A_G64_track_that_begins_inside_a_sync_keeps_the_sector_behind_that_sync()
+    {
+        var g64 = DiskExport.Export(Save("x.d64", D64(("HELLO", Hello))), ExportFormat.G64).File;
+        // Track 1 turned to begin with the last of sector 0's five sync bytes, the other four at its end.
+        int at = (int)BinaryPrimitives.ReadUInt32LittleEndian(g64.AsSpan(12)) + 2;
+        var track = g64.AsSpan(at, BinaryPrimitives.ReadUInt16LittleEndian(g64.AsSpan(at - 2)));
+        Assert.Equal([0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0x52], track[..6].ToArray());
+        byte[] turned = [.. track[4..], .. track[..4]];
+        turned.CopyTo(track);
+
+        var disk = DiskReaders.OpenBytes("x.g64", g64);
+        Assert.All(Enumerable.Range(0, 21), s => Assert.Equal(SectorState.Good, disk.Sectors[s].State));
+        var v = CbmVolume.Analyse(disk);
+        Assert.Equal(Hello, v.ReadFile(v.Root.Children.Single()));
     }
 
     [Fact]
