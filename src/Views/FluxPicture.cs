@@ -43,7 +43,7 @@ public sealed class FluxPicture : DrawnControl
         // High enough for nearly every interval, with room above.
         var intervals = Revolutions().SelectMany(r => flux!.Flux.Take(flux.IndexFlux[r + 1]).Skip(flux.IndexFlux[r])).ToArray();
         Array.Sort(intervals);
-        most = intervals.Length == 0 ? 1 : Math.Max(1e-3, intervals[(int)(intervals.Length * 0.99)] * flux!.SampleClock * 1e6 * 1.5);
+        most = intervals.Length == 0 ? 1 : Math.Max(1e-3, intervals[(int)(intervals.Length * 0.99)] / flux!.SampleClock * 1e6 * 1.5);
         InvalidateVisual();
     }
 
@@ -85,7 +85,7 @@ public sealed class FluxPicture : DrawnControl
             for (int i = flux.IndexFlux[r]; i < flux.IndexFlux[r + 1] && i < flux.Flux.Length; i++)
             {
                 time += flux.Flux[i];
-                int x = (int)(Across(r, time) * w), y = h - 1 - (int)(flux.Flux[i] * flux.SampleClock * 1e6 / most * h);
+                int x = (int)(Across(r, time) * w), y = h - 1 - (int)(flux.Flux[i] / flux.SampleClock * 1e6 / most * h);
                 if (x >= 0 && x < w && y >= 0 && y < h) pixels[y * w + x] = dot;
             }
         }
@@ -109,7 +109,7 @@ public sealed class FluxPicture : DrawnControl
         if (flux is null || !Revolutions().Any()) return;
         var p = e.GetPosition(this);
         int r = Revolutions().First();
-        double ms = p.X / RenderSize.Width * (flux.IndexTimes[r + 1] - flux.IndexTimes[r]) * flux.SampleClock * 1e3;
+        double ms = p.X / RenderSize.Width * (flux.IndexTimes[r + 1] - flux.IndexTimes[r]) / flux.SampleClock * 1e3;
         double us = (RenderSize.Height - p.Y) / (RenderSize.Height - Top) * most;
         Pointer?.Invoke($"{ms:F3} ms after the index · {us:F2} µs between transitions");
     }

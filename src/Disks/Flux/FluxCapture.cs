@@ -12,7 +12,7 @@ public sealed class FluxCapture
     /// <summary>The flux sample at each index pulse.</summary>
     public required IReadOnlyList<int> IndexFlux { get; init; }
 
-    /// <summary>Seconds per flux sample.</summary>
+    /// <summary>Flux samples a second.</summary>
     public required double SampleClock { get; init; }
 
     /// <summary>One revolution's index-to-index span measured on the machine's own counter, one entry per
