@@ -707,10 +707,18 @@ public partial class MainWindow
         e.Handled = true;
     }
 
-    /// <summary>Opens a file, folder, archive, hard disk image or KryoFlux dump: its folder fills the
-    /// list and it is chosen in it.</summary>
+    /// <summary>Opens a file, folder, archive, hard disk image, KryoFlux dump, archive member or
+    /// partition: its folder fills the list and it is chosen in it.</summary>
     public void OpenPath(string path)
     {
+        // A member of an archive or a partition of a drive file: the folder holding its container, its row chosen.
+        int cut = path.IndexOf(DiskReaders.ArchiveSeparator, StringComparison.Ordinal);
+        if (cut > 0 && File.Exists(path[..cut]))
+        {
+            string container = Path.GetFullPath(path[..cut]);
+            OpenFolder(Path.GetDirectoryName(container)!, container + path[cut..]);
+            return;
+        }
         try { path = Path.GetFullPath(path); }
         catch (Exception ex) when (ex is ArgumentException or NotSupportedException or PathTooLongException)
         {
