@@ -184,12 +184,16 @@ namespace MediaAnalyzer
                 catch (Exception)
                 {
                 }
-                RegistryKey shellKey = Registry.ClassesRoot.CreateSubKey(@"Directory\shell\MediaAnalyzer");
-                shellKey.SetValue("", "Analyze with MediaAnalyzer");
-                shellKey.SetValue("Icon", "\"" + Assembly.GetEntryAssembly().Location + "\"");
-                RegistryKey commandKey = Registry.ClassesRoot.CreateSubKey(@"Directory\shell\MediaAnalyzer\command");
-                commandKey.SetValue("", "\"" + Assembly.GetEntryAssembly().Location + "\" \"%1\"");
-                commandKey.Close();
+                using (RegistryKey shellKey = Registry.ClassesRoot.CreateSubKey(@"Directory\shell\MediaAnalyzer"))
+                {
+                    shellKey.SetValue("", "Analyze with MediaAnalyzer");
+                    shellKey.SetValue("Icon", "\"" + Assembly.GetEntryAssembly().Location + "\"");
+                }
+                using (RegistryKey commandKey = Registry.ClassesRoot.CreateSubKey(@"Directory\shell\MediaAnalyzer\command"))
+                {
+                    commandKey.SetValue("", "\"" + Assembly.GetEntryAssembly().Location + "\" \"%1\"");
+                    commandKey.Close();
+                }
             }
             catch (Exception exception)
             {
