@@ -690,7 +690,7 @@ public sealed class AkaiVolume : DiskVolume
                 Problem(sector, $"{take.Name}: its end word {rateWord:N0} is before its start word {endWord:N0}");
             }
             takeStarts[take] = 2L * endWord;
-            int clusters = ClaimClusters(take, periphery, true);
+            int clusters = periphery != 0 ? ClaimClusters(take, periphery, true) : 0;
             long capacity = clusters * ClusterBlocks * (long)BlockBytes;
             if (periphery != 0 && 2L * rateWord > capacity)
             {
