@@ -98,7 +98,7 @@ public static partial class BootblockListing
             if (l.Target is { } target && target < Size && labels.Contains((int)target) && text.EndsWith($"${target:X}", StringComparison.Ordinal))
                 text = text[..^$"${target:X}".Length] + LabelName((int)target);
             foreach (uint address in l.References)
-                if (address < Size) text = text.Replace($"${address:X}(pc", LabelName((int)address) + "(pc", StringComparison.Ordinal);
+                if (address < Size && labels.Contains((int)address)) text = text.Replace($"${address:X}(pc", LabelName((int)address) + "(pc", StringComparison.Ordinal);
             return text;
         }
 
