@@ -846,7 +846,7 @@ public sealed class SfsVolume : DiskVolume
             nul = b.Length;
         }
 
-        end = nul + 1;
+        end = Math.Min(nul + 1, b.Length);
         return System.Text.Encoding.Latin1.GetString(b, at, nul - at);
     }
 
