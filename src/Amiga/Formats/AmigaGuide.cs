@@ -186,6 +186,7 @@ public sealed class AmigaGuide
                     {
                         return true;
                     }
+                    Flush();
                     var embedded = System.Text.Encoding.Latin1.GetString(data).Replace("\r", "").Split('\n');
                     for (var i = 0; i < embedded.Length; i++)
                     {
