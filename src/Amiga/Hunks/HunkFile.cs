@@ -119,9 +119,9 @@ public sealed class HunkFile
                         hunk.DataSize = longs * 4;
                         hunk.Data = reader.Bytes(longs * 4).ToArray();
                     }
-                    if (longs * 4 > hunk.AllocSize)
+                    if ((ulong)longs * 4 > hunk.AllocSize)
                         throw new HunkFormatException(position,
-                            $"hunk {current} holds {longs * 4} bytes but the header gives {hunk.AllocSize}");
+                            $"hunk {current} holds {(ulong)longs * 4} bytes but the header gives {hunk.AllocSize}");
                     hunk.FileOffset = position;
                     break;
 
@@ -163,8 +163,10 @@ public sealed class HunkFile
                     reader.Bytes(reader.Long() * 4);
                     break;
 
-                case HunkName: // HUNK_NAME names the current hunk.
-                    Current(hunks, current, position).Name = reader.String(reader.Long());
+                case HunkName: // HUNK_NAME names the hunk whose block follows it.
+                    if (current + 1 >= hunks.Count)
+                        throw new HunkFormatException(position, $"name block after the last of {hunks.Count} hunks");
+                    hunks[current + 1].Name = reader.String(reader.Long());
                     break;
 
                 case HunkBreak:

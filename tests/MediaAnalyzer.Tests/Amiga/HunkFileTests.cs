@@ -13,9 +13,10 @@ public class HunkFileTests
         return bytes;
     }
 
-    // A code hunk that points at a chip data hunk, with a symbol and a relocation.
+    // A named code hunk that points at a chip data hunk, with a symbol and a relocation.
     static readonly byte[] Program = Longs(
         0x3F3, 0, 2, 0, 1, 3, 0x40000001,                 // header: no residents, hunks 0 to 1, the second in chip memory
+        0x3E8, 1, 0x636F6465,                             // name: "code", for the hunk whose block follows
         0x3E9, 3, 0x41F90000, 0x00007000, 0x4E754E71,     // code: lea data,a0; moveq #0,d0; rts; nop
         0x3EC, 1, 1, 2, 0,                                // reloc32: one offset into hunk 1, at 2
         0x3F0, 2, 0x73746172, 0x74000000, 0, 0,           // symbol "start" at 0
@@ -30,6 +31,7 @@ public class HunkFileTests
 
         Assert.Equal(["CODE", "DATA"], file.Hunks.Select(h => h.TypeName));
         var code = file.Hunks[0];
+        Assert.Equal("code", code.Name);
         Assert.Equal([new HunkFile.Relocation(1, 2)], code.Relocations);
         Assert.Equal([new HunkFile.Symbol("start", 0)], code.Symbols);
         Assert.Equal(HunkFile.MemoryChip, file.Hunks[1].MemoryAttributes);
