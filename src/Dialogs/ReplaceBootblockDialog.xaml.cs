@@ -200,6 +200,7 @@ public partial class ReplaceBootblockDialog : Window
         if (chosen is null)
         {
             NewLines.Children.Clear();
+            shownRun++;
             Listing.Text = "";
         }
         else
