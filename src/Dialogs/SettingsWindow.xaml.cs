@@ -233,6 +233,8 @@ namespace MediaAnalyzer.Dialogs
             {
                 MessageDialog.Show(this, "DAT files", "They could not be added", error.Message);
                 // some of them may have landed before the failure
+                App.DatsChanged();
+                SourcesChanged = true;
                 ShowDats();
                 return;
             }
