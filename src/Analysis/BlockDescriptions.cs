@@ -183,7 +183,7 @@ public static partial class BlockDescriptions
             sb.Append($" · xvs: {found}");
 
         var sector = a.Disk.Sectors[block];
-        if (sector.State is not (SectorState.Good or SectorState.Unchecked or SectorState.Missing))
+        if (sector.State is not (SectorState.Good or SectorState.Unchecked or SectorState.Missing) || sector.DosError is not null)
             sb.Append($" · read: {ReadText(sector)}");
 
         return sb.ToString();
@@ -330,7 +330,7 @@ public static partial class BlockDescriptions
             f.Add(new Field(a.Volume is CbmVolume ? "C64 viruses" : "xvs", found, false));
 
         var sector = a.Disk.Sectors[block];
-        if (sector.State is not (SectorState.Good or SectorState.Unchecked or SectorState.Missing))
+        if (sector.State is not (SectorState.Good or SectorState.Unchecked or SectorState.Missing) || sector.DosError is not null)
             f.Add(new Field(a.Disk.HasReadResults ? "Read" : "Image says", ReadText(sector),
                 sector.State == SectorState.Unstable ? null : false));
 

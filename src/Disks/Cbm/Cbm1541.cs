@@ -110,7 +110,8 @@ public static class Cbm1541
     /// </summary>
     public static string ErrorsText(IEnumerable<SectorRead> sectors)
     {
-        var faulty = sectors.Where(s => s.State is not (SectorState.Good or SectorState.Missing or SectorState.Unstable)).ToList();
+        var faulty = sectors.Where(s => s.State is not (SectorState.Good or SectorState.Unchecked or SectorState.Missing or SectorState.Unstable)
+            || (s.State == SectorState.Missing && s.DosError is not null)).ToList();
         if (faulty.Count == 0) return "none";
         var kinds = faulty.GroupBy(s => s.DosError is { } code ? $"{code} {ErrorText(code)}"
                 : s.ErrorByte is { } raw ? $"error byte {raw:X2}" : s.State.ToString(), StringComparer.Ordinal)

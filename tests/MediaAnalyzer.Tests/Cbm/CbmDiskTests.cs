@@ -121,6 +121,7 @@ public class CbmDiskTests : IDisposable
         var d64 = D64(("HELLO", Hello));
         var errors = Enumerable.Repeat((byte)1, Geometry.Blocks).ToArray();
         errors[Geometry.Block(0, 0, 1)] = 5;                         // 1/1: DOS error 23, data checksum wrong
+        errors[Geometry.Block(0, 0, 2)] = 2;                         // 1/2: DOS error 20, header block not found
         string path = Save("e.d64", [.. d64, .. errors]);
         var disk = DiskReaders.Open(path);
         var v = CbmVolume.Analyse(disk);
@@ -130,6 +131,8 @@ public class CbmDiskTests : IDisposable
         var hello = v.Root.Children[0];
         Assert.Contains("1/1, its sector 2, does not read: DOS error 23, data checksum wrong", hello.Problems);
         Assert.Equal(254, v.ReadFile(hello).Length);
+        const string Listed = "2 sectors: 1 × 20 header block not found, 1 × 23 data checksum wrong";
+        Assert.Equal(Listed, Cbm1541.ErrorsText(disk.Sectors));
 
         // A rebuilt GCR track shows the error again; a D64 keeps it as its error byte.
         foreach (var format in new[] { ExportFormat.G64, ExportFormat.D64 })
@@ -138,6 +141,7 @@ public class CbmDiskTests : IDisposable
             Assert.True(result.Verified, string.Join("\n", result.Lines));
             var back = DiskReaders.OpenBytes("back" + DiskExport.Extension(format), result.File);
             Assert.Equal(23, back.Sectors[Geometry.Block(0, 0, 1)].DosError);
+            Assert.Equal(Listed, Cbm1541.ErrorsText(back.Sectors));
         }
     }
 
