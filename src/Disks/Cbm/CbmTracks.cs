@@ -85,6 +85,7 @@ public static class CbmTracks
             if (run >= 10) n++;
             run = 0;
         }
+        if (run >= 10 && run < cells.Length) n++;
         return n;
     }
 

@@ -180,6 +180,13 @@ public class CbmDiskTests : IDisposable
         Assert.All(Enumerable.Range(0, 21), s => Assert.Equal(SectorState.Good, disk.Sectors[s].State));
         var v = CbmVolume.Analyse(disk);
         Assert.Equal(Hello, v.ReadFile(v.Root.Children.Single()));
+
+        // Track 1 holding one header alone, its sync over the end and the start: a sector not found there is error 20, not 21.
+        track.Fill(0x55);
+        Gcr.Encode([8, 1 ^ 'B' ^ 'A', 0, 1, (byte)'B', (byte)'A', 15, 15]).CopyTo(track);
+        track[^5..].Fill(0xFF);
+        var one = DiskReaders.OpenBytes("y.g64", g64).Sectors;
+        Assert.Equal((SectorState.DataMissing, SectorState.Missing, 20), (one[0].State, one[1].State, one[1].DosError));
     }
 
     [Fact]
