@@ -55,7 +55,7 @@ public sealed class PetScreen : CbmScreen
 
         if (b is >= 0x20 and <= 0x7F)
         {
-            var code = (byte)(b & 0x3F);
+            var code = (byte)(b >= 0x60 ? b & 0xDF : b & 0x3F);
             if (code == 0x22)
             {
                 quote = !quote;
