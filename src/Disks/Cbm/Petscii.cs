@@ -212,7 +212,7 @@ public static class Petscii
             };
             if (code is { } point)
             {
-                result.Append(char.ConvertFromUtf32(point));
+                result.Append(char.IsSurrogate(c) ? c.ToString() : char.ConvertFromUtf32(point));
             }
         }
 

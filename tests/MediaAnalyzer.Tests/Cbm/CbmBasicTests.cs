@@ -29,6 +29,7 @@ public class CbmBasicTests
         Assert.True(CbmBasic.IsProgram(prg));
         var listed = CbmBasic.List(prg, BasicDialect.V2, ScreenMachine.C64).Select(Petscii.ScreenToUnicode).ToList();
         Assert.Equal(["10 PRINT\"A\U0001FB75\":SYS 2061", "20 END"], listed);
+        Assert.Equal(listed[0], Petscii.ScreenToUnicode(listed[0]));   // text outside the screen ranges, a pair of surrogates too, passes unchanged
         Assert.Equal("10 PRINT\"A\U0001FB75\":SYS 2061", CbmBasic.SysLine(prg, BasicDialect.V2, ScreenMachine.C64));
         Assert.Null(CbmBasic.SysLine(Program((10, [0x80])), BasicDialect.V2, ScreenMachine.C64));
     }
@@ -56,6 +57,8 @@ public class CbmBasicTests
         Assert.True(CbmBasic.Spell([0xDA, 0x22], BasicDialect.V4, ref quoted, spelt));
         Assert.True(quoted);
         Assert.Equal("DIRECTORY\"", Encoding.ASCII.GetString([.. spelt]));
+        // $62 prints screen code $42, a graphic, on the PET as on the others, and is no quote: $12 then turns reverse on.
+        Assert.Equal("\uE062\uE241", CbmPrint.Line(ScreenMachine.Pet, [0x62, 0x12, 0x41]));
         // A zero ends the line: what follows it is not spelt.
         Assert.False(CbmBasic.Spell([0x41, 0, 0x42], BasicDialect.V2, ref quoted, spelt));
     }
