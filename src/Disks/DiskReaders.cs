@@ -215,7 +215,8 @@ public static class DiskReaders
         if (IsHardDiskFile(path))
         {
             HardDisk disk = ReadHardDisk(path, progress, cancel);
-            return disk.Open(disk.Partitions[0]);    // the first partition
+            return disk.Open(disk.Partitions.FirstOrDefault()    // the first partition
+                ?? throw new DiskFormatException(Path.GetFileName(path) + " has no partitions"));
         }
         byte[] data;
         using (FileStream stream = new(path, FileMode.Open, FileAccess.Read,

@@ -20,6 +20,13 @@ public class HardDiskTests
         Assert.Equal(Checksums.Of(drive).Sha256, dh1.FileSums.Sha256);
         Assert.True(dh1.IsHardDisk);
         Assert.Empty(DiskExport.Available(dh1));
+
+        // An RDB that lists no partition: the drive is offered by its own path, and opening it is a format error.
+        byte[] none = (byte[])drive.Clone();
+        BinaryPrimitives.WriteUInt32BigEndian(none.AsSpan(28), uint.MaxValue);
+        string empty = files.Write("n.hdf", none);
+        Assert.Equal([empty], DiskReaders.PartitionEntries(empty));
+        Assert.Throws<DiskFormatException>(() => DiskReaders.Open(empty));
     }
 
     [Fact]
