@@ -643,7 +643,7 @@ public static class DmsDisk
             if (n > 0)
             {
                 for (int i = 0; i < n; i++) ptLen[i] = (byte)bits.Take(4);
-                Array.Clear(ptLen, n, np - n);
+                if (n < np) Array.Clear(ptLen, n, np - n);
                 return MakeTable(np, ptLen, 8, ptTable);
             }
 
