@@ -69,7 +69,7 @@ public static class ExtendedAdf
         // it comes from whether any raw track runs past 150 000 bits.
         var biggest = records.FirstOrDefault(r => !r.Raw && r.Bytes >= 11 * 512);
         int spt = biggest.Bytes != 0 || !records.Any(r => r.Raw)
-            ? biggest.Bits > 0 ? (biggest.Bits <= 150000 ? 11 : 22) : (biggest.Bytes < 22 * 512 ? 11 : 22)
+            ? biggest.Bits > 0 ? (biggest.Bits < 22 * 512 * 8 ? 11 : 22) : (biggest.Bytes < 22 * 512 ? 11 : 22)
             : records.Any(r => r.Raw && r.Bits > 150000) ? 22 : 11;
 
         var formats = new FormatSearch();
