@@ -52,9 +52,12 @@ public static class CtRawDisk
             }
             else if (name == "TRCK" && length >= 28)
             {
-                records.Add(((int)BinaryPrimitives.ReadUInt32BigEndian(span[(at + 16)..]),
-                             (int)BinaryPrimitives.ReadUInt32BigEndian(span[(at + 20)..]),
-                             BinaryPrimitives.ReadUInt32BigEndian(span[(at + 24)..])));
+                uint cyl = BinaryPrimitives.ReadUInt32BigEndian(span[(at + 16)..]);
+                uint hd = BinaryPrimitives.ReadUInt32BigEndian(span[(at + 20)..]);
+                if (cyl > 255 || hd > 1)
+                    problems.Add($"TRCK record at byte {at:N0} names cylinder {cyl}, head {hd}, out of range");
+                else
+                    records.Add(((int)cyl, (int)hd, BinaryPrimitives.ReadUInt32BigEndian(span[(at + 24)..])));
             }
             at = next;
         }
@@ -70,7 +73,7 @@ public static class CtRawDisk
             progress?.Report(($"Reading track {cylinder}.{head}", 90.0 * progressIndex++ / records.Count));
             int index = cylinder * 2 + head;
             var problemsIn = new List<string>();
-            if (!tracks.TryGetValue(info, out var block)) { problemsIn.Add("no DATA record for this track"); continue; }
+            if (!tracks.TryGetValue(info, out var block)) { problems.Add($"track {cylinder}.{head}: no DATA record for this track"); continue; }
 
             var extra = span.Slice(block.Data, block.Length);
             var revs = Revolutions(extra, problemsIn, ref packsRead, ref packsBad);
