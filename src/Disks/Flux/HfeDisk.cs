@@ -78,7 +78,8 @@ public static class HfeDisk
                 continue;
             }
             int blocks = (length + Block - 1) / Block;
-            if (offset + (blocks - 1) * Block + Math.Min(Block, length - (blocks - 1) * Block) > file.Length)
+            if (offset + (blocks - 1) * Block + Math.Min(Block, length - (blocks - 1) * Block) > file.Length
+                || (length / 2 > 0 && offset + (length / 2 - 1) / 256 * Block + 256 + (length / 2 - 1) % 256 + 1 > file.Length))
             {
                 notes.Add($"cylinder {cyl}: its bytes run past the end of the file");
                 continue;
