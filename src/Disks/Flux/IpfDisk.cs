@@ -174,7 +174,7 @@ public static class IpfDisk
 			var streams = new List<byte[]>();
 			for (int pass = 0; pass < (irregular ? 2 : 1); pass++)
 			{
-				streams.Add(Cells(ext, im, encoder, pass, ctx));
+				streams.Add(Cells(ext, im, encoder, pass, pass == 0 ? ctx : new List<string>()));
 			}
 			int bits = im.TrackBits;
 			var buffer = new byte[bits * streams.Count];
@@ -296,7 +296,7 @@ public static class IpfDisk
 		ReadOnlySpan<byte> extra, int at, bool dataInBits, Action<int> encode,
 		Action<int> raw, Random random, List<string> problems, int block)
 	{
-		while (at < extra.Length && extra[at] != 0)
+		while (at >= 0 && at < extra.Length && extra[at] != 0)
 		{
 			byte head = extra[at++];
 			int width = head >> 5;
@@ -381,7 +381,7 @@ public static class IpfDisk
 	{
 		var elements = new List<GapElement>();
 		int repeat = 0;
-		while (at < extra.Length && extra[at] != 0)
+		while (at >= 0 && at < extra.Length && extra[at] != 0)
 		{
 			byte head = extra[at++];
 			int width = head >> 5;
