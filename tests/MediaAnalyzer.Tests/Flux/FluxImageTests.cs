@@ -1,5 +1,6 @@
 using MediaAnalyzer.Disks;
 using MediaAnalyzer.Disks.Flux;
+using MediaAnalyzer.Disks.Tracks;
 
 namespace MediaAnalyzer.Tests.Flux;
 
@@ -105,5 +106,16 @@ public sealed class FluxImageTests : IDisposable
         var tracks = Tracks();
         AssertDisk(DiskReaders.Open(Temp("disk.hfe", FluxMaker.Hfe(tracks))), 1);
         AssertDisk(DiskReaders.Open(Temp("disk.raw", FluxMaker.CtRaw([.. tracks.Select(t => new[] { t, t })]))), 2);
+    }
+
+    [Fact]
+    public void A_fuzzball_track_read_badly_once_is_read_from_the_next_revolution()
+    {
+        var good = FluxMaker.Clocked(100150);
+        for (int i = 0; i < 16; i++) good[1000 + i] = (byte)(0x4489 >> 15 - i & 1);
+        var bad = (byte[])good.Clone();
+        bad[2001] = 1;
+        var (layout, _) = TrackFormats.Try(new FormatSearch(), 156, TrackStream.FromCells([.. good, .. bad], [0, 100150, 200300], 2000), TrackFormats.ById["fuzzball"]);
+        Assert.True(layout?.Complete);
     }
 }

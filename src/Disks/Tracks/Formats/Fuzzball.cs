@@ -57,7 +57,7 @@ static class Fuzzball
 					sum2 ^= Mfm.Be32(data, 4 * i);
 
 				if (Mfm.Be32(sum1bytes, 0) != sum2)
-					return null;
+					continue;
 
 				track.SetAllSectorsValid();
 				track.TotalBits = 106000; // a fake value
