@@ -118,4 +118,24 @@ public sealed class FluxImageTests : IDisposable
         var (layout, _) = TrackFormats.Try(new FormatSearch(), 156, TrackStream.FromCells([.. good, .. bad], [0, 100150, 200300], 2000), TrackFormats.ById["fuzzball"]);
         Assert.True(layout?.Complete);
     }
+
+    [Fact]
+    public void An_ibm_track_of_unknown_length_takes_its_own_long_length()
+    {
+        const int length = 111000;
+        var bits = new List<byte>();
+        void Put(byte[] b) { var m = new byte[2 * b.Length]; Mfm.EncodeBytes(MfmLayout.Mfm, b.Length, b, m); foreach (var x in m) for (int i = 7; i >= 0; i--) bits.Add((byte)(x >> i & 1)); }
+        void Field(byte mark, byte[] f)
+        {
+            Put(new byte[12]);
+            for (int i = 0; i < 48; i++) bits.Add((byte)(0x4489 >> 15 - i % 16 & 1));
+            var crc = IbmMfm.Crc(mark, f);
+            Put([mark, .. f, (byte)(crc >> 8), (byte)crc, .. Enumerable.Repeat((byte)0x4E, 22)]);
+        }
+        for (byte s = 1; s <= 9; s++) { Field(0xFE, [0, 0, s, 2]); Field(0xFB, new byte[512]); }
+        var cells = bits.Concat(FluxMaker.Clocked(length - bits.Count)).ToArray();
+        var (layout, _) = TrackFormats.Try(new FormatSearch(), 0, TrackStream.FromCells(cells, [0, length], 2000), TrackFormats.ById["ibm_mfm_dd_unknown_length"]);
+        Assert.Equal(((uint?)length, false), (layout.TotalBits, layout.LengthMismatch));
+    }
+
 }

@@ -242,10 +242,11 @@ internal static class Ibm
         {
             // Gap from the end of sector i to the start of the next one. The last sector wraps
             // round to the first. For example, a last sector ending at 99000 and a first one
-            // starting at 500, on a 100000-cell track, gives -98500+100000=1500. A gap that is
-            // still negative after adding one track length means the sectors overlap.
+            // starting at 500, on a 100000-cell track, gives -98500+100000=1500. Any other negative
+            // gap, or a wrapped gap still negative after adding one track length, means the
+            // sectors overlap.
             var len = secs[(i + 1) % secs.Count].Offset - secs[i].EndOffset;
-            if (len <= 0)
+            if (len <= 0 && i == secs.Count - 1)
                 len += (int)s.TrackLenBc;
             if (len < 0)
             {
@@ -394,7 +395,7 @@ internal static class Ibm
             string[] names =
             [
                 "ibm_mfm_dd_long_102200", "ibm_mfm_dd_long_103300", "ibm_mfm_dd_long_104400", "ibm_mfm_dd_long_105500",
-                "ibm_mfm_dd_long_106600"
+                "ibm_mfm_dd_long_106600", "ibm_mfm_dd_long_108800", "ibm_mfm_dd_long_111000"
             ];
 
             // TrackLenBc is read only after moving to the next index.
@@ -407,8 +408,8 @@ internal static class Ibm
             {
                 // Each threshold is the midpoint between two neighbouring lengths. For a measured
                 // 103000: 103000 is above the first midpoint of 102750 but not above the second of
-                // 103850, so the loop stops at i=1 and picks 103300. Any length above 106050 ends
-                // at the last entry, 106600, because the two longest formats are not in this list.
+                // 103850, so the loop stops at i=1 and picks 103300. Any length above 109900 ends
+                // at the last entry, 111000.
                 var limit = (Handler(names[i]).BytesPerSector + Handler(names[i + 1]).BytesPerSector) / 2;
                 if (s.TrackLenBc <= limit)
                     break;
