@@ -138,4 +138,19 @@ public sealed class FluxImageTests : IDisposable
         Assert.Equal(((uint?)length, false), (layout.TotalBits, layout.LengthMismatch));
     }
 
+    [Theory]
+    [InlineData("sensible", 0u)]
+    [InlineData("sliding_skill", 0x44894489u)]
+    [InlineData("yo_joe_b", 0x4489u)]
+    public void A_layout_starts_at_the_first_cell_of_its_sync(string id, uint sync)
+    {
+        var cells = id == "sensible" ? FluxMaker.Sensible(0, new byte[0x1800]) : FluxMaker.Clocked(100150);
+        var head = new byte[8];
+        Mfm.EncodeBytes(MfmLayout.EvenOdd, 4, [0xFF, 0, 0, 0], head, 1);
+        byte[] put = sync > 0xFFFF ? [0x44, 0x89, 0x44, 0x89, .. head] : sync != 0 ? [0x44, 0x89] : [];
+        for (int i = 0; i < put.Length * 8; i++) cells[1000 + i] = (byte)(put[i / 8] >> 7 - i % 8 & 1);
+        var (layout, _) = TrackFormats.Try(new FormatSearch(), 0, TrackStream.FromCells(cells, [0, cells.Length], 2000), TrackFormats.ById[id]);
+        Assert.Equal(1001u, layout.DataBitOff);
+    }
+
 }

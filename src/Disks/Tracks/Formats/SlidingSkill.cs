@@ -33,7 +33,7 @@ static class SlidingSkill
 				// Track data sync and data
 
 				// Read in next long, accept 0xffTTxxxx
-				track.DataBitOff = s.IndexOffsetBc - 15;
+				track.DataBitOff = s.IndexOffsetBc - 31;
 				if (s.NextBytes(raw8) is -1) {
 					return null;
 				}
