@@ -43,7 +43,7 @@ internal static class YoJoe
                 continue;
             }
 
-            track.DataBitOff = s.IndexOffsetBc - 16;
+            track.DataBitOff = s.IndexOffsetBc - 15;
             if (s.NextBytes(mfm) == -1)
             {
                 break;
