@@ -122,12 +122,12 @@ namespace MediaAnalyzer
                             if (MI.Get(StreamKind.Audio, j, "Language/String").Equals(""))
                             {
                                 //Tonspur nicht msp eingetragen
-                                tempString += "Unbekannt " + MI.Get(StreamKind.Audio, j, "Format") + " " + int.Parse(MI.Get(StreamKind.Audio, j, "BitRate")) / 1000 + " kbit/s | ";
+                                tempString += "Unbekannt " + MI.Get(StreamKind.Audio, j, "Format") + " " + getKbit(MI.Get(StreamKind.Audio, j, "BitRate")) + " kbit/s | ";
                             }
                             else
                             {
                                 //Tonspur den kompletten Infos entsprechend, in temporären String zusammenführen
-                                tempString += MI.Get(StreamKind.Audio, j, "Language/String") + " " + MI.Get(StreamKind.Audio, j, "Format") + " " + int.Parse(MI.Get(StreamKind.Audio, j, "BitRate")) / 1000 + " kbit/s | ";
+                                tempString += MI.Get(StreamKind.Audio, j, "Language/String") + " " + MI.Get(StreamKind.Audio, j, "Format") + " " + getKbit(MI.Get(StreamKind.Audio, j, "BitRate")) + " kbit/s | ";
                             }
                         }
 
@@ -154,12 +154,12 @@ namespace MediaAnalyzer
                             if (MI.Get(StreamKind.Audio, j, "Language/String").Equals(""))
                             {
                                 //Tonspur nicht msp eingetragen (ausführlich)
-                                tempString += "Unbekannt " + MI.Get(StreamKind.Audio, j, "Format") + " " + int.Parse(MI.Get(StreamKind.Audio, j, "BitRate")) / 1000 + " kbit/s " + MI.Get(StreamKind.Audio, j,"Channel(s)") + " Channel(s) " + "(" + MI.Get(StreamKind.Audio, j, "ChannelPositions") + ") | " ;
+                                tempString += "Unbekannt " + MI.Get(StreamKind.Audio, j, "Format") + " " + getKbit(MI.Get(StreamKind.Audio, j, "BitRate")) + " kbit/s " + MI.Get(StreamKind.Audio, j,"Channel(s)") + " Channel(s) " + "(" + MI.Get(StreamKind.Audio, j, "ChannelPositions") + ") | " ;
                             }
                             else
                             {
                                 //Tonspur den kompletten Infos entsprechend, in temporären String zusammenführen (ausführlich)
-                                tempString += MI.Get(StreamKind.Audio, j, "Language/String") + " " + MI.Get(StreamKind.Audio, j, "Format") + " " + int.Parse(MI.Get(StreamKind.Audio, j, "BitRate")) / 1000 + " kbit/s " + MI.Get(StreamKind.Audio, j, "Channel(s)") + " Channel(s) " + "(" + MI.Get(StreamKind.Audio, j, "ChannelPositions") + ") | " ;
+                                tempString += MI.Get(StreamKind.Audio, j, "Language/String") + " " + MI.Get(StreamKind.Audio, j, "Format") + " " + getKbit(MI.Get(StreamKind.Audio, j, "BitRate")) + " kbit/s " + MI.Get(StreamKind.Audio, j, "Channel(s)") + " Channel(s) " + "(" + MI.Get(StreamKind.Audio, j, "ChannelPositions") + ") | " ;
                             }
                         }
                         //die letzten 3 " | " aus dem String nehmen
@@ -322,6 +322,12 @@ namespace MediaAnalyzer
             {
                 sw.WriteLine(Text);
             }
+        }
+        private string getKbit(string value)
+        {
+            //Bitrate in kbit/s, leer wenn nicht lesbar
+            int v;
+            return int.TryParse(value, out v) ? (v / 1000).ToString() : "";
         }
         private void TonspurUndUntertitel()
         {
