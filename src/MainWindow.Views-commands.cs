@@ -35,7 +35,7 @@ public partial class MainWindow
         // Sources changed (or a pack appeared or went): every loaded image is judged again.
         analyses.Clear();
         if (dialog.RomsAdded) tapes.Clear();
-        foreach (ImageItem i in images) { i.State = ImageState.NotRead; i.Dot = DotFor(i.State); }
+        foreach (ImageItem i in images.Where(i => !tapes.ContainsKey(i.Path))) { i.State = ImageState.NotRead; i.Dot = DotFor(i.State); }
         // The shown image keeps what it showed, but its verdict line and the tabs follow the new sources.
         if (ImageList.SelectedItem is ImageItem shownItem) { ImageList.SelectedItem = null; ImageList.SelectedItem = shownItem; }
     }
