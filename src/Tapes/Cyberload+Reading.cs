@@ -241,7 +241,7 @@ public static partial class Cyberload
 
             if (_span < _spans.Count && _spans[_span].Item1 <= k)
             {
-                k = _spans[_span].Item2 + 1;
+                k = _spans[_span].Item2;
                 return true;
             }
 
@@ -500,7 +500,12 @@ public static partial class Cyberload
 
             if (timer < 0)
             {
-                timer = _main!.Timer;
+                if (_main is null)
+                {
+                    return;
+                }
+
+                timer = _main.Timer;
             }
 
             var f = new Filer(timer, lead, syncs.ToArray(), image[header + 5] + 1, timerInHeader, here, source);
