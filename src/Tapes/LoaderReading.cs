@@ -34,7 +34,7 @@ internal sealed class LoaderReading
     {
         while (span < spans.Count && spans[span].E <= k) span++;
         if (span >= spans.Count || spans[span].L > k) return false;
-        k = spans[span].E + 1;
+        k = spans[span].E;
         return true;
     }
 

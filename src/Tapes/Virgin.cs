@@ -51,7 +51,7 @@ public static class Virgin
         {
             if ((k & 0xFFFF) == 0) token.ThrowIfCancellationRequested();
             while (r < reserved.Count && reserved[r].Item2 <= k) r++;
-            if (r < reserved.Count && reserved[r].Item1 <= k) { k = reserved[r].Item2 + 1; continue; }
+            if (r < reserved.Count && reserved[r].Item1 <= k) { k = reserved[r].Item2; continue; }
             (double half, double whole)? lead = LeadInAt(w, k);
             if (lead is null) { k++; continue; }
             int limit = r < reserved.Count ? reserved[r].Item1 : count;

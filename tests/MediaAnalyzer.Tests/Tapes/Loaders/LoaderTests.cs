@@ -50,6 +50,11 @@ public class LoaderTests
         var tape = Turbo(Boot("DRAGONS", 0xC000, boot), false, 0x20, [0xA5], [0x00, 0x40, 0x2C, 0x41, .. one, Xor(one)]);
         Turbo(tape, false, 0x20, [0xA5], [0x00, 0x08, 0x28, 0x08, .. two, Xor(two)]);
         Assert.Equal([File(DragonsOfFlame.Loader, 0x4000, one), File(DragonsOfFlame.Loader, 0x0800, two)], Files(TapBuilder.Analyse(tape.Tap())));
+
+        // A block straight after a ROM file's trailer, with no pause between, is read from its first wave.
+        tape.RomFile("TEXT", 0x2000, two).Waves.RemoveAt(tape.Waves.Count - 1);
+        tape.HighFirst(216, 352, [.. Enumerable.Repeat((byte)0x20, 8), 0xA5, 0x00, 0x40, 0x2C, 0x41, .. one, Xor(one)]).Pulses(216, 16);
+        Assert.Equal(File(DragonsOfFlame.Loader, 0x4000, one), Files(TapBuilder.Analyse(tape.Tap()))[^1]);
     }
 
     [Fact]
