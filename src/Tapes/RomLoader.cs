@@ -22,7 +22,7 @@ public static class RomLoader
         int from = 0;
         while (from < n)
         {
-            if ((from & 0xFFFF) == 0) token.ThrowIfCancellationRequested();
+            token.ThrowIfCancellationRequested();
             int leaderStart = from;
             double s = w[from];
             int end = from + 1;
@@ -170,7 +170,7 @@ public static class RomLoader
                     if (wide < 0)
                     {
                         fault = true;
-                        int fault_at = a1 < 0 || a1 == b1 ? at : at + 1;
+                        int fault_at = a1 < 0 || a1 > 1 || a1 == b1 ? at : at + 1;
                         faults.Add($"Byte {bytes.Count}: {Shape(Math.Min(fault_at, n - 1))} is no bit");
                         faultWaves.Add(Math.Min(fault_at, n - 1));
                         break;

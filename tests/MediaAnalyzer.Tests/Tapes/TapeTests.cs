@@ -119,6 +119,11 @@ public class TapeTests
         var file = Assert.Single(TapeClean.BadFiles(twice));
         Assert.Equal(("first bad, repeat bad", false), (file.Recordings, file.ContentGood));
         Assert.Null(file.WindowsBytes);
+
+        // A long wave in place of a bit's first wave is the wave the fault is put at.
+        builder.Waves[Byte50(data[0])] = TapBuilder.Long;
+        var longer = TapBuilder.Analyse(builder.Tap()).Blocks.Single(b => b.LeaderWave == data[0].LeaderWave);
+        Assert.Equal(Byte50(data[0]), Assert.Single(longer.FaultWaves));
     }
 
     [Fact]
