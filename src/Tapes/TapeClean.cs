@@ -139,7 +139,7 @@ public static class TapeClean
         for (int k = 0; k < n; k++)
         {
             i = !IsPause(k, ref st) && Units(Cycles(k, ref st)) >= Spike ? i + 1 : 0;
-            if (i == 100) { if (j < 0) j = k - 99; last_ = k + 1; }
+            if (i >= 100) { if (j < 0) j = k - 99; last_ = k + 1; }
         }
         int from = 0, to = n;
         if (j >= 0)

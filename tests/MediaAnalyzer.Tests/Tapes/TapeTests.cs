@@ -55,6 +55,10 @@ public class TapeTests
         Assert.Contains("clean.game.tap", TapeCleanReport.Html(rows, "out"));
         Assert.StartsWith("Tape,Result,Files,Whole before,Whole after,Written,What was done\r\ngame.tap,Cleaned,1,1,1,clean.game.tap,",
             TapeCleanReport.Csv(rows));
+
+        // Waves no loader reads after the last file are kept whole, not cut after the hundredth.
+        var more = TapeClean.Clean(TapBuilder.Analyse(Saved().Pulses(400, 1000).Tap()));
+        Assert.Contains(more.Lines, l => l.EndsWith(", 0.0 s after the last"));
     }
 
     [Fact]
