@@ -567,7 +567,7 @@ public partial class FilePane : UserControl
 
     private void OnBeginningEdit(object? sender, DataGridBeginningEditEventArgs e)
     {
-        if (!allowEdit || e.Column.DisplayIndex != 0 || e.Row.Item is not PaneRow row)
+        if (!allowEdit || e.Column != List.Columns[0] || e.Row.Item is not PaneRow row)
             e.Cancel = true;
         else editing = row;
     }
