@@ -579,14 +579,14 @@ namespace MediaAnalyzer.Views
             const int limit = 64 * 1024 * 1024;
             if (files[0].FullPath is { } from)
             {
-                if (new FileInfo(from).Length > limit)
-                {
-                    Status?.Invoke(Path.GetFileName(from) + " is larger than " + FilePane.SizeText(limit) + ": View reads a file whole");
-                    return;
-                }
-
                 try
                 {
+                    if (new FileInfo(from).Length > limit)
+                    {
+                        Status?.Invoke(Path.GetFileName(from) + " is larger than " + FilePane.SizeText(limit) + ": View reads a file whole");
+                        return;
+                    }
+
                     FileViewerWindow.Open(Owner, from, File.ReadAllBytes(from), null, false, null);
                 }
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
@@ -1384,9 +1384,20 @@ namespace MediaAnalyzer.Views
             Status?.Invoke($"Adding up {folders.Count:N0} folder{(folders.Count == 1 ? "" : "s")}");
             foreach (var row in folders)
             {
-                var bytes = row.Entry != null
-                    ? FilePane.DiskBytes(row.Entry)
-                    : await Task.Run(() => FolderBytes(row.FullPath));
+                long bytes;
+                try
+                {
+                    bytes = row.Entry != null
+                        ? FilePane.DiskBytes(row.Entry)
+                        : await Task.Run(() => FolderBytes(row.FullPath));
+                }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+                {
+                    pane.UpdateCount();
+                    Status?.Invoke(row.FullPath + " could not be added up: " + ex.Message);
+                    return;
+                }
+
                 row.Bytes = bytes;
                 row.SizeText = bytes.ToString("N0");
             }
