@@ -4,6 +4,7 @@ using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using MediaAnalyzer.Analysis;
+using MediaAnalyzer.Dialogs;
 using MediaAnalyzer.Tapes;
 
 namespace MediaAnalyzer.Views;
@@ -52,7 +53,15 @@ public partial class ReportView : UserControl
     };
     if (d.ShowDialog(Window.GetWindow(this)) != true) return;
 
-    File.WriteAllText(d.FileName, make(), new UTF8Encoding(false));
+    try
+    {
+      File.WriteAllText(d.FileName, make(), new UTF8Encoding(false));
+    }
+    catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+    {
+      MessageDialog.Show(Window.GetWindow(this), "Save the report as " + kind, "The report was not saved", ex.Message);
+      return;
+    }
     Status?.Invoke("Saved the report to " + d.FileName);
   }
 
