@@ -222,7 +222,11 @@ public partial class SummaryView : UserControl
                                    && pfs.ReservedFree == pfs.ReservedFreeCounted;
                 Row("Free count", agreeBlocks
                     ? "as the bitmaps count"
-                    : $"root block {pfs.BlocksFree:N0}, bitmap {pfs.BlocksFreeCounted:N0}",
+                    : pfs.ReservedFree == pfs.ReservedFreeCounted
+                        ? $"root block {pfs.BlocksFree:N0}, bitmap {pfs.BlocksFreeCounted:N0}"
+                        : pfs.BlocksFree == pfs.BlocksFreeCounted
+                            ? $"reserved: root block {pfs.ReservedFree:N0}, bitmap {pfs.ReservedFreeCounted:N0}"
+                            : $"root block {pfs.BlocksFree:N0}, bitmap {pfs.BlocksFreeCounted:N0} · reserved: root block {pfs.ReservedFree:N0}, bitmap {pfs.ReservedFreeCounted:N0}",
                     agreeBlocks ? null : "WarningBrush");
 
                 Row("Options", pfs.OptionsText);
@@ -249,7 +253,8 @@ public partial class SummaryView : UserControl
                     : $"root {sfs.FreeRecorded:N0}, bitmap {sfs.FreeCounted:N0}",
                     freeAgrees ? null : "WarningBrush");
                 Row("Root blocks", sfs.FirstRootOk && sfs.LastRootOk
-                    ? "both right" : !sfs.LastRootOk ? "the one at the end wrong" : "the one at the start wrong",
+                    ? "both right" : !sfs.FirstRootOk && !sfs.LastRootOk ? "both wrong"
+                    : !sfs.LastRootOk ? "the one at the end wrong" : "the one at the start wrong",
                     sfs.FirstRootOk && sfs.LastRootOk ? null : "WarningBrush");
                 Row("Names", sfs.CaseSensitive ? "case sensitive" : "case insensitive");
                 if (sfs.UnfinishedWrite)
