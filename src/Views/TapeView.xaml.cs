@@ -181,7 +181,7 @@ public partial class TapeView: System.Windows.Controls.UserControl
 				}
 				else
 				{
-					this.Listing.ClearValue( Control.FontFamilyProperty );
+					this.Listing.FontFamily = C64Text.Font;
 				}
 				this.ListingTab.Visibility = ((isBasicProgram || f.IsBasicode) ? (System.Windows.Visibility.Visible) : (System.Windows.Visibility.Collapsed));
 				MediaAnalyzer.Views.C64Text.Show( this.Listing, (isBasicProgram ? string.Join( "\n", CbmBasic.List( window, CbmBasic.DialectOf( f.Machine ), f.Machine ) ) : (f.IsBasicode ? MediaAnalyzer.Tapes.Basicode.Text( window, f.Type == TapeFileType.BasicodeData, true ) : "")) );
