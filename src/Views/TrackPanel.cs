@@ -200,6 +200,7 @@ public partial class TrackPanel : UserControl
             return;
         }
 
+        layoutShown = null;
         var show = -1;
         if (g.Holds(cylinder, head))
             for (var s = 0; s < g.Sectors(cylinder, head); s++)
