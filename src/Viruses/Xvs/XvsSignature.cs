@@ -228,7 +228,7 @@ public static class XvsSignature
 
         var sb = new StringBuilder();
         var inBody = false;
-        foreach (var raw in text[(begin + "-----BEGIN PGP SIGNATURE-----".Length)..].Replace("\r", "").Split('\n'))
+        foreach (var raw in text[(begin + "-----BEGIN PGP SIGNATURE-----".Length)..].Replace("\r", "").Split('\n')[1..])
         {
             if (raw.StartsWith("-----END", StringComparison.Ordinal)) break;
             if (!inBody) { if (raw.Trim().Length == 0) inBody = true; continue; }   // skip the header block

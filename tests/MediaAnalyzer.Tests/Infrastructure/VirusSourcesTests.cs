@@ -67,4 +67,12 @@ public sealed class VirusSourcesTests : IDisposable
         var viruses = new VirusChecker(AppPaths.XvsLibraryFile, AppPaths.AdfWorkshopFolder);
         Assert.StartsWith("0 ABR bootblocks · 1 ADF-Workshop bootblocks", viruses.AdfWorkshopStatus);
     }
+
+    [Fact]
+    public void An_armoured_signature_is_read_past_its_header_lines()
+    {
+        // An OpenPGP marker packet alone, armoured with a header line before the blank line.
+        string armour = "-----BEGIN PGP SIGNATURE-----\nVersion: 1\n\nqANQR1A=\n=AAAA\n-----END PGP SIGNATURE-----\n";
+        Assert.Equal("no signature packet", XvsSignature.Verify([], Encoding.Latin1.GetBytes(armour)).Detail);
+    }
 }
