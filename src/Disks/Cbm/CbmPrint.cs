@@ -255,7 +255,7 @@ public abstract class CbmScreen
     /// marks and case.</summary>
     public sealed class ScreenText
     {
-        CbmScreen hee;
+        CbmScreen screen;
         readonly StringBuilder sb;
         byte shown; // The colour mark that's on the screen right now.
         bool coloured;
@@ -263,15 +263,15 @@ public abstract class CbmScreen
 
         public ScreenText(CbmScreen screen)
         {
-            hee = screen;
+            this.screen = screen;
             sb = new();
-            shown = hee.StartColour;
+            shown = screen.StartColour;
             first = true;
         }
 
         public void Row(int r, int from = 0)
         {
-            var (codes, colours) = hee.RowAt(r);
+            var (codes, colours) = screen.RowAt(r);
             Row(codes, colours, from);
         }
 
@@ -290,16 +290,16 @@ public abstract class CbmScreen
 
         void Cell(byte code, byte colour)
         {
-            if (!(code == 32 || colour == shown) && hee.Machine != ScreenMachine.Pet)
+            if (!(code == 32 || colour == shown) && screen.Machine != ScreenMachine.Pet)
             {
                 // A PET has no mark — it keeps no colour.
-                sb.Append(Petscii.ColourMark(hee.Machine, colour));
+                sb.Append(Petscii.ColourMark(screen.Machine, colour));
                 shown = colour;
                 coloured = true;
             }
             bool inverse = code >= 128;
             byte c64 = Petscii.FromScreenCode(code);
-            bool lower = hee.CaseSwitched && hee.LowerCase;
+            bool lower = screen.CaseSwitched && screen.LowerCase;
             char mark = inverse
                 ? (lower ? (char)0xE300 : (char)0xE200)
                 : (lower ? (char)0xE100 : (char)0xE000);
@@ -313,10 +313,10 @@ public abstract class CbmScreen
             string text = sb.ToString();
             if (coloured)
             {
-                char start = Petscii.ColourMark(hee.Machine, hee.StartColour);
+                char start = Petscii.ColourMark(screen.Machine, screen.StartColour);
                 text = start + text + (char)0xE420;
             }
-            return (hee.CaseSwitched ? "\uE421" + text + "\uE422" : text);
+            return (screen.CaseSwitched ? "\uE421" + text + "\uE422" : text);
         }
     }
 }

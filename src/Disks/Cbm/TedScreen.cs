@@ -52,10 +52,10 @@ public sealed class TedScreen : CbmScreen
     private bool scrollOff;
     private bool deleting;
 
-    private const int StartRow = 16;
+    private const int StartAttribute = 16;
 
     public TedScreen(int startRow = 0)
-        : base(ScreenMachine.Ted, 40, 25, StartRow)
+        : base(ScreenMachine.Ted, 40, 25, StartAttribute)
     {
         attribute = StartColour;
         FullWindow();

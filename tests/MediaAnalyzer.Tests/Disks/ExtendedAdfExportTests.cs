@@ -3,7 +3,7 @@ using MediaAnalyzer.Disks;
 
 namespace MediaAnalyzer.Tests.Disks;
 
-/// <summary>Reading an extended ADF back takes the track formats of issue 4: these run once they are in.</summary>
+/// <summary>Extended ADFs written and read back: reading one takes the track formats.</summary>
 public class ExtendedAdfExportTests
 {
     [Fact]
