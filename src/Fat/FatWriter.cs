@@ -303,7 +303,7 @@ public sealed class FatWriter
 
         // The attribute and the modification time and date are set anew.
         var span = Slot(old);
-        byte attr = EntrySize;
+        byte attr = AttrArchive;
         if (item.FromFat) attr = (byte)(item.Protection & 0b100111);
         span[11] = attr;
         var stamp = new byte[EntrySize];

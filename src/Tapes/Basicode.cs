@@ -254,7 +254,7 @@ public static class Basicode
 
             // where the next start bit is looked for, and where the last byte reached
             double at = s0, reached = s0;
-            bool isStx = false;
+            bool isSth = false;
             while (bytes.Count < 70_000)
             {
                 if ((bytes.Count & 1023) == 0) token.ThrowIfCancellationRequested();
@@ -264,7 +264,7 @@ public static class Basicode
                 if (s is null) break;
 
                 // after ETX, and the byte after STH, any value will do
-                bool any = etx || (isStx && i == 1);
+                bool any = etx || (isSth && i == 1);
                 var (v, bitAt, fits) = Byte(s.Value, m, v =>
                     i == 0 ? v is Sth or Stx : any || (v & 0x80) != 0);
                 bytes.Add((byte)v);
@@ -277,11 +277,11 @@ public static class Basicode
                     if (++badRun >= GiveUp) break;
                 }
                 else badRun = 0;
-                if (i == 0) isStx = v == Sth;
+                if (i == 0) isSth = v == Sth;
 
                 // the checksum follows the ETX, and then the block is done
                 if (etx) { checksum = i; break; }
-                if (isStx ? i == 1026 : fits && v == Etx)
+                if (isSth ? i == 1026 : fits && v == Etx)
                 {
                     if (v != Etx) break;
                     etx = true;
@@ -329,11 +329,11 @@ public static class Basicode
             var notes = new List<string>();
             var at_ = new List<int>();
             foreach (int i in r.Bad) { notes.Add($"Byte {i:N0} did not read: its start bit, top bit or stop bits are wrong"); at_.Add(First(r.Starts[i])); }
-            bool stx = bytes[0] == Sth;
+            bool sth = bytes[0] == Sth;
             byte sum = r.Sum();
             byte tape = r.ChecksumAt >= 0 ? bytes[r.ChecksumAt] : (byte)0;
             bool checksumBad = !r.ChecksumRead || sum != tape;
-            if (!r.EtxRead) notes.Add(stx && bytes.Count > BlockSize + 2
+            if (!r.EtxRead) notes.Add(sth && bytes.Count > BlockSize + 2
                 ? $"No ETX after the {BlockSize:N0} bytes" : $"No ETX: the reading stops after {bytes.Count:N0} bytes");
             else if (!r.ChecksumRead) notes.Add("The checksum after ETX did not read");
             else if (sum != tape) notes.Add($"Checksum ${sum:X2}, the tape's ${tape:X2}");

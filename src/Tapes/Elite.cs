@@ -99,10 +99,10 @@ public static class Elite
     {
         var f = cbm[i];
         var c = f.Content!;
-        if (Avj(c, Wave) is not { } bt || Avj(c, ByteRead) is not { } by || Avj(c, RunRead) is null
-            || Avj(c, Start) is not { } st || Avj(c, Preamble) is not { } pa || Avj(c, Header) is not { } head
-            || Avj(c, Sector) is not { } sec || Avj(c, Sixteen) is null
-            || Avj(c, NextPage) is not { } np || Avj(c, NewPage) is not { } newPage)
+        if (Find(c, Wave) is not { } bt || Find(c, ByteRead) is not { } by || Find(c, RunRead) is null
+            || Find(c, Start) is not { } st || Find(c, Preamble) is not { } pa || Find(c, Header) is not { } head
+            || Find(c, Sector) is not { } sec || Find(c, Sixteen) is null
+            || Find(c, NextPage) is not { } np || Find(c, NewPage) is not { } newPage)
             return null;
 
         var astray = c[bt + 33];
@@ -146,7 +146,7 @@ public static class Elite
 
         var loaderPc = f.Start + st;
 
-        var n = Avj(c, Flag);
+        var n = Find(c, Flag);
         var left = n is null ? -1 : c[n.Value + 5];
 
         var checks = new Walk(m, loaderPc, left).From(sys);
@@ -280,7 +280,7 @@ public static class Elite
         public sealed class End : Exception;
     }
 
-    private static int? Avj(byte[] c, string pattern) =>
+    private static int? Find(byte[] c, string pattern) =>
         Cyberload.Find(c, 0, c.Length, pattern) is >= 0 and var at ? at : null;
 
     private static (TapeBlock? block, Func<TapeBlock, TapeFile>? file, bool last) Load(Player p, Boot boot, int call, double c64Clock)

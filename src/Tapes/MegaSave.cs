@@ -69,8 +69,8 @@ public static class MegaSave
 		IReadOnlyList<TapeBlock> taken, CancellationToken token = default)
 	{
 		var found = new List<TapeBlock>();
-		var black = waves.Micro;
-		int n = black.Length;
+		var micro = waves.Micro;
+		int n = micro.Length;
 		var timers = files
 			.Select(f => (wave: f.EndWave, value: TimerValue(f)))
 			.Where(b => b.value > 0)
@@ -90,14 +90,14 @@ public static class MegaSave
 				k = consumed = spans[si].end + 1;
 				continue;
 			}
-			if (LeadInAt(black, k) is not { } lead)
+			if (LeadInAt(micro, k) is not { } lead)
 			{
 				k++;
 				continue;
 			}
 			// Where the lead-in begins: waves of its length just before it belong to it.
 			int leader = k;
-			while (leader > consumed && black[leader - 1] > lead.Low * 0.75 && black[leader - 1] < lead.High * 1.25)
+			while (leader > consumed && micro[leader - 1] > lead.Low * 0.75 && micro[leader - 1] < lead.High * 1.25)
 				leader--;
 			int limit = si < spans.Count ? spans[si].start : n;
 			int timer = timers.LastOrDefault(b => b.wave <= k).value;
@@ -138,7 +138,7 @@ public static class MegaSave
 		(double Low, double High) lead, int timerValue, double c64Clock, CancellationToken token)
 	{
 		var r = WaveBits.With(waves, leader, limit, 0, lead.Low, lead.High);
-		var black = waves.Micro;
+		var micro = waves.Micro;
 		// Bit by bit until a 99, then at least sixteen of them in a row.
 		int depth = 0;
 		int d;
@@ -203,7 +203,7 @@ public static class MegaSave
 		int at = r.At, trailerEnd = r.TrailerEnd(at);
 		// The trailer ends where the next lead-in begins.
 		for (int m = at + 1; m < trailerEnd; m++)
-			if (LeadInAt(black, m) is not null)
+			if (LeadInAt(micro, m) is not null)
 			{
 				trailerEnd = m - 1;
 				break;
@@ -215,7 +215,7 @@ public static class MegaSave
 		if (timerValue > 0)
 			for (int k = 0; k < readAs.Length; k++)
 			{
-				double dev = black[leader + k] * c64Clock - (timerValue + 15);
+				double dev = micro[leader + k] * c64Clock - (timerValue + 15);
 				if (readAs[k] == 3 && dev <= -8 || readAs[k] == 1 && dev >= 8)
 					timerSign++;
 			}

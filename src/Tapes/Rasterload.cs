@@ -154,19 +154,19 @@ public static class Rasterload
             || o[check + 5] != line || !Sets(check + 6, Buffer + lead))
             return null;
 
-        int unused = o[check + 12];
+        int flag = o[check + 12];
 
         // The boot file's body installs the handler as the interrupt vector and waits on the flag.
         byte[] content = f.Content!;
 
         if (Cyberload.Find(content, 0, content.Length, $"A9 {@base & 0xff:X2} 8D FE FF A9 {@base >> 8:X2} 8D FF FF") < 0
-            || Cyberload.Find(content, 0, content.Length, $"A5 {unused:X2} F0 FC") < 0) return null;
+            || Cyberload.Find(content, 0, content.Length, $"A5 {flag:X2} F0 FC") < 0) return null;
 
         // The timer's value, and the exclusive or and the flag cleared before loading.
         int control = Immediate(content, "8D 04 DD");
         int timerHigh = Immediate(content, "8D 05 DD");
         int towards = Immediate(content, $"85 {line:X2}");
-        int nearby = Immediate(content, $"85 {unused:X2}");
+        int nearby = Immediate(content, $"85 {flag:X2}");
 
         if (control < 0 || timerHigh < 0 || towards != 0 || nearby != 0) return null;
 

@@ -172,7 +172,7 @@ public static class Turrican
 		int id = bits.Byte();
 		if (id < 0)
 			return (null, bits.At);
-		int signed = bits.At;
+		int dataWave = bits.At;
 		bits.Forget();
 
 		List<string>     notes    = [];
@@ -200,8 +200,8 @@ public static class Turrican
 			if (!whole)
 				notes.Add($"The header ends after {kept.Count:N0} of its {code.Length:N0} bytes");
 
-			block = reading.Block(bits, k, signed, bits.At, kept.ToArray(), notes, false, !whole,
-			                      0, -1, whole, notSilence, Margin, stopped, signed + 8 * code.Stored) with
+			block = reading.Block(bits, k, dataWave, bits.At, kept.ToArray(), notes, false, !whole,
+			                      0, -1, whole, notSilence, Margin, stopped, dataWave + 8 * code.Stored) with
 			{
 				Id = id,
 			};
@@ -237,7 +237,7 @@ public static class Turrican
 			else if (all != sum)
 				notes.Add($"The check byte is ${all:X2}; the bytes' exclusive or is ${sum:X2}");
 
-			block = reading.Block(bits, k, signed, bits.At, read.ToArray(), notes, all >= 0,
+			block = reading.Block(bits, k, dataWave, bits.At, read.ToArray(), notes, all >= 0,
 			                      all >= 0 && all != sum, (byte)Math.Max(all, 0), start,
 			                      full && all >= 0, notSilence, Margin, stopped, int.MaxValue) with
 			{

@@ -47,7 +47,7 @@ public static class CbmPrint
         screen.Print("\r"u8);
         screen.Print(Encoding.ASCII.GetBytes($"{number} "));
         string[] strings = new string[parts.Length];
-        bool isf = false;
+        bool quoted = false;
         bool fit = true;
         for (int parti = 0; parti < parts.Length; parti++)
         {
@@ -55,7 +55,7 @@ public static class CbmPrint
             if (fit)
             {
                 List<byte> typed = new();
-                fit = CbmBasic.Spell(parts[parti], BasicDialect.V2, ref isf, typed);
+                fit = CbmBasic.Spell(parts[parti], BasicDialect.V2, ref quoted, typed);
                 screen.Print(typed.ToArray());
             }
             strings[parti] = screen.Text();

@@ -68,10 +68,10 @@ public static class FluxDisk
 				FatBootSector? boot = FatBootSector.Read(d.Data);
 				if (boot != null && boot.SectorsPerTrack == spt && boot.Heads == heads && boot.TotalSectors % (spt * heads) == 0)
 				{
-					int icp = boot.TotalSectors / (spt * heads);
-					if (cylinders > icp)
-						notes.Add($"sectors found up to cylinder {cylinders - 1}, beyond the {icp} the boot sector gives");
-					cylinders = Math.Max(cylinders, icp);
+					int bootCylinders = boot.TotalSectors / (spt * heads);
+					if (cylinders > bootCylinders)
+						notes.Add($"sectors found up to cylinder {cylinders - 1}, beyond the {bootCylinders} the boot sector gives");
+					cylinders = Math.Max(cylinders, bootCylinders);
 				}
 			}
 		}

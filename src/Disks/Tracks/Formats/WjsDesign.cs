@@ -90,7 +90,7 @@ internal static class WjsDesign
     {
         TrackInfo track = d.Track(tracknr);
         Info info = track.Type.Info<Info>();
-        bool fn3 = track.Type.Id == "baal";
+        bool noChecksum = track.Type.Id == "baal";
         byte[] data = new byte[8];
         byte[] word = new byte[4];
         byte[] mfm = new byte[track.Len];
@@ -114,7 +114,7 @@ internal static class WjsDesign
             }
 
             uint expect = 0, sum = 0;
-            if (!fn3)
+            if (!noChecksum)
             {
                 if (s.NextBytes(data) == -1)
                 {
@@ -136,7 +136,7 @@ internal static class WjsDesign
                 sum ^= Mfm.Be32(mfm, 4 * i);
             }
 
-            if (!fn3 && sum != expect)
+            if (!noChecksum && sum != expect)
             {
                 continue;
             }
