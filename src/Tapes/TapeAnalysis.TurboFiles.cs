@@ -239,7 +239,7 @@ public sealed partial class TapeAnalysis
         var notes = new List<string>();
         if (b.Faults.Count > 0)
             notes.Add(string.Join("; ", b.Faults.Take(4)) + (b.Faults.Count > 4 ? $"; {b.Faults.Count - 4:N0} more" : ""));
-        int eth = data && b.Good ? Array.IndexOf(content, (byte)0x84) : -1;
+        int eth = data && b.Good ? Array.IndexOf(content, Basicode.Eth) : -1;
         if (eth >= 0)
             notes.Add($"The file ends in this block, at ETH after {eth:N0} bytes");
 

@@ -654,7 +654,7 @@ namespace MediaAnalyzer.Amiga.Sandbox
                         throw Endless(ListName(ExecBase + list));
                     }
 
-                    yield return (ReadString(Read32(node + NodeName)) ?? "", node, Read16(node + 16));
+                    yield return (ReadString(Read32(node + NodeName)) ?? "", node, Read16(node + LibNegSize));
                 }
             }
         }
@@ -1959,7 +1959,7 @@ namespace MediaAnalyzer.Amiga.Sandbox
             Write32(4, ExecBase);
 
             Write16(ExecBase + ExecSoftVer, 40);
-            Write32(ExecBase + ExecMaxLocMem, 0x200000);
+            Write32(ExecBase + ExecMaxLocMem, ChipEnd);
 
             Write16(ExecBase + ExecAttnFlags, 0);
             Write8(ExecBase + ExecIdNestCnt, 0xff);

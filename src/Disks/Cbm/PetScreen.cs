@@ -21,7 +21,7 @@ public sealed class PetScreen : CbmScreen
 
     /// <summary>A cleared screen with the cursor at the start of the given row.</summary>
     public PetScreen(int startRow = 0)
-        : base(ScreenMachine.Pet, 40, 25, startColour: 0)
+        : base(ScreenMachine.Pet, Width, Height, startColour: 0)
     {
         Clear();
         line = startRow;

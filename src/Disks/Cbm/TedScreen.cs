@@ -55,7 +55,7 @@ public sealed class TedScreen : CbmScreen
     private const int StartAttribute = 16;
 
     public TedScreen(int startRow = 0)
-        : base(ScreenMachine.Ted, 40, 25, StartAttribute)
+        : base(ScreenMachine.Ted, Width, Height, StartAttribute)
     {
         attribute = StartColour;
         FullWindow();

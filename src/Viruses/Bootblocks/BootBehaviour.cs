@@ -242,7 +242,7 @@ public sealed class BootBehaviour
             // What a reset keeps is not restored at the reset.
             var keptAtReset = new HashSet<(uint, uint)?>
             {
-                m.BlockOf(exec), m.BlockOf(m.Read32(exec + 0x3A)), m.BlockOf(m.Read32(m.ThisTask + 0x3A))
+                m.BlockOf(exec), m.BlockOf(m.Read32(exec + SysStkLower)), m.BlockOf(m.Read32(m.ThisTask + TaskSpLower))
             };
             cleanSystem = systemBlocks.Where(b => !keptAtReset.Contains(b)).Select(b => (b.Address, m.ReadBytes(b.Address, (int)b.Length))).ToList();
             var was = ResetFields(exec);
@@ -356,7 +356,7 @@ public sealed class BootBehaviour
                 var set = fields.Count == 0 ? "" : Words(fields) + " set; ";
                 // A write between ExecBase's static data and the int-vectors table is named first,
                 // else one of address 4.
-                var at = By(exec + ExecStatic, exec + 0x54) is { Length: > 0 } s ? s : By(4, 8);
+                var at = By(exec + ExecStatic, exec + IntVects) is { Length: > 0 } s ? s : By(4, 8);
                 Line(BootBehaviourKind.TakesOverFunctions, $"Writes over exec's base ({set}{reset.Afresh}), so a reset starts the Amiga afresh{at}");
                 return lines;
             }
@@ -532,17 +532,17 @@ public sealed class BootBehaviour
             var changedInt = new List<uint>();
             for (uint level = 0; level < 16; level++)
             {
-                var entry = m.ReadBytes(execBase + 0x54 + level * 4 * 3, 12);
+                var entry = m.ReadBytes(execBase + IntVects + level * 4 * 3, 12);
                 if (!(m.IntVectorsSet.TryGetValue((int)level, out var set) && entry.SequenceEqual(set))
                     && !entry.SequenceEqual(cleanIntVects.AsSpan((int)level * 12, 12)))
                     changedInt.Add(level);
             }
             if (changedInt.Count > 8)
-                Add(intKind, Join(prefix, $"overwrites exec's interrupt vectors ({changedInt.Count} of its 16 changed){By(execBase + 0x54, execBase + 0x114)}"));
+                Add(intKind, Join(prefix, $"overwrites exec's interrupt vectors ({changedInt.Count} of its 16 changed){By(execBase + IntVects, execBase + IntVectsEnd)}"));
             else
                 foreach (var level in changedInt)
                 {
-                    var at = (uint)(execBase + 0x54 + level * 4 * 3);
+                    var at = (uint)(execBase + IntVects + level * 4 * 3);
                     Add(intKind, Join(prefix, $"changes exec's vector for interrupt {level} to code at {Where(m.Read32(at + 4))}{By(at, at + 12)}"));
                 }
 
@@ -570,11 +570,11 @@ public sealed class BootBehaviour
             var appeared = new List<(int At, int From, int Length)>();
             // Compare memory against what it was before the boot, 256 bytes at a time, and look
             // for the bootblock's code only in the runs that changed.
-            for (var at = 256; at < 0xF80000; at += 256)
+            for (var at = 256; at < HostStart; at += 256)
             {
                 if (memory.Slice(at, 256).SequenceEqual(before.AsSpan(at, 256))) continue;
                 var end = at + 256;
-                for (; end < 0xF80000 && !memory.Slice(end, 256).SequenceEqual(before.AsSpan(end, 256)); end += 256) ;
+                for (; end < HostStart && !memory.Slice(end, 256).SequenceEqual(before.AsSpan(end, 256)); end += 256) ;
                 for (var i = at; i + 8 <= end; i++)
                 {
                     if (!whole.TryGetValue(BinaryPrimitives.ReadUInt64BigEndian(memory.Slice(i)), out var from)) continue;
@@ -593,7 +593,7 @@ public sealed class BootBehaviour
             {
                 // A copy on the system stack is told apart from one in memory the system or the
                 // bootblock allocated, and from one in memory nobody allocated.
-                var (stackBottom, stackTop) = (m.Read32(m.ExecBase + 0x3a), m.Read32(m.ExecBase + 0x36));
+                var (stackBottom, stackTop) = (m.Read32(m.ExecBase + SysStkLower), m.Read32(m.ExecBase + SysStkUpper));
                 var place = (uint)copyTo >= stackBottom && (uint)copyTo < stackTop ? "the bottom of the system stack"
                     : InSystemBlock((uint)copyTo) ? "memory the system had allocated"
                     : m.BlockOf((uint)copyTo) is not null ? "memory it allocated" : "memory it did not allocate";
@@ -736,7 +736,7 @@ public sealed class BootBehaviour
 
         private string? TopsDamage(uint exec)
         {
-            if (m.Read32(exec + 0x14) != execVersion) return "its version is no longer the ROM's";
+            if (m.Read32(exec + LibVersion) != execVersion) return "its version is no longer the ROM's";
             var maxLoc = m.Read32(exec + MaxLocMem);
             if (maxLoc < 0x40000 || maxLoc > chipTop) return "MaxLocMem is outside chip memory";
             var maxExt = m.Read32(exec + MaxExtMem);
@@ -808,7 +808,7 @@ public sealed class BootBehaviour
         /// </summary>
         private void RunVerticalBlank()
         {
-            var vector = m.ExecBase + 0x54 + 12 * 5;
+            var vector = m.ExecBase + IntVects + 12 * 5;
             var code = m.Read32(vector + 4);
             m.Call(code, cpu =>
             {
@@ -824,13 +824,13 @@ public sealed class BootBehaviour
         /// <summary>What a handler a bootblock put in the interrupt vectors does at an interrupt.</summary>
         private void RunInterrupt(uint interrupt)
         {
-            var code = m.Read32(interrupt + 0x12);
+            var code = m.Read32(interrupt + InterruptCode);
             if (code == 0) return;
             m.Call(code, cpu =>
             {
                 cpu.SR |= 0x2000;
                 cpu.A[0] = CustomChips;
-                cpu.A[1] = m.Read32(interrupt + 0x0e);
+                cpu.A[1] = m.Read32(interrupt + InterruptData);
                 cpu.A[5] = code;
                 cpu.A[6] = m.ExecBase;
             });
