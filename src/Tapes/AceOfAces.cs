@@ -12,7 +12,7 @@ public static class AceOfAces
 
     internal static AceOfAces.Values? ValuesOf(byte[] m, int at, string where)
     {
-        const int minLeadIn = 8, margin = 24, uncounted = 15;
+        const int uncounted = 15;
         const string lead = "C9 ?? D0 ?? A9 ?? 8D";
         const string more = "C9 ?? F0 ?? C9 ?? F0 ??";
         const string addresses = "95 ?? E8 E0 04 F0 04 4C ?? ?? EA A2 00";

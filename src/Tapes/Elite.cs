@@ -188,7 +188,7 @@ public static class Elite
                     case 0x84 or 0x86 or 0xa0 or 0xa2: pc += 2; break;                                 // sty/stx <zp, ldy/ldx #lo
                     case 0x8c or 0x8d or 0x8e: pc += 3; break;                                         // sty/sta/stx abs
                     case 0x85:
-                        if (lo == flagAt && a is not { } av) return false;                             // sta <flag with a the follower cannot see
+                        if (lo == flagAt && a is null) return false;                             // sta <flag with a the follower cannot see
                         if (lo == flagAt) x = a;
                         pc += 2; break;
                     case 0xe6: if (lo == flagAt) x = x is { } xu ? xu + 1 & 0xff : null; pc += 2; break;

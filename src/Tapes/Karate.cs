@@ -28,10 +28,10 @@ public static class Karate
 
         var buffer = new byte[BufferLength];
         h.CopyTo(buffer, Buffer);
-        if (!Pieces.All(p => ((ReadOnlySpan<byte>)buffer.AsSpan(p.At, p.Bytes.Length)).SequenceEqual(p.Bytes)))
+        if (!Pieces.All(p => buffer.AsSpan(p.At, p.Bytes.Length).SequenceEqual(p.Bytes)))
             return false;
 
-        return Screen.Any(code1 => ((ReadOnlySpan<byte>)buffer.AsSpan(DisplayOff, code1.Length)).SequenceEqual(code1));
+        return Screen.Any(code1 => buffer.AsSpan(DisplayOff, code1.Length).SequenceEqual(code1));
     }
 
     public static List<TapeBlock> Find(Waves waves, IReadOnlyList<TapeFile> files, double tedClock, IReadOnlyList<TapeBlock> taken, CancellationToken token = default)

@@ -116,7 +116,6 @@ public sealed class TapeFile
             rawData[i++] = a;
             rawData[i++] = b;
             data.CopyTo(rawData.AsSpan(i, data.Length));
-            i += data.Length;
             return rawData;
         }
     }

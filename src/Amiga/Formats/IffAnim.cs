@@ -369,7 +369,7 @@ public static class IffAnim {
             if (at == 0)
                 continue;
             foreach ((int column, int unit) in Columns(look, h.Long ? 4 : 2)) {
-                uint literal = (uint)(unit == 4 ? 0x80000000 : 0x8000);
+                uint literal = unit == 4 ? 0x80000000 : 0x8000;
                 long rows = Read(dlta, at, unit);
                 long y = 0;
                 at += unit;

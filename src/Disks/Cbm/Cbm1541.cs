@@ -116,7 +116,7 @@ public static class Cbm1541
         var kinds = faulty.GroupBy(s => s.DosError is { } code ? $"{code} {ErrorText(code)}"
                 : s.ErrorByte is { } raw ? $"error byte {raw:X2}" : s.State.ToString(), StringComparer.Ordinal)
             .OrderBy(g => g.Key, StringComparer.Ordinal)
-            .Select(g => (string)$"{g.Count()} × {g.Key}");
+            .Select(g => $"{g.Count()} × {g.Key}");
         return $"{faulty.Count} sector{(faulty.Count == 1 ? "" : "s")}: {string.Join(", ", kinds)}";
     }
 

@@ -187,7 +187,7 @@ public static class C64Unpacker
                 }
             }
         }
-        var everything = other.Concat(notes.Select(n => (string)$"Called ${n.Key:X4} in {Area(m, n.Key)} {n.Value:N0} time{(n.Value == 1 ? "" : "s")}; not run, it returned at once")).ToList();
+        var everything = other.Concat(notes.Select(n => $"Called ${n.Key:X4} in {Area(m, n.Key)} {n.Value:N0} time{(n.Value == 1 ? "" : "s")}; not run, it returned at once")).ToList();
         if (m.RomReads > 0)
             everything.Add($"Read ROM {m.RomReads:N0} time{(m.RomReads == 1 ? "" : "s")}; the RAM below it was read");
         return new C64UnpackResult(steps, noted, everything);
