@@ -192,7 +192,6 @@ namespace MediaAnalyzer
                 using (RegistryKey commandKey = Registry.ClassesRoot.CreateSubKey(@"Directory\shell\MediaAnalyzer\command"))
                 {
                     commandKey.SetValue("", "\"" + Assembly.GetEntryAssembly().Location + "\" \"%1\"");
-                    commandKey.Close();
                 }
             }
             catch (Exception exception)
