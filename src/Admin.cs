@@ -52,12 +52,12 @@ namespace MediaAnalyzer
 
         private void readXML()
         {
-            if (File.Exists(@"C:\Users\" + Environment.UserName + @"\AppData\Roaming\MediaAnalyzer\settings.xml"))
+            if (File.Exists(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\MediaAnalyzer\settings.xml"))
             {
                 try
                 {
                     XmlDocument doc = new XmlDocument();
-                    doc.Load(@"C:\Users\" + Environment.UserName + @"\AppData\Roaming\MediaAnalyzer\settings.xml");
+                    doc.Load(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\MediaAnalyzer\settings.xml");
                     this.checkBoxPath.Checked = Convert.ToBoolean(doc.SelectSingleNode("/MediaAnalyzerSettings/takePath").InnerText);
                     this.checkBoxPicWidth.Checked = Convert.ToBoolean(doc.SelectSingleNode("/MediaAnalyzerSettings/takePicWidth").InnerText);
                     this.checkBoxPicHeight.Checked = Convert.ToBoolean(doc.SelectSingleNode("/MediaAnalyzerSettings/takePicHeight").InnerText);
@@ -105,15 +105,15 @@ namespace MediaAnalyzer
         {
             try
             {
-                if (File.Exists(@"C:\Users\" + Environment.UserName + @"\AppData\Roaming\MediaAnalyzer\settings.xml"))
+                if (File.Exists(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\MediaAnalyzer\settings.xml"))
                 {
-                    File.Delete(@"C:\Users\" + Environment.UserName + @"\AppData\Roaming\MediaAnalyzer\settings.xml");
+                    File.Delete(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\MediaAnalyzer\settings.xml");
                 }
-                if (!Directory.Exists(@"C:\Users\" + Environment.UserName + @"\AppData\Roaming\MediaAnalyzer"))
+                if (!Directory.Exists(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\MediaAnalyzer"))
                 {
-                    Directory.CreateDirectory(@"C:\Users\" + Environment.UserName + @"\AppData\Roaming\MediaAnalyzer");
+                    Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\MediaAnalyzer");
                 }
-                using (StreamWriter writer = File.AppendText(@"C:\Users\" + Environment.UserName + @"\AppData\Roaming\MediaAnalyzer\settings.xml"))
+                using (StreamWriter writer = File.AppendText(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\MediaAnalyzer\settings.xml"))
                 {
                     writer.WriteLine("<MediaAnalyzerSettings>");
                     writer.WriteLine("\t<takePath>" + this.checkBoxPath.Checked.ToString() + "</takePath>");

@@ -101,6 +101,15 @@ public sealed class FluxImageTests : IDisposable
     }
 
     [Fact]
+    public void Cells_that_only_the_first_revolution_reads_differently_go_into_an_ipf_as_fuzzy_bits()
+    {
+        var weak = (byte[])Cells[0].Clone();
+        weak[5 * 8704 + 512 + 101] ^= 1;
+        var ipf = DiskExport.Export(Temp("weak.raw", FluxMaker.CtRaw([[weak, Cells[0]]])), ExportFormat.Ipf);
+        Assert.Contains("1 tracks have weak data written as fuzzy bits", ipf.Lines);
+    }
+
+    [Fact]
     public void An_hfe_and_a_ct_raw_read_their_sectors_and_layouts()
     {
         var tracks = Tracks();
