@@ -13,6 +13,9 @@ public sealed class FluxImageTests : IDisposable
     static readonly byte[][] Cells = FluxMaker.Tracks(Adf);
     static readonly byte[] Protected = [.. Enumerable.Range(0, 0x1800).Select(i => (byte)(i * 13))];
 
+    /// <summary>Track 0 with one cell of sector 5's data flipped.</summary>
+    static byte[] Weak(int cell) { var c = (byte[])Cells[0].Clone(); c[5 * 8704 + 512 + cell] ^= 1; return c; }
+
     /// <summary>AmigaDOS, a Sensible Software track, noise, AmigaDOS on a long revolution.</summary>
     static byte[][] Tracks() => [Cells[0], FluxMaker.Sensible(1, Protected), FluxMaker.Noise(2), [.. Cells[3], .. FluxMaker.Clocked(5000)]];
 
@@ -92,7 +95,6 @@ public sealed class FluxImageTests : IDisposable
     [Fact]
     public void A_sector_read_badly_and_differently_each_revolution_goes_into_an_ipf_as_fuzzy_bits_of_its_own()
     {
-        byte[] Weak(int cell) { var c = (byte[])Cells[0].Clone(); c[5 * 8704 + 512 + cell] ^= 1; return c; }
         var ipf = DiskExport.Export(Temp("weak.scp", FluxMaker.Scp([[Weak(101), Weak(3001)]])), ExportFormat.Ipf);
         Assert.True(ipf.Verified, string.Join("\n", ipf.Lines));
         Assert.Contains("1 tracks have weak data written as fuzzy bits", ipf.Lines);
@@ -103,9 +105,7 @@ public sealed class FluxImageTests : IDisposable
     [Fact]
     public void Cells_that_only_the_first_revolution_reads_differently_go_into_an_ipf_as_fuzzy_bits()
     {
-        var weak = (byte[])Cells[0].Clone();
-        weak[5 * 8704 + 512 + 101] ^= 1;
-        var ipf = DiskExport.Export(Temp("weak.raw", FluxMaker.CtRaw([[weak, Cells[0]]])), ExportFormat.Ipf);
+        var ipf = DiskExport.Export(Temp("weak.raw", FluxMaker.CtRaw([[Weak(101), Cells[0]]])), ExportFormat.Ipf);
         Assert.Contains("1 tracks have weak data written as fuzzy bits", ipf.Lines);
     }
 
